@@ -1,0 +1,23 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions {
+    public class EnterPasswordCredentialsAction: UserAction {
+        /// <summary>
+        /// Properties related to remedy that can fix this unmet claim
+        /// </summary>
+        public RemedyProperties RemedyProperties { get; }
+        
+        /// <summary>
+        /// Last recived Password from the UI
+        /// </summary>
+        public string? Password { get; set; }
+        
+        /// <summary>
+        /// This output includes the password in plain text.
+        /// </summary>
+        public override string ToString() {
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+        }
+        public override string Type => "enterPasswordCredentials";
+    }
+}

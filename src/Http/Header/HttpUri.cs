@@ -1,0 +1,16 @@
+namespace Shared.Http.Header
+{
+    public class HttpUri
+    {
+        public HttpUri(string uri) => Uri = uri;
+
+        public string Uri { get; private set; }
+        
+
+        public override string ToString()
+        {
+            // Wrapped for log output; use Uri for the raw value.
+            return "[Uri: " + Uri + "]";
+        }
+    }
+}
