@@ -5,6 +5,13 @@ namespace Shared.Http.Exceptions
     /// </summary>
     public class HttpResponseException : HttpException
     {
+        public HttpResponseException(HttpResponseCode responseCode, HttpResponseMessage responseMessage, string body)
+            : base(responseCode.Code, responseMessage.ReasonPhrase, body)
+        {
+            ResponseCode = responseCode;
+            ResponseMessage = responseMessage;
+        }
+
         public HttpResponseCode ResponseCode { get; }
         public HttpResponseMessage ResponseMessage { get; }
     }

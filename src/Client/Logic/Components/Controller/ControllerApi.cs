@@ -709,7 +709,7 @@ namespace Shared.Client.Logic.Components.Controller
             string username;
             switch (seed)
             {
-                case PushSeed push:
+                case PushOtp push:
                     switch (push.InitType)
                     {
                         case OnBoardingInitType.InUsername:
@@ -725,10 +725,10 @@ namespace Shared.Client.Logic.Components.Controller
                             throw new ErrorMessageException("Internal error.");
                     }
                     break;
-                case FIDO2Seed:
+                case FIDO2Otp:
                     Log.Warn("GetOnBoardingUsernameAsync was called for FIDO2.");
                     throw new ErrorMessageException("Internal error.");
-                case TotpSeed { RequiresUsername: true }:
+                case SecretOtp { RequiresUsername: true }:
                     username = identityProvider.Username;
                     Log.Info($"Username required by TOTP. {Identifier.FirstFourLastFourString(username)}");
                     break;
@@ -776,6 +776,11 @@ namespace Shared.Client.Logic.Components.Controller
         {
             _coreApi.Logout(_tokenProvider.ClaimsToken);
         }
+
+        /// <summary>
+        /// True while the last device claims update produced a device claims token.
+        /// </summary>
+        public bool HeartbeatIsAlive() => _deviceClaimsHandler.DeviceClaimsToken != null;
 
         /// <summary>
         /// Reads the claims token at call time, so scheduled updates use whatever token is current

@@ -30,7 +30,7 @@ public class ControllerLogic
 {
     public event LogoutDelegate? OnLogout;
     public event RefreshSelectedProfileDelegate? OnRefreshSelectedProfile;
-    public event Action? OnCollectiveFailoverTriggered;
+    public event System.Action? OnCollectiveFailoverTriggered;
 
     private readonly Types.ControllerUrl _controllerUrl;
     private readonly IdentityProvider? _identityProvider;
@@ -136,7 +136,7 @@ public class ControllerLogic
             // propagates to the caller.
             throw new ApiVersionIncompatibleException(exception.Message, exception);
         }
-        catch (IOErrorMessageException exception)
+        catch (ErrorMessageException exception)
         {
             Log.Error($"Request to controller '{_controllerUrl}' has been rejected. Reason: {exception.Message}");
         }
@@ -172,13 +172,12 @@ public class ControllerLogic
             InitializeProviderHandler();
             try
             {
-                var controller = await _controllerApi.FetchControllerInfoAndCachePublicKeyAsync(_controllerUrl);
-                var onBoardingInit = await _controllerApi.GetOnboardingStateAsync();
-                // A "NoSeed" reply clears the seed instead of building a NoSeed object, but
+                _controllerApi.Initialize(_controllerUrl, _certificateProvider.CaCertificate);
+                var onBoardingInit = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider!);
+                // A "NoSeed" reply clears the seed instead of keeping the NoSeed object, but
                 // InputType is still used as the focus hint.
-                _userActionLifeCycleLogic.OtpSeed = onBoardingInit.Type != "NoSeed"  ? onBoardingInit.ToSeed() : null;
+                _userActionLifeCycleLogic.OtpSeed = onBoardingInit is not NoSeed ? onBoardingInit : null;
                 _userActionLifeCycleLogic.Focus = onBoardingInit.InputType;
-                _certificateProvider.Update(controller);
                 // The provider handler was created just above, so the null-forgiving operator
                 // holds here.
                 _providerHandler!.ClearOtpProcessorCache();
@@ -253,10 +252,12 @@ public class ControllerLogic
             {
                 if (SystemSettings.DeviceFingerprintEnabled)
                 {
-                    _controllerApi.UpdateDeviceClaims();
+                    await _controllerApi.StartScheduledDeviceClaimUpdateAsync();
                 }
-                _tokenProvider.NewEntitlementToken =
-                    _tokenProvider.ClaimsToken == null ? null : _controllerApi.FetchEntitlementToken();
+                if (_tokenProvider.ClaimsToken != null)
+                {
+                    _controllerApi.UpdateEntitlementTokens();
+                }
                 ResetDeviceClaimUpdateTimer();
             }
             catch (CryptographicCachedPinException)
@@ -293,20 +294,20 @@ public class ControllerLogic
             Log.Debug("Update certificate...");
             // ShouldUpdateVpnCertificate requires a non-null claims token, so the dereference
             // holds.
-            _certificateProvider.VpnCertificate = _controllerApi.GetVpnCertificate(_tokenProvider.ClaimsToken!.Value);
+            _controllerApi.UpdateVpnCertificate();
             _certificateProvider.CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
         }
         else if (ShouldCheckNextCaCertificate())
         {
             Log.Debug("Checking next controller CA certificate ...");
-            _controllerApi.FetchNextCaCertificateIfSet(_tokenProvider.ClaimsToken!.Value);
+            _certificateProvider.RetrieveNextCaCertificate(_controllerUrl, _controllerApi);
             // Checked once per claims token; HandleNewClaimsToken and the MFA path set it back to
             // true.
             _checkNextCaCertificate = false;
         }
         else if (ShouldUpdateDeviceClaims(currentTime))
         {
-            _controllerApi.UpdateDeviceClaims();
+            await _controllerApi.StartScheduledDeviceClaimUpdateAsync();
             // when device status is RETIRED the controller will not renew the device certificate and isAlive will son become "false"
             Log.Debug($"Device heartbeat is alive: {_controllerApi.HeartbeatIsAlive()}");
             ResetDeviceClaimUpdateTimer();

@@ -34,7 +34,6 @@ using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
-using Shared.Client.Vpn;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
@@ -309,7 +308,7 @@ namespace Shared.Client.Logic.Components.Session
         {
             // Admin-forced settings are applied directly, with no user confirmation.
             _statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(profileSettings, ConfiguringCollectiveIdentifier,
-                applyDirectly: true).GetAwaiter().GetResult();
+                applyProfilesDirectly: true).GetAwaiter().GetResult();
         }
 
         private bool HandleRefreshSelectedProfile()
@@ -524,7 +523,7 @@ namespace Shared.Client.Logic.Components.Session
                            _clientType == ClientType.Headless;
                     await _statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(
                         authorizationData.ProfileSettings, ConfiguringCollectiveIdentifier,
-                        applyDirectly: applyAndEnforceSettings);
+                        applyProfilesDirectly: applyAndEnforceSettings);
                     break;
             }
 
@@ -708,7 +707,7 @@ namespace Shared.Client.Logic.Components.Session
                 _platformTools.ClearCookies();
                 _statusProvider.AppSettings.Setup.ClearRememberMe();
 
-                (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (Profile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
             }
 
             Logout();

@@ -1,5 +1,4 @@
 using Shared.Base.Types;
-using Shared.Client.Logic.Base;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Profiles;
@@ -7,7 +6,6 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Contracts;
-using Shared.Client.Logic.ViewModels;
 using Shared.Client.Resources;
 using Shared.Client.Url;
 using Shared.Debug;

@@ -63,7 +63,7 @@ namespace Shared.Client.Logic.Components.Ui {
         public event SamlLinkDelegate? OnSendSamlLink;
         public event WeblinkActivatedDelegate? OnSendWeblink; 
         public event LogoutDelegate? OnLogout;
-        public event Action? OnWebStatusUpdated;
+        public event System.Action? OnWebStatusUpdated;
 
         readonly LogPackageHandler _logPackageHandler;
         readonly ISettingsManager _settingsManager;
@@ -252,7 +252,7 @@ namespace Shared.Client.Logic.Components.Ui {
         /// </summary>
         public void Ready(ReadyParams readyParams) {
             if (Log.IsDebugEnabled) {
-                Log.Debug("NotifyOnReady with '" + Json.Serializer.ToJson(readyParams) + "'");
+                Log.Debug("NotifyOnReady with '" + Utility.Json.Serializer.ToJson(readyParams) + "'");
             }
             Log.Trace("Received ready");
             if (!string.IsNullOrEmpty(readyParams.StoredSettingsBlob)) {

@@ -24,7 +24,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 		private readonly EmpowerIncomingContractLogic _incomingContractLogic;
 		private readonly EmpowerOutgoingContractLogic _outgoingContractLogic;
 		private object JsonRpcService { get; }
-		public event Action? OnDisconnect;
+		public event System.Action? OnDisconnect;
 
 		public EmpowerLiveApp(ITextMessageCommunication communication, StatusProvider statusProvider, bool isWeb = false)
 		{

@@ -1,0 +1,47 @@
+using Host;
+using Shared.Client.App;
+using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Factory;
+using Shared.Debug;
+using Shared.Service;
+
+// The start: `service` runs the service with its UI/configurator socket, `app` the per-user app.
+var options = HostOptions.Parse(args);
+if (options is null)
+{
+    Console.Error.WriteLine(HostOptions.Usage);
+    return 2;
+}
+
+Directory.CreateDirectory(options.DataFolder);
+Log.Initialize(Path.Combine(options.DataFolder, "logs"));
+Log.Level = options.LogLevel;
+
+IPlatformTools platformTools = new NullPlatformTools();
+var settingsManager = new FileSettingsManager(options.DataFolder);
+var secureStorage = new FileSecureStorage(options.DataFolder);
+var vpnDriver = new VpnDriver(new UnixSocketClientCommunicationFactory(options.DriverSocket), platformTools);
+
+if (options.Mode == "service")
+{
+    var logicFactory = new LogicFactory(settingsManager, secureStorage, platformTools, new ShortcutHandler(), vpnDriver,
+        ClientType.Headless);
+    using var service = new ServiceApp(logicFactory.StatusProvider,
+        new UnixSocketServerCommunicationFactory(options.Socket), new FileConfiguratorManager(options.DataFolder),
+        platformTools, logicFactory, options.DataFolder);
+    await service.StartService(true);
+}
+else
+{
+    App.RegisterAppExceptionHandler();
+    var logicFactory = new LogicFactory(settingsManager, secureStorage, platformTools, new ShortcutHandler(), vpnDriver,
+        ClientType.Desktop);
+    using var app = new App(logicFactory,
+        new UnixSocketServiceListenerFactory(options.Socket, logicFactory.StatusProvider));
+    await app.RunUntilExit();
+}
+
+Log.Info("Process ended.");
+return 0;

@@ -1,0 +1,14 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class LoginMfaPushContractLogic : IncomingContractLogic<EmptyContract>
+{
+    public LoginMfaPushContractLogic(EmptyContract contract) : base(contract)
+    {
+    }
+
+    public override object? Execute(StatusProvider statusProvider) =>
+        throw new NotImplementedException("[mfa]");
+}

@@ -1,0 +1,18 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondEnterPasswordCertificateContractLogic : IncomingContractLogic<RespondGenericContract>
+{
+    public RespondEnterPasswordCertificateContractLogic(RespondGenericContract contract) : base(contract)
+    {
+    }
+
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        RequireUserAction<EnterPasswordCertificateAction>(statusProvider, Contract.Id).Submit();
+        return null;
+    }
+}

@@ -1,0 +1,20 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondEnterPasswordCertificatePinContractLogic : IncomingContractLogic<RespondCertificatePinContract>
+{
+    public RespondEnterPasswordCertificatePinContractLogic(RespondCertificatePinContract contract) : base(contract)
+    {
+    }
+
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var action = RequireUserAction<EnterPasswordCertificatePinAction>(statusProvider, Contract.Id);
+        action.Pin = Contract.Pin;
+        action.Submit();
+        return null;
+    }
+}

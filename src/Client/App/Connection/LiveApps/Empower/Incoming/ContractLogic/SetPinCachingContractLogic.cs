@@ -1,0 +1,17 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class SetPinCachingContractLogic : IncomingContractLogic<SetPinCachingContract>
+{
+    public SetPinCachingContractLogic(SetPinCachingContract contract) : base(contract)
+    {
+    }
+
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        statusProvider.SetPinCaching(Contract.PinCaching);
+        return null;
+    }
+}

@@ -1,0 +1,80 @@
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Debug;
+
+namespace Shared.Client.DeviceClaims;
+
+/// <summary>
+/// Device information read from the running system.
+/// </summary>
+public class SystemInformationProvider : ISystemInformationProvider
+{
+    private const string MachineIdPath = "/etc/machine-id";
+
+    public SystemInformationProvider()
+    {
+        DeviceInfo = new DeviceInfo
+        {
+            DeviceId = ReadMachineId() ?? Environment.MachineName,
+            Hostname = Environment.MachineName,
+            Os = RuntimeInformation.OSDescription,
+            OsVersion = Environment.OSVersion.VersionString
+        };
+    }
+
+    public DeviceInfo DeviceInfo { get; private set; }
+
+    public IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces() =>
+        NetworkInterface.GetAllNetworkInterfaces()
+            .Where(adapter => adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .ToList();
+
+    public IEnumerable<string> GetFilteredDnsSuffixes()
+    {
+        var suffixes = new List<string>();
+        foreach (var adapter in GetFilteredNetworkInterfaces())
+        {
+            try
+            {
+                var suffix = adapter.GetIPProperties().DnsSuffix;
+                if (!string.IsNullOrEmpty(suffix) && !suffixes.Contains(suffix))
+                {
+                    suffixes.Add(suffix);
+                }
+            }
+            catch (Exception e) when (e is NetworkInformationException or PlatformNotSupportedException)
+            {
+                Log.Debug($"No DNS suffix for adapter {adapter.Name}: {e.Message}");
+            }
+        }
+
+        return suffixes;
+    }
+
+    /// <summary>
+    /// A web UI runs on another device, whose identity then replaces this one's.
+    /// </summary>
+    public void SetWebInformation(string locale, string os, string deviceId, object browser)
+    {
+        DeviceInfo = new DeviceInfo
+        {
+            DeviceId = deviceId,
+            Hostname = DeviceInfo.Hostname,
+            Os = os,
+            OsVersion = string.Empty
+        };
+    }
+
+    private static string? ReadMachineId()
+    {
+        try
+        {
+            return File.Exists(MachineIdPath) ? File.ReadAllText(MachineIdPath).Trim() : null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.AutoUpdate.Types
+{
+    public delegate void UpdateStateChangedDelegate(UpdateClientResult result);
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ClientApps.Interfaces;
+
+public interface IUserActionEndListener
+{
+    void UserActionFinished();
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+/// <summary>
+/// One app of a site's app catalogue, as sent with "app-update".
+/// </summary>
+public class AppContract
+{
+}

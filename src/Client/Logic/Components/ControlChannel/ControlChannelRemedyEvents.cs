@@ -1,0 +1,77 @@
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ControlChannel.Contracts;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Debug;
+using Shared.Extensions;
+
+namespace Shared.Client.Logic.Components.ControlChannel;
+
+/// <summary>
+/// Hands what one gateway asks for to the parts of the session that deal with it: remedies to the
+/// user actions, token renewals to the token provider, a dropped session to the gateway logic.
+/// </summary>
+public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
+{
+    private readonly string _debugName;
+    private readonly IGatewayLogic _gatewayLogic;
+    private readonly IRemedyConsumer _remedyConsumer;
+    private readonly ITokenProvider _tokenProvider;
+    private readonly ClientAppSource _clientAppSource;
+    private readonly LogPackageHandler _logPackageHandler;
+
+    public ControlChannelRemedyEvents(string debugName, IGatewayLogic gatewayLogic, IRemedyConsumer remedyConsumer,
+        ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler)
+    {
+        _debugName = debugName;
+        _gatewayLogic = gatewayLogic;
+        _remedyConsumer = remedyConsumer;
+        _tokenProvider = tokenProvider;
+        _clientAppSource = clientAppSource;
+        _logPackageHandler = logPackageHandler;
+    }
+
+    public Task HandleDisplayMessageAsync(RemedyDisplayMessage remedy) => _remedyConsumer.ConsumeAsync(remedy);
+
+    public Task HandleOtpAsync(RemedyOtp remedy) => _remedyConsumer.ConsumeAsync(remedy);
+
+    public Task HandleEnterPasswordAsync(RemedyEnterPassword remedy) => _remedyConsumer.ConsumeAsync(remedy);
+
+    public Task HandleReasonAsync(RemedyReason remedy) => _remedyConsumer.ConsumeAsync(remedy);
+
+    public void HandleGatewayConfigRelay(GatewayConfigRelay gatewayConfigRelay)
+    {
+        throw new NotImplementedException("[vpn]");
+    }
+
+    public void HandleTokenRenewal(TokenRenewal tokenRenewal)
+    {
+        Log.Info(LogExtensions.CreateCallerLog(_debugName, $"Token '{tokenRenewal.Id}' should be renewed within {tokenRenewal.TimeLeft} seconds."));
+        _tokenProvider.UpdateTokenId(tokenRenewal.Id);
+    }
+
+    public void HandleTokenRevocation(TokenRevocation tokenRevocation)
+    {
+        Log.Warn(LogExtensions.CreateCallerLog(_debugName, $"Token '{tokenRevocation.Id}' was revoked ('{tokenRevocation.Reason}'), {tokenRevocation.TimeLeft} seconds left."));
+        _tokenProvider.UpdateTokenId(tokenRevocation.Id);
+    }
+
+    public void HandleSessionRemoved(SessionRemoved sessionRemoved)
+    {
+        Log.Warn(LogExtensions.CreateCallerLog(_debugName, $"The gateway removed the session ('{sessionRemoved.Reason}'). Will log in again."));
+        _gatewayLogic.ForceReconnect();
+    }
+
+    public void HandleAppUpdate(AppsContract apps)
+    {
+        throw new NotImplementedException("[vpn]");
+    }
+
+    public void HandleSendLogs(string id, string hostname)
+    {
+        throw new NotImplementedException("[vpn]");
+    }
+}

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.VpnDriver;
+
+public delegate void CommunicationStatusChangedDelegate(VpnDriverCommunicationStatus status);

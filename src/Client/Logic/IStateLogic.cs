@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic;
+
+public interface IStateLogic
+{
+    Task PrepareStateAsync(IInternalState internalState);
+
+    void DiscardState(IInternalState internalState);
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Provider.Interfaces
+{
+    public interface IVpnCertificateFetcher
+    {
+        string SignVpnCertificate(string rsaPublicKey);
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Shared.Client.Logic.Provider.Interfaces;
+
+namespace Shared.Client.Logic.Provider
+{
+    /// <summary>
+    /// RSA key pair for the VPN client certificate and its PKCS#12 once the controller signed it.
+    /// </summary>
+    public class SslProvider : ISslProvider
+    {
+        private const int KeySize = 2048;
+
+        public KeyPair GenerateKeyPair()
+        {
+            using var rsa = RSA.Create(KeySize);
+            return new KeyPair(rsa.ExportSubjectPublicKeyInfoPem(), rsa.ExportPkcs8PrivateKeyPem());
+        }
+
+        /// <summary>
+        /// signedCertificate is base64 DER or PEM; the result is the PKCS#12 (no password) as base64.
+        /// </summary>
+        public string CreateCertificate(KeyPair keyPair, string signedCertificate)
+        {
+            using var certificate = signedCertificate.Contains("-----BEGIN", StringComparison.Ordinal)
+                ? X509Certificate2.CreateFromPem(signedCertificate)
+                : X509CertificateLoader.LoadCertificate(Convert.FromBase64String(signedCertificate));
+            using var rsa = RSA.Create();
+            rsa.ImportFromPem(keyPair.PrivateKey);
+            using var withKey = certificate.CopyWithPrivateKey(rsa);
+            return Convert.ToBase64String(withKey.Export(X509ContentType.Pkcs12));
+        }
+    }
+}

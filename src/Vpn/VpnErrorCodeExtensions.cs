@@ -1,0 +1,10 @@
+namespace Shared.Vpn
+{
+    public static class VpnErrorCodeExtensions
+    {
+        public static bool IsBadClientCertificate(this VpnErrorCode code)
+        {
+            return code == VpnErrorCode.BadClientCertificate;
+        }
+    }
+}
