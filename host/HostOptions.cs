@@ -1,14 +1,18 @@
+using Shared.Client.DeviceClaims;
 using Shared.Debug;
 
 namespace Host;
 
 /// <summary>
-/// The start's options: the mode, the data folder, the UI socket and the VPN driver's socket.
+/// The start's options: the mode, the data folder, the UI socket, the VPN driver's socket and the client type
+/// (null for the mode's own).
 /// </summary>
-public record HostOptions(string Mode, string DataFolder, string Socket, string DriverSocket, LogLevel LogLevel)
+public record HostOptions(string Mode, string DataFolder, string Socket, string DriverSocket, LogLevel LogLevel,
+    ClientType? ClientType)
 {
     public const string Usage =
-        "usage: host service|app [--data <folder>] [--socket <path>] [--driver <path>] [--log-level <level>]";
+        "usage: host service|app [--data <folder>] [--socket <path>] [--driver <path>] [--log-level <level>]" +
+        " [--client-type <type>]";
 
     public static HostOptions? Parse(string[] args)
     {
@@ -21,6 +25,7 @@ public record HostOptions(string Mode, string DataFolder, string Socket, string 
         string? socket = null;
         string? driver = null;
         var level = LogLevel.Debug;
+        ClientType? clientType = null;
         for (var i = 1; i < args.Length; i++)
         {
             if (i + 1 >= args.Length)
@@ -35,11 +40,12 @@ public record HostOptions(string Mode, string DataFolder, string Socket, string 
                 case "--socket": socket = value; break;
                 case "--driver": driver = value; break;
                 case "--log-level" when Enum.TryParse<LogLevel>(value, true, out var parsed): level = parsed; break;
+                case "--client-type" when Enum.TryParse<ClientType>(value, true, out var type): clientType = type; break;
                 default: return null;
             }
         }
 
         return new HostOptions(args[0], data, Path.GetFullPath(socket ?? Path.Combine(data, "ui.sock")),
-            Path.GetFullPath(driver ?? Path.Combine(data, "driver.sock")), level);
+            Path.GetFullPath(driver ?? Path.Combine(data, "driver.sock")), level, clientType);
     }
 }

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Host;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
@@ -24,10 +25,26 @@ var settingsManager = new FileSettingsManager(options.DataFolder);
 var secureStorage = new FileSecureStorage(options.DataFolder);
 var vpnDriver = new VpnDriver(new UnixSocketClientCommunicationFactory(options.DriverSocket), platformTools);
 
+if (options.Mode == "app")
+{
+    App.RegisterAppExceptionHandler();
+}
+
+var logicFactory = new LogicFactory(settingsManager, secureStorage, platformTools, new ShortcutHandler(), vpnDriver,
+    options.ClientType ?? (options.Mode == "service" ? ClientType.Headless : ClientType.Desktop));
+
+// A service manager's stop (SIGTERM) and Ctrl+C stop the logic, so the start below returns and disposes in order.
+void Stop(PosixSignalContext context)
+{
+    context.Cancel = true;
+    logicFactory.StatusProvider.Shutdown();
+}
+
+using var onTerminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
+using var onInterrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+
 if (options.Mode == "service")
 {
-    var logicFactory = new LogicFactory(settingsManager, secureStorage, platformTools, new ShortcutHandler(), vpnDriver,
-        ClientType.Headless);
     using var service = new ServiceApp(logicFactory.StatusProvider,
         new UnixSocketServerCommunicationFactory(options.Socket), new FileConfiguratorManager(options.DataFolder),
         platformTools, logicFactory, options.DataFolder);
@@ -35,11 +52,14 @@ if (options.Mode == "service")
 }
 else
 {
-    App.RegisterAppExceptionHandler();
-    var logicFactory = new LogicFactory(settingsManager, secureStorage, platformTools, new ShortcutHandler(), vpnDriver,
-        ClientType.Desktop);
     using var app = new App(logicFactory,
         new UnixSocketServiceListenerFactory(options.Socket, logicFactory.StatusProvider));
+    // SIGHUP runs the UI listener's health check, which rebuilds the listener when the UI cannot be reached.
+    using var onHangup = PosixSignalRegistration.Create(PosixSignal.SIGHUP, context =>
+    {
+        context.Cancel = true;
+        _ = app.RestartServiceListenerIfNeededAsync();
+    });
     await app.RunUntilExit();
 }
 

@@ -1,5 +1,6 @@
 using Shared.Client.App;
 using Shared.Client.App.Connection;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
@@ -22,7 +23,8 @@ public class UnixSocketServiceListener : IServiceListener
         StatusProvider statusProvider)
     {
         _communicationFactory = communicationFactory;
-        _liveAppHandler = new LiveAppHandler(new EmpowerLiveAppFactory(statusProvider),
+        _liveAppHandler = new LiveAppHandler(
+            new EmpowerLiveAppFactory(statusProvider, statusProvider.AppSettings.ClientType == ClientType.Web),
             App.DefaultQuitOnConnectionLost, () => OnShutdown?.Invoke());
     }
 

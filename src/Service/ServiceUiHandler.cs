@@ -1,6 +1,7 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Factory;
 
@@ -16,7 +17,9 @@ public class ServiceUiHandler : IDisposable
     public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configurationManager,
         IPlatformTools platformTools)
     {
-        _liveAppHandler = new LiveAppHandler(new EmpowerLiveAppFactory(statusProvider), false, statusProvider.Shutdown);
+        _liveAppHandler = new LiveAppHandler(
+            new EmpowerLiveAppFactory(statusProvider, statusProvider.AppSettings.ClientType == ClientType.Web), false,
+            statusProvider.Shutdown);
     }
 
     /// <summary>

@@ -820,7 +820,7 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
     }
     /// <summary>
     /// Does nothing unless isWeb is set. Otherwise, it logs a warning and throws
-    /// RemoteInvocationException with error code -10, which StreamJsonRpc returns to the caller as
+    /// LocalRpcException with error code -10, which StreamJsonRpc returns to the caller as
     /// an error response. Callers must invoke this before any work that has side effects.
     /// </summary>
     void NotAllowedOnWeb()
@@ -828,6 +828,6 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
         if (!isWeb) return;
 
         Shared.Debug.Log.Warn("Web Client attempted an API that is not allowed.");
-        throw new RemoteInvocationException("Not allowed", -10, null);
+        throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
     }
 }
