@@ -27,6 +27,8 @@ public class SessionCollectionLogic : IDisposable
     {
         _sessionCollection = sessionCollection;
         _sessionLogicFactory = sessionLogicFactory;
+        // The main loop stays in setup while no profile is selected, so the sessions end here.
+        _sessionCollection.OnProfileDeselected += DisposeSessions;
     }
 
     public event SendCurrentStateDelegate? OnSendCurrentState;

@@ -20,6 +20,11 @@ public class SessionCollection
 
     public event Action? OnStartProfileSwitch;
 
+    /// <summary>
+    /// Raised when no profile is selected any more (the last one was removed).
+    /// </summary>
+    public event Action? OnProfileDeselected;
+
     public List<Profile> Profiles { get; } = new();
 
     public List<ISessionLogic> Sessions { get; } = new();
@@ -39,6 +44,10 @@ public class SessionCollection
             if (switching)
             {
                 OnStartProfileSwitch?.Invoke();
+            }
+            else if (value == null)
+            {
+                OnProfileDeselected?.Invoke();
             }
         }
     }

@@ -9,6 +9,14 @@ public class SetMimeUrlContractLogic : IncomingContractLogic<UrlContract>
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[profiles]");
+    /// <summary>
+    /// Waits until the setup logic has contacted the controller and stored and selected the new
+    /// profile; a failure becomes the call's error.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        statusProvider.ShouldAutoLogin = Contract.AutoLogin;
+        statusProvider.SetupLogic.CreateNewProfileAsync(Contract.Url).GetResult();
+        return null;
+    }
 }
