@@ -7,8 +7,10 @@ using Shared.Debug;
 namespace Host;
 
 /// <summary>
-/// The service configuration in configuration.json of the data folder. Removing a CA certificate
-/// or the admin-controlled collectives edits the secure storage and settings files beside it.
+/// The service configuration in configuration.json of the data folder. The controller URL is the
+/// settings' one (settings.json), which the setup turns into a profile when there is none; removing a
+/// CA certificate or the admin-controlled collectives edits the secure storage and settings files too.
+/// The local computer store is the data folder's certificates folder.
 /// </summary>
 public class FileConfiguratorManager : IConfiguratorManager
 {
@@ -20,12 +22,14 @@ public class FileConfiguratorManager : IConfiguratorManager
     private readonly JsonFileStore _store;
     private readonly JsonFileStore _secureStorageStore;
     private readonly JsonFileStore _settingsStore;
+    private readonly FileSecureStorage _secureStorage;
 
     public FileConfiguratorManager(string dataFolder)
     {
         _store = new JsonFileStore(dataFolder, FileName);
         _secureStorageStore = new JsonFileStore(dataFolder, FileSecureStorage.FileName);
         _settingsStore = new JsonFileStore(dataFolder, FileSettingsManager.FileName);
+        _secureStorage = new FileSecureStorage(dataFolder);
     }
 
     /// <summary>
@@ -35,8 +39,8 @@ public class FileConfiguratorManager : IConfiguratorManager
 
     public Uri? ControllerUrl
     {
-        get => _store.Get<Uri>(nameof(ControllerUrl));
-        set => _store.Set(nameof(ControllerUrl), value);
+        get => _settingsStore.Get<Uri>(nameof(ISettingsManager.ControllerUrl));
+        set => _settingsStore.Set(nameof(ISettingsManager.ControllerUrl), value);
     }
 
     public string? PreferredAuthenticationCertificateName
@@ -50,7 +54,7 @@ public class FileConfiguratorManager : IConfiguratorManager
         set => _store.Set(nameof(UseLocalComputerCertificateStore), value);
     }
 
-    public void RemoveControllerUrl() => _store.Remove(nameof(ControllerUrl));
+    public void RemoveControllerUrl() => _settingsStore.Remove(nameof(ISettingsManager.ControllerUrl));
 
     public void RemoveProfilesControlledByAdminCollectives() =>
         _settingsStore.Remove(nameof(ISettingsManager.ProfilesControlledByAdminCollectives));
@@ -65,7 +69,14 @@ public class FileConfiguratorManager : IConfiguratorManager
         }
     }
 
-    public void RemoveAuthenticationCertificateName() => _store.Remove(nameof(PreferredAuthenticationCertificateName));
+    /// <summary>
+    /// The stored authentication certificate goes with its name.
+    /// </summary>
+    public void RemoveAuthenticationCertificateName()
+    {
+        _store.Remove(nameof(PreferredAuthenticationCertificateName));
+        _store.Remove(AuthenticationCertificateKey);
+    }
 
     public void StoreCredentials(Credentials credentials) =>
         _store.Set(CredentialsKey,
@@ -96,13 +107,15 @@ public class FileConfiguratorManager : IConfiguratorManager
         {
             using var certificate = X509CertificateLoader.LoadPkcs12FromFile(authenticationCertificatePath,
                 authenticationCertificatePassword);
+            var name = certificate.GetNameInfo(X509NameType.SimpleName, false);
             _store.Set(AuthenticationCertificateKey, new Dictionary<string, string?>
             {
                 ["thumbprint"] = certificate.Thumbprint,
+                ["name"] = name,
                 ["pkcs12"] = Convert.ToBase64String(File.ReadAllBytes(authenticationCertificatePath)),
                 ["password"] = authenticationCertificatePassword
             });
-            return certificate.GetNameInfo(X509NameType.SimpleName, false);
+            return name;
         }
         catch (Exception e) when (e is IOException or System.Security.Cryptography.CryptographicException)
         {
@@ -111,9 +124,21 @@ public class FileConfiguratorManager : IConfiguratorManager
         }
     }
 
+    /// <summary>
+    /// Its key is opened with the stored password, so it asks for no PIN.
+    /// </summary>
     public SecureCertificate? GetAuthenticationCert()
     {
-        var thumbprint = _store.Get<Dictionary<string, string?>>(AuthenticationCertificateKey)?.GetValueOrDefault("thumbprint");
-        return thumbprint == null ? null : new SecureCertificate(thumbprint);
+        var values = _store.Get<Dictionary<string, string?>>(AuthenticationCertificateKey);
+        if (values?.GetValueOrDefault("thumbprint") is not { } thumbprint || values.GetValueOrDefault("pkcs12") is not { } pkcs12)
+        {
+            return null;
+        }
+
+        return new SecureCertificate(thumbprint, values.GetValueOrDefault("name"), false,
+            _ => X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(pkcs12), values.GetValueOrDefault("password")));
     }
+
+    public List<SecureCertificate> GetLocalComputerCertificates() =>
+        _store.Get<bool>(nameof(UseLocalComputerCertificateStore)) ? _secureStorage.FetchAuthenticationCertificates() : [];
 }

@@ -1,6 +1,9 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
+using Shared.Debug;
 
 namespace Host;
 
@@ -21,10 +24,12 @@ public class FileSecureStorage : ISecureStorage
     private const string ProfileConfigurationPrefix = "profileConfiguration:";
 
     private readonly JsonFileStore _store;
+    private readonly string _certificatesFolder;
 
     public FileSecureStorage(string dataFolder)
     {
         _store = new JsonFileStore(dataFolder, FileName);
+        _certificatesFolder = Path.Combine(dataFolder, "certificates");
     }
 
     /// <summary>
@@ -131,6 +136,34 @@ public class FileSecureStorage : ISecureStorage
         }
 
         return configurations;
+    }
+
+    /// <summary>
+    /// The user's certificates: the PEM pairs name.crt and name.key in the certificates folder of the
+    /// data folder. A key in encrypted PKCS#8 is opened with the PIN.
+    /// </summary>
+    public List<SecureCertificate> FetchAuthenticationCertificates()
+    {
+        var certificates = new List<SecureCertificate>();
+        foreach (var certificatePath in Directory.Exists(_certificatesFolder) ? Directory.GetFiles(_certificatesFolder, "*.crt") : [])
+        {
+            var keyPath = Path.ChangeExtension(certificatePath, ".key");
+            try
+            {
+                using var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(certificatePath));
+                var encrypted = File.ReadAllText(keyPath).Contains("ENCRYPTED PRIVATE KEY", StringComparison.Ordinal);
+                certificates.Add(new SecureCertificate(certificate.Thumbprint,
+                    certificate.GetNameInfo(X509NameType.SimpleName, false), encrypted, pin => encrypted
+                        ? X509Certificate2.CreateFromEncryptedPemFile(certificatePath, pin, keyPath)
+                        : X509Certificate2.CreateFromPemFile(certificatePath, keyPath)));
+            }
+            catch (Exception e) when (e is IOException or CryptographicException)
+            {
+                Log.Warn($"Certificate '{certificatePath}' cannot be read: {e.Message}");
+            }
+        }
+
+        return certificates;
     }
 
     public void Wipe() => _store.Clear();

@@ -25,6 +25,11 @@ namespace Shared.Http.Server
             _executor = executor;
         }
 
+        /// <summary>
+        /// The port listened on; known after Start when the server was created for port 0.
+        /// </summary>
+        public int Port => _listener.Port;
+
         public void Start()
         {
             _listener.Start();

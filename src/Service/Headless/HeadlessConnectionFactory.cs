@@ -46,7 +46,9 @@ public class HeadlessConnectionFactory
         {
             while (true)
             {
-                await communication.SendMessageAsync(_configureParser.Parse(command) + "\n");
+                var answer = _configureParser.Parse(command);
+                _uiHandler.ConfigurationChanged();
+                await communication.SendMessageAsync(answer + "\n");
                 command = await communication.ReadMessageAsync();
             }
         }

@@ -61,7 +61,8 @@ public class SessionLogicFactory
         var controllerApi = CreateControllerApi(tokenProvider, certificateProvider, deviceClaimsHandler);
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
 
-        var loginLogicFactory = new LoginLogicFactory(actionCenter, controllerLoginApi);
+        var loginLogicFactory = new LoginLogicFactory(actionCenter, controllerLoginApi, secureStorage,
+            _statusProvider.AppSettings, profile.ExtractedId);
         var connectedLogicFactory = new ConnectedLogicFactory(actionCenter, controllerApi, tokenProvider,
             certificateProvider, deviceClaimsHandler, _vpnDriver, _systemInformationProvider, _logPackageHandler);
 

@@ -12,10 +12,15 @@ namespace Shared.Client.Logic.Provider
     {
         private const int KeySize = 2048;
 
+        /// <summary>
+        /// The public part is a certificate signing request (PKCS#10, PEM) signed with the new key;
+        /// the controller puts the user's name into the certificate it issues.
+        /// </summary>
         public KeyPair GenerateKeyPair()
         {
             using var rsa = RSA.Create(KeySize);
-            return new KeyPair(rsa.ExportSubjectPublicKeyInfoPem(), rsa.ExportPkcs8PrivateKeyPem());
+            var request = new CertificateRequest("CN=VPN client", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            return new KeyPair(request.CreateSigningRequestPem(), rsa.ExportPkcs8PrivateKeyPem());
         }
 
         /// <summary>

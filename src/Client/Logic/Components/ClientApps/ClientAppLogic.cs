@@ -29,7 +29,17 @@ public class ClientAppLogic : IDisposable
         _actionCenter.OnAppCancelled += _cancelledApps.Enqueue;
     }
 
-    public void ParseEntitlementToken(IEnumerable<SiteEntitlements> siteEntitlements) => throw new NotImplementedException("[connected]");
+    /// <summary>
+    /// The apps of a session come with its entitlements; the entitlements the tokens carry name no
+    /// app, so they are only logged.
+    /// </summary>
+    public void ParseEntitlementToken(IEnumerable<SiteEntitlements> siteEntitlements)
+    {
+        foreach (var entitlements in siteEntitlements)
+        {
+            Log.Debug($"Client apps: {entitlements.ToEntitlementLogString()}");
+        }
+    }
 
     public async Task ProcessAsync()
     {

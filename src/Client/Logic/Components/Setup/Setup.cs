@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Setup;
@@ -184,7 +185,17 @@ public class Setup
         _sessionCollection.SelectedProfile = null;
     }
 
-    public void ClearRememberMe() => throw new NotImplementedException("[sign-in]");
+    /// <summary>
+    /// The selected profile forgets the sign-in it remembered (its credentials).
+    /// </summary>
+    public void ClearRememberMe()
+    {
+        if (SelectedProfile?.IdentityProvider is CredentialProvider credentialProvider)
+        {
+            credentialProvider.RememberMe = false;
+            credentialProvider.DiscardToken(true);
+        }
+    }
 
     /// <summary>
     /// After a CA rollover the profiles pinned to the old CA are pinned to the new one.

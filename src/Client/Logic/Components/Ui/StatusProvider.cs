@@ -383,7 +383,7 @@ namespace Shared.Client.Logic.Components.Ui {
             // Turning PIN caching off drops a cached PIN only when the selected profile uses a
             // certificate provider.
             if (!settings.PinCaching && _sessionCollection.SelectedProfile?.IdentityProvider is CertificateProvider certificateProvider) {
-                certificateProvider.SecureCertificate.RemoveCertificatePin();
+                certificateProvider.SecureCertificate?.RemoveCertificatePin();
             }
             SendCurrentState();
         }

@@ -1,8 +1,8 @@
 namespace Shared.Client.Logic.Provider.Interfaces
 {
     /// <summary>
-    /// A new RSA key pair for the VPN client certificate: the public key as PEM for the signing
-    /// request, the private key as PEM (PKCS#8) to join the signed certificate.
+    /// A new RSA key pair for the VPN client certificate: the public key in a signing request (PEM)
+    /// for the controller, the private key as PEM (PKCS#8) to join the signed certificate.
     /// </summary>
     public class KeyPair
     {

@@ -144,7 +144,9 @@ public class EmpowerOutgoingContractLogic : IDisposable
             AutoLoginOngoing = authenticationAction?.AutoLoginOngoing ?? false,
             RememberMe = authenticationAction?.RememberMe ?? false,
             ErrorMessage = loginAction.ErrorMessage?.Message,
-            ErrorCode = loginAction.ErrorMessage?.Code ?? 0
+            ErrorCode = loginAction.ErrorMessage?.Code ?? 0,
+            Certificates = (loginAction as CertificateLoginAction)?.Certificates?.Select(certificate => certificate.Id).ToList(),
+            ShowPinUi = (loginAction as CertificateLoginAction)?.ShowPinUi ?? false
         };
     }
 }

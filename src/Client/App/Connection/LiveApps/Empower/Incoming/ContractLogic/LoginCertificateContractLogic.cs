@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,15 @@ public class LoginCertificateContractLogic : IncomingContractLogic<LoginCertific
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[sign-in]");
+    /// <summary>
+    /// Signs in with the certificate of this thumbprint; the session asks for its PIN when needed.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var loginAction = RequireLoginAction<CertificateLoginAction>(statusProvider);
+        loginAction.SetCertificateThumbprint(Contract.Thumbprint);
+        loginAction.SubmitWithLinks();
+        statusProvider.SendCurrentState();
+        return null;
+    }
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,14 @@ public class LoginCertificateRefreshLogic : IncomingContractLogic<LoginCertifica
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[sign-in]");
+    /// <summary>
+    /// The session reads the user's certificates again and shows the choice anew.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var loginAction = RequireLoginAction<CertificateLoginAction>(statusProvider);
+        loginAction.Refresh = Contract.Refresh;
+        loginAction.Submit();
+        return null;
+    }
 }

@@ -1,5 +1,7 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Cryptography;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -12,6 +14,18 @@ public class LoginCredentialsContractLogic : IncomingContractLogic<LoginCredenti
         _cryptoKey = cryptoKey;
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[sign-in]");
+    /// <summary>
+    /// Hands the user's answer to the pending credentials prompt; the session signs in with it.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var loginAction = RequireLoginAction<CredentialsLoginAction>(statusProvider);
+        loginAction.Username = Contract.Username;
+        loginAction.Password = string.IsNullOrEmpty(Contract.Password) ? null : new SecureBytes(Contract.Password);
+        loginAction.RememberMe = Contract.RememberMe;
+        loginAction.UseStoredCredentials = Contract.UseStoredCredentials;
+        loginAction.SubmitWithLinks();
+        statusProvider.SendCurrentState();
+        return null;
+    }
 }

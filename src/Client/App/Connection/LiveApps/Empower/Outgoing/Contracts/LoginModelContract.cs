@@ -27,4 +27,13 @@ public class LoginModelContract
 
     [JsonPropertyName("errorCode")]
     public int ErrorCode { get; set; }
+
+    /// <summary>
+    /// Certificate sign-in: the thumbprints to choose from, and whether the PIN is asked for.
+    /// </summary>
+    [JsonPropertyName("certificates")]
+    public List<string>? Certificates { get; set; }
+
+    [JsonPropertyName("showPinUi")]
+    public bool ShowPinUi { get; set; }
 }
