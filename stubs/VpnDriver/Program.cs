@@ -1,2 +1,20 @@
-// Stand-in for the VPN driver service and its gateways; written in issue [vpn].
-Console.WriteLine("vpn driver stand-in");
+// Stand-in for the VPN driver service and the gateways behind it (see DriverServer): serves the
+// Unix socket given by --socket and takes the operator's commands, one a line, on stdin.
+using VpnDriverStub;
+
+if (args is not ["--socket", var socketPath])
+{
+    Console.Error.WriteLine("usage: VpnDriverStub --socket <path>");
+    return 2;
+}
+
+using var server = DriverServer.Start(Path.GetFullPath(socketPath));
+Console.WriteLine($"VPN driver stand-in on '{Path.GetFullPath(socketPath)}'; {DriverServer.Commands}");
+while (Console.ReadLine() is { } line)
+{
+    server.Command(line);
+}
+
+// Without a console (started in the background) it serves until it is stopped.
+await Task.Delay(Timeout.Infinite);
+return 0;

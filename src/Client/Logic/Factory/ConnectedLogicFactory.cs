@@ -23,8 +23,10 @@ namespace Shared.Client.Logic.Factory;
 public class ConnectedLogicFactory
 {
     private const int UpdateDeviceClaimsFrequencySeconds = 300;
-    private const int VpnDriverRetryMinSeconds = 1;
-    private const int VpnDriverRetryMaxSeconds = 30;
+    /// <summary>
+    /// VpnDriverLogic restarts its timer on every pass and never resets it, so it gets a fixed one.
+    /// </summary>
+    private const int VpnDriverRetrySeconds = 3;
 
     private readonly ActionCenter _actionCenter;
     private readonly ControllerApi _controllerApi;
@@ -57,8 +59,7 @@ public class ConnectedLogicFactory
         new DeviceNetworkLogic(_tokenProvider, siteStatusProvider, _systemInformationProvider);
 
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) =>
-        new(_vpnDriver, new RetryTimerIncreasing(VpnDriverRetryMinSeconds, VpnDriverRetryMaxSeconds), siteStatusProvider,
-            _certificateProvider);
+        new(_vpnDriver, new RetryTimer(VpnDriverRetrySeconds), siteStatusProvider, _certificateProvider);
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => new(_actionCenter);
 

@@ -68,7 +68,8 @@ public class ControlChannelClient : IControlChannelClient
         var contract = new AuthTokenContract
             {
                 ClaimsToken = claimsToken.Token,
-                UntrustedClaimsToken = TokenParser.CreateDeviceClaimsToken(deviceClaimsToken),
+                UntrustedClaimsToken =
+                    deviceClaimsToken == null ? null : TokenParser.CreateDeviceClaimsToken(deviceClaimsToken),
                 EntitlementToken = entitlementToken.Raw
             };
         return BeginRequest<bool>("login", contract);

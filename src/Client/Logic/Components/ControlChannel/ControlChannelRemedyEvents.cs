@@ -42,9 +42,12 @@ public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
 
     public Task HandleReasonAsync(RemedyReason remedy) => _remedyConsumer.ConsumeAsync(remedy);
 
+    /// <summary>
+    /// The session deploys the gateways of its entitlement tokens, so a relayed list is only logged.
+    /// </summary>
     public void HandleGatewayConfigRelay(GatewayConfigRelay gatewayConfigRelay)
     {
-        throw new NotImplementedException("[vpn]");
+        Log.Info(LogExtensions.CreateCallerLog(_debugName, $"The gateway relayed the gateways [{string.Join("; ", gatewayConfigRelay.Gateways)}]."));
     }
 
     public void HandleTokenRenewal(TokenRenewal tokenRenewal)
@@ -65,13 +68,20 @@ public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
         _gatewayLogic.ForceReconnect();
     }
 
+    /// <summary>
+    /// Nothing in the session reads a site's app catalogue yet, so it is only logged.
+    /// </summary>
     public void HandleAppUpdate(AppsContract apps)
     {
-        throw new NotImplementedException("[vpn]");
+        Log.Info(LogExtensions.CreateCallerLog(_debugName, $"The gateway reported {apps.Apps?.Count ?? 0} apps."));
     }
 
+    /// <summary>
+    /// The logs are packed where the user can hand them over; there is no upload to the host.
+    /// </summary>
     public void HandleSendLogs(string id, string hostname)
     {
-        throw new NotImplementedException("[vpn]");
+        var path = _logPackageHandler.SaveLogs();
+        Log.Info(LogExtensions.CreateCallerLog(_debugName, $"Logs '{id}' for '{hostname}' saved to '{path}'."));
     }
 }

@@ -73,7 +73,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
         Log.Info("Initial network: " + string.Join(", ", _adapterIps));
         // Address-change events only pull the next check forward; the actual comparison still
         // happens in Process.
-        _networkChangeSubscription = new NetworkChangeSubscription(ResetTimer);
+        _networkChangeSubscription = new NetworkChangeSubscription(() => ResetTimeout());
     }
 
     private HashSet<(string Name, string IpAddress)> GetValidAdapterIps()
@@ -214,12 +214,12 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
         }
     }
 
-    private void ResetTimer()
+    public void ResetTimeout(int? addSeconds = null)
     {
         _checkDeviceNetworkRetryTimer.Reset();
         // Reset makes the next Process check due; the 3-unit buffer delays it slightly, presumably
         // letting the adapter settle.
-        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(3);
+        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(addSeconds ?? 3);
     }
 
     public void Dispose()
