@@ -24,6 +24,13 @@ public sealed class ControllerServer : IAsyncDisposable, IDisposable
 
     public string Url => $"https://127.0.0.1:{Port}/";
 
+    /// <summary>
+    /// While set, it stops answering: every connection is dropped, as by a controller that is down.
+    /// </summary>
+    public bool Paused { get; set; }
+
+    public string? UpdateUrl => UpdateEndpoints.Url(_app, Data);
+
     public static async Task<ControllerServer> StartAsync(ControllerOptions options)
     {
         var data = ControllerData.Load(options.DataFile);
@@ -33,12 +40,30 @@ public sealed class ControllerServer : IAsyncDisposable, IDisposable
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, options.Port,
             listen => listen.UseHttps(certificates.Server)));
+        if (data.ClientUpdate != null)
+        {
+            builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, data.ClientUpdate.Port));
+        }
+
         var app = builder.Build();
+        ControllerServer? server = null;
+        app.Use(async (context, next) =>
+        {
+            if (server?.Paused == true)
+            {
+                context.Abort();
+                return;
+            }
+
+            await next();
+        });
         ProfileEndpoints.Map(app, data, certificates);
         SignInEndpoints.Map(app, data, certificates);
+        Otp.OtpEndpoints.Map(app, data, certificates);
+        UpdateEndpoints.Map(app, data);
         await app.StartAsync();
 
-        return new ControllerServer(app, data, certificates, new Uri(app.Urls.First()).Port);
+        return server = new ControllerServer(app, data, certificates, new Uri(app.Urls.First(url => url.StartsWith("https:"))).Port);
     }
 
     /// <summary>

@@ -16,5 +16,19 @@ foreach (var provider in server.Data.IdentityProviders)
     Console.WriteLine($"Profile URL ({provider.Type}): {server.ProfileUrl(provider.Name)}");
 }
 
+if (server.UpdateUrl != null)
+{
+    Console.WriteLine($"Update file URL: {server.UpdateUrl}");
+}
+
+Console.WriteLine("Commands on stdin: pause (stop answering), resume");
+_ = Task.Run(() =>
+{
+    while (Console.ReadLine() is { } line)
+    {
+        server.Paused = line.Trim() switch { "pause" => true, "resume" => false, _ => server.Paused };
+        Console.WriteLine(server.Paused ? "paused" : "answering");
+    }
+});
 await server.WaitForShutdownAsync();
 return 0;

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using ControllerStub.Otp;
 using ControllerStub.SignIn;
 
 namespace ControllerStub;
@@ -13,7 +14,6 @@ namespace ControllerStub;
 public static class SignInEndpoints
 {
     private const string ClientAuthentication = "1.3.6.1.5.5.7.3.2";
-    private static readonly TimeSpan ClaimsLifetime = TimeSpan.FromHours(1);
     private static readonly TimeSpan SignedDataMaxAge = TimeSpan.FromMinutes(5);
 
     public static void Map(WebApplication app, ControllerData data, ControllerCertificates certificates)
@@ -27,27 +27,17 @@ public static class SignInEndpoints
 
         ExternalProviderPage.Map(app, data, tokens);
 
-        app.MapPost("/authentication/", (LoginRequest login) =>
-        {
-            var provider = data.FindIdentityProvider(login.ProviderName ?? string.Empty);
-            var username = provider?.Type switch
-            {
-                "Credentials" => data.Users.Find(user => user.Username == login.Username && user.Password == login.Password)?.Username,
-                "Saml" => tokens.Verify(login.SamlResponse) is { } answer && (string?)answer["kind"] == ExternalProviderPage.AnswerKind &&
-                          (string?)answer["provider"] == provider.Name ? (string?)answer["username"] : null,
-                "Certificate" => CertificateUser(login.SignedData, certificates.Ca),
-                _ => null
-            };
-            var user = data.Users.Find(user => user.Username == username &&
-                                               user.IdentityProvider.Equals(provider!.Name, StringComparison.OrdinalIgnoreCase));
-            return user == null
-                ? Refused(provider?.Type == "Credentials" ? "The user name or password is incorrect." : "Sign-in refused.")
-                : Results.Ok(new { claimsToken = ClaimsToken(tokens, user) });
-        });
+        app.MapPost("/authentication/", (HttpRequest request, LoginRequest login) =>
+            LoginUser(data, tokens, certificates.Ca, login) is not { } user
+                ? Refused(data.FindIdentityProvider(login.ProviderName ?? string.Empty)?.Type == "Credentials"
+                    ? "The user name or password is incorrect."
+                    : "Sign-in refused.")
+                : OtpEndpoints.SecondFactorRequired(data, user, ClaimsOf(request, tokens)) ??
+                  Results.Ok(Authenticated(tokens, data, user, ClaimsOf(request, tokens))));
 
         app.MapGet("/authentication/refresh-token", (HttpRequest request) =>
             SignedInUser(request, data, tokens, signedOut) is { } user
-                ? Results.Ok(new { claimsToken = ClaimsToken(tokens, user) })
+                ? Results.Ok(new { claimsToken = ClaimsToken(tokens, user, data, ClaimsOf(request, tokens)) })
                 : Refused("The claims token is not valid."));
 
         app.MapGet("/authorization/", (HttpRequest request) =>
@@ -57,9 +47,22 @@ public static class SignInEndpoints
                 return Refused("The claims token is not valid.");
             }
 
+            if (OtpEndpoints.SecondFactorExpired(data, user, ClaimsOf(request, tokens)) is { } secondFactor)
+            {
+                return secondFactor;
+            }
+
             var entitlementTokens = data.Sites.Where(site => user.Sites.Contains(site.Name))
-                .Select(site => tokens.Create(EntitlementPayload(data, user, site), ClaimsLifetime)).ToList();
-            return Results.Ok(new { entitlementTokens });
+                .Select(site => tokens.Create(EntitlementPayload(data, user, site), Lifetime(data))).ToList();
+            return Results.Ok(new
+            {
+                entitlementTokens,
+                data.MessageOfTheDay,
+                data.TrustedNetworkCheckDnsSuffix,
+                profileSettings = PushedProfiles(request, data, certificates),
+                clientUpdateUrl = UpdateEndpoints.Url(app, data),
+                forceClientUpdate = data.ClientUpdate?.Force ?? false
+            });
         });
 
         app.MapPost("/certificate-authority/csr/client/", (HttpRequest request, PublicKeyRequest csr) =>
@@ -94,15 +97,81 @@ public static class SignInEndpoints
         });
     }
 
+    /// <summary>
+    /// The user a sign-in request names, when its password, external answer or certificate is right.
+    /// </summary>
+    internal static UserData? LoginUser(ControllerData data, SignedTokens tokens, X509Certificate2 ca, LoginRequest login)
+    {
+        var provider = data.FindIdentityProvider(login.ProviderName ?? string.Empty);
+        var username = provider?.Type switch
+        {
+            "Credentials" => data.Users.Find(user => user.Username == login.Username && user.Password == login.Password)?.Username,
+            "Saml" => tokens.Verify(login.SamlResponse) is { } answer && (string?)answer["kind"] == ExternalProviderPage.AnswerKind &&
+                      (string?)answer["provider"] == provider.Name ? (string?)answer["username"] : null,
+            "Certificate" => CertificateUser(login.SignedData, ca),
+            _ => null
+        };
+        return data.Users.Find(user => user.Username == username &&
+                                       user.IdentityProvider.Equals(provider!.Name, StringComparison.OrdinalIgnoreCase));
+    }
+
     private static IResult Refused(string message) => Results.Json(new { message }, statusCode: StatusCodes.Status401Unauthorized);
 
-    private static string ClaimsToken(SignedTokens tokens, UserData user) => tokens.Create(new JsonObject
+    private static TimeSpan Lifetime(ControllerData data) => TimeSpan.FromSeconds(data.TokenLifetimeSeconds);
+
+    /// <summary>
+    /// The claims token and what comes with it: the password expiry warning and the idle timeout.
+    /// </summary>
+    internal static object Authenticated(SignedTokens tokens, ControllerData data, UserData user, JsonObject? claims = null) => new
     {
-        ["kind"] = "claims",
-        ["username"] = user.Username,
-        ["distinguishedName"] = $"CN={user.Username}",
-        ["provider"] = user.IdentityProvider
-    }, ClaimsLifetime);
+        claimsToken = ClaimsToken(tokens, user, data, claims),
+        passwordWarning = data.PasswordExpiresInDays is { } days
+            ? new { message = $"Your password expires in {days} days.", expires = DateTimeOffset.UtcNow.AddDays(days) }
+            : null,
+        data.InactivityTimeoutMinutes,
+        data.NetworkInactivityTimeoutEnabled,
+        data.DnsServers,
+        dnsSearchDomains = data.Sites.Where(site => user.Sites.Contains(site.Name)).SelectMany(site => site.DnsSearchDomains ?? new())
+    };
+
+    /// <summary>
+    /// A pushed profile without a link gets this controller's own link (as the request reached it).
+    /// </summary>
+    private static object? PushedProfiles(HttpRequest request, ControllerData data, ControllerCertificates certificates) =>
+        data.ProfileSettings is not { } settings ? null : new
+        {
+            settings.ControlledByAdmin,
+            settings.Force,
+            settings.Silent,
+            profiles = settings.Profiles.Select(profile => new
+            {
+                profile.Name,
+                url = profile.Url ?? $"https://{request.Host}/?caFingerprint={certificates.CaFingerprint}" +
+                      $"&identityProviderName={Uri.EscapeDataString(profile.IdentityProvider ?? string.Empty)}",
+                profile.Grouping,
+                profile.Priority
+            })
+        };
+
+    /// <summary>
+    /// The claims of the user's previous claims token (its second factor and answered remedies) are kept.
+    /// </summary>
+    internal static string ClaimsToken(SignedTokens tokens, UserData user, ControllerData data, JsonObject? claims = null)
+    {
+        var payload = new JsonObject
+        {
+            ["kind"] = "claims",
+            ["username"] = user.Username,
+            ["distinguishedName"] = $"CN={user.Username}",
+            ["provider"] = user.IdentityProvider
+        };
+        foreach (var (name, value) in (string?)claims?["username"] == user.Username ? claims! : new JsonObject())
+        {
+            payload[name] ??= value?.DeepClone();
+        }
+
+        return tokens.Create(payload, Lifetime(data));
+    }
 
     private static JsonObject EntitlementPayload(ControllerData data, UserData user, SiteData site) => new()
     {
@@ -124,7 +193,7 @@ public static class SignInEndpoints
     /// <summary>
     /// The claims of the bearer: base64 of {"claimsToken": ...}, a claims token this stand-in signed.
     /// </summary>
-    private static JsonObject? ClaimsOf(HttpRequest request, SignedTokens tokens)
+    internal static JsonObject? ClaimsOf(HttpRequest request, SignedTokens tokens)
     {
         var header = request.Headers.Authorization.ToString();
         try
@@ -150,7 +219,7 @@ public static class SignInEndpoints
     /// <summary>
     /// The user named by a certificate the CA issued, when it signed fresh sign-in data for it.
     /// </summary>
-    private static string? CertificateUser(SignedDataRequest? signedData, X509Certificate2 ca)
+    internal static string? CertificateUser(SignedDataRequest? signedData, X509Certificate2 ca)
     {
         if (signedData == null)
         {
@@ -178,7 +247,7 @@ public static class SignInEndpoints
 }
 
 public record LoginRequest(string? ProviderName, string? Username, string? Password, string? SamlResponse,
-    SignedDataRequest? SignedData);
+    SignedDataRequest? SignedData, OnBoardingOtpRequest? Otp = null);
 
 public record SignedDataRequest(string Data, string Signature, string Certificate);
 

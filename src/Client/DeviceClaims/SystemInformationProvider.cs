@@ -53,6 +53,24 @@ public class SystemInformationProvider : ISystemInformationProvider
     }
 
     /// <summary>
+    /// Counted, as `w` does, from the last input on a terminal session of this machine (a pseudo
+    /// terminal's access time); 0 when none is open.
+    /// </summary>
+    public int GetUserSecondsIdle()
+    {
+        try
+        {
+            var terminals = Directory.EnumerateFiles("/dev/pts").Where(path => Path.GetFileName(path).All(char.IsDigit));
+            var lastInput = terminals.Select(File.GetLastAccessTimeUtc).DefaultIfEmpty(DateTime.UtcNow).Max();
+            return (int)Math.Max(0, (DateTime.UtcNow - lastInput).TotalSeconds);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return 0;
+        }
+    }
+
+    /// <summary>
     /// A web UI runs on another device, whose identity then replaces this one's.
     /// </summary>
     public void SetWebInformation(string locale, string os, string deviceId, object browser)

@@ -7,6 +7,7 @@ public static class DisplayMessages
 {
     public static string ApiIncompatibleError => "This client version is not compatible with the server. Please update the client.";
     public static string CertificateFailed => "Sign-in with the certificate failed.";
+    public static string ClientUpdateFailed => "The client update failed.";
     public static string ControllerConnectionError => "Could not connect to the server. Please check your network connection.";
     public static string FIDO2IncorrectKeyError => "This security key is not registered for your account.";
     public static string FIDO2InvalidPinError => "The security key PIN is incorrect.";

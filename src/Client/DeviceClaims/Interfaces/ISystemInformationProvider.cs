@@ -20,6 +20,11 @@ public interface ISystemInformationProvider
     IEnumerable<string> GetFilteredDnsSuffixes();
 
     /// <summary>
+    /// Seconds since the user's last input on this device.
+    /// </summary>
+    int GetUserSecondsIdle();
+
+    /// <summary>
     /// The environment a web UI reports for the device it runs on.
     /// </summary>
     void SetWebInformation(string locale, string os, string deviceId, object browser);

@@ -61,7 +61,8 @@ public class ConnectedLogicFactory
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider) =>
         new(_vpnDriver, new RetryTimer(VpnDriverRetrySeconds), siteStatusProvider, _certificateProvider);
 
-    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) => new(_actionCenter);
+    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
+        new(_actionCenter, _controllerApi, loginData);
 
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider)

@@ -52,8 +52,9 @@ public class LogicFactory
 
         sessionLogicFactory = new SessionLogicFactory(new AppConfiguration(settingsManager, secureStorage, platformTools),
             setup, StatusProvider, systemInformationProvider, shortcutHandler, vpnDriver, logPackageHandler,
-            new OverrideSrcIpProvider(), new NullVersionUpdateLogic(), clientType);
-        _sessionCollectionLogic = new SessionCollectionLogic(sessionCollection, sessionLogicFactory);
+            new OverrideSrcIpProvider(),
+            OperatingSystem.IsLinux() ? new LinuxVersionUpdateLogic(settingsManager) : new NullVersionUpdateLogic(), clientType);
+        _sessionCollectionLogic = new SessionCollectionLogic(sessionCollection, sessionLogicFactory, systemInformationProvider);
         StatusProvider.SessionCollectionLogic = _sessionCollectionLogic;
     }
 

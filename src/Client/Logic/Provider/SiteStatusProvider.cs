@@ -106,7 +106,13 @@ namespace Shared.Client.Logic.Provider
             }
 
             var sites = authorizationData.Tokens.Select(token => SiteParser.CreateSite(token, GetSpaConfigWithMode(token))).ToList();
-            SiteConfig = new SiteConfig(sites, _certificateProvider.VpnCertificate, _certificateProvider.CaCertificate);
+            SiteConfig = new SiteConfig(sites, _certificateProvider.VpnCertificate, _certificateProvider.CaCertificate)
+            {
+                DnsServers = _tokenProvider.AuthenticationData?.DnsServers,
+                SearchDomains = _tokenProvider.AuthenticationData?.DnsSearchDomains,
+                ProxyAutoConfigUrl = authorizationData.ProxyAutoConfigUrl,
+                ProxyAutoConfigUrlPersist = authorizationData.ProxyAutoConfigPersist
+            };
             Log.Debug($"Site configuration updated. {SiteConfig}");
             OnSiteConfigUpdated?.Invoke(SiteConfig);
         }

@@ -13,6 +13,7 @@ namespace Shared.Client.Logic.Provider
     public class TokenProvider : ITokenProvider
     {
         private AuthenticationData? _authenticationData;
+        private ClaimsToken? _claimsToken;
         private AuthorizationData? _authorizationData;
         private TokenValidity _claimsTokenValidity;
 
@@ -20,7 +21,22 @@ namespace Shared.Client.Logic.Provider
         public event ClaimsTokenExpiredDelegate OnClaimsTokenExpired;
         public event EntitlementTokensUpdatedDelegate OnEntitlementTokensUpdated;
 
-        public ClaimsToken? ClaimsToken { get; set; }
+        /// <summary>
+        /// A claims token replacing one of the same sign-in (a remedy's answer) is announced too.
+        /// </summary>
+        public ClaimsToken? ClaimsToken
+        {
+            get => _claimsToken;
+            set
+            {
+                var replaced = _claimsToken != null && value != null && _authenticationData != null;
+                _claimsToken = value;
+                if (replaced)
+                {
+                    OnClaimsTokenUpdated?.Invoke(_authenticationData!);
+                }
+            }
+        }
 
         public AuthenticationData? AuthenticationData
         {
@@ -33,7 +49,7 @@ namespace Shared.Client.Logic.Provider
                     return;
                 }
 
-                ClaimsToken = value.ClaimsToken;
+                _claimsToken = value.ClaimsToken;
                 ClaimsTokenValidity = TokenValidity.Valid;
                 OnClaimsTokenUpdated?.Invoke(value);
             }

@@ -16,7 +16,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
     {
         private static readonly HttpClient Client = new HttpClient();
 
-        private readonly TimeSpan _timeout = TimeSpan.FromMinutes(15);
+        private static readonly TimeSpan _timeout = TimeSpan.FromMinutes(15);
         private readonly string _downloadDestinationPath;
         private bool _downloading;
 
@@ -27,7 +27,11 @@ namespace Shared.Client.Logic.Components.AutoUpdate
         public FileDownloader(string downloadDestinationPath)
         {
             _downloadDestinationPath = downloadDestinationPath;
+        }
 
+        // Once for the shared client, which refuses changes after its first request.
+        static FileDownloader()
+        {
             Client.MaxResponseContentBufferSize = 450 * 1000 * 1000; // 450 MB, max file size.
             Client.Timeout = _timeout;
 

@@ -60,6 +60,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 {
                 }
 
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 

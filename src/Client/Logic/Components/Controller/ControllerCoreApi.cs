@@ -132,10 +132,10 @@ public class ControllerCoreApi
         Fetcher.InitializeOnBoardingOtpSeed(provider, deviceInfo);
 
     /// <summary>
-    /// The controller has no call for this yet.
+    /// The controller has no call for this: the username the seed was given, else the one entered.
     /// </summary>
     public string LookupOnBoardingUsername(IdentityProvider provider, IOtpSeed seed) =>
-        throw new NotImplementedException("[mfa]");
+        seed.OnBoardingUsername ?? provider.Username!;
 
     /// <summary>
     /// The username is already on the provider and the CA already keys the cookie; the seed gives

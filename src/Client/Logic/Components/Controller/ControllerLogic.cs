@@ -41,6 +41,7 @@ public class ControllerLogic
     private readonly RetryTimer _updateDeviceClaimsRetryTimer;
     private readonly ControllerApi _controllerApi;
     private readonly ISiteStatusProvider _siteStatusProvider;
+    private const int RenewBeforeExpirySeconds = 60;
     private TokenUpdateStatus _tokenUpdateStatus = TokenUpdateStatus.NoUpdate;
     private bool _checkNextCaCertificate = true;
     private ProviderHandler? _providerHandler;
@@ -167,6 +168,7 @@ public class ControllerLogic
 
     private async Task InternalProcessAsync(Time currentTime)
     {
+        PlanTokenRenewal();
         if (ShouldInitialize())
         {
             InitializeProviderHandler();
@@ -233,7 +235,7 @@ public class ControllerLogic
             _userActionLifeCycleLogic.ResetOtpCalled();
             try
             {
-                UpdateOrRenewClaimsToken();
+                await UpdateClaimsTokenAsync();
             }
             catch (InvalidClaimsTokenException)
             {
@@ -241,12 +243,22 @@ public class ControllerLogic
                 // failure propagates to ProcessAsync.
                 Log.Debug($"Claims token '{_controllerUrl}' is invalid. Will force an update.");
                 _tokenProvider.ClaimsToken = null;
-                UpdateOrRenewClaimsToken();
+                await UpdateClaimsTokenAsync();
             }
             
         }
+        else if (_tokenUpdateStatus == TokenUpdateStatus.StartTokenRenewal)
+        {
+            await InitiateTokenRenewalAsync();
+        }
         else if (ShouldUpdateEntitlementToken())
         {
+            // A fallback session of a profile group goes back to the preferred profile instead.
+            if (OnRefreshSelectedProfile?.Invoke() == true)
+            {
+                return;
+            }
+
             Log.Debug($"Claims token at '{_controllerUrl}' is valid. Updating entitlement token.");
             try
             {
@@ -259,6 +271,7 @@ public class ControllerLogic
                     _controllerApi.UpdateEntitlementTokens();
                 }
                 ResetDeviceClaimUpdateTimer();
+                _tokenUpdateStatus = TokenUpdateStatus.NoUpdate;
             }
             catch (CryptographicCachedPinException)
             {
@@ -313,6 +326,34 @@ public class ControllerLogic
             ResetDeviceClaimUpdateTimer();
         }
     }
+
+    /// <summary>
+    /// Tokens near their expiry, or marked for renewal (by a gateway, a device claims or address
+    /// change), are renewed while no other update runs; a new claims token brings new entitlement
+    /// tokens with it.
+    /// </summary>
+    private void PlanTokenRenewal()
+    {
+        if (_tokenUpdateStatus != TokenUpdateStatus.NoUpdate || _tokenProvider.ClaimsToken == null)
+        {
+            return;
+        }
+
+        var renewBefore = DateTime.UtcNow.AddSeconds(RenewBeforeExpirySeconds);
+        if (_tokenProvider.ClaimsTokenValidity != TokenValidity.Valid ||
+            _tokenProvider.ClaimsToken.Info.ExpirationTime < renewBefore)
+        {
+            _tokenUpdateStatus = TokenUpdateStatus.RefreshClaimsToken;
+        }
+        else if (_tokenProvider.EntitlementTokensValidity != TokenValidity.Valid ||
+                 _tokenProvider.AuthorizationData?.Tokens.Any(token => token.TokenInfo.ExpirationTime < renewBefore) == true)
+        {
+            _tokenUpdateStatus = TokenUpdateStatus.UpdateEntitlement;
+        }
+    }
+
+    private async Task UpdateClaimsTokenAsync() =>
+        HandleNewClaimsToken(await _controllerApi.UpdateClaimsTokenAsync(_identityProvider!));
 
     private void UpdateOrRenewClaimsToken()
     {

@@ -3,16 +3,19 @@ using System.Security.Cryptography;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.FIDO2;
 using Shared.Http.Server;
 using Shared.Http.Server.Factory;
 
@@ -21,7 +24,8 @@ namespace Shared.Client.Logic.Components.Login;
 /// <summary>
 /// Signs one session in: posts the login prompt for the profile's identity provider (or logs in
 /// automatically), and on submission obtains the claims token, the entitlement tokens and the VPN
-/// certificate through the controller login API.
+/// certificate through the controller login API. When the controller asks for a second factor, its
+/// prompt takes the login prompt's place until it is answered.
 /// </summary>
 public class LoginLogic : IDisposable
 {
@@ -37,8 +41,10 @@ public class LoginLogic : IDisposable
     private readonly AppSettings _appSettings;
     private readonly string _profileId;
     private readonly RetryTimer _autoLoginRetryTimer = new RetryTimerIncreasing(AutoLoginRetryMinSeconds, AutoLoginRetryMaxSeconds);
+    private readonly Fido2Handler _fido2Handler = new(new Fido2Communication());
 
     private LoginAction? _loginAction;
+    private OnBoardingOtpAction? _otpAction;
     private HttpServer? _samlServer;
     private bool _autoLoginStopped;
 
@@ -54,6 +60,7 @@ public class LoginLogic : IDisposable
         _appSettings = appSettings;
         _profileId = profileId;
         _actionCenter.OnAutoLoginCancelled += HandleAutoLoginCancelled;
+        _fido2Handler.OnStateChange += HandleFido2StateChange;
     }
 
     /// <summary>
@@ -62,6 +69,11 @@ public class LoginLogic : IDisposable
     /// </summary>
     public async Task<bool> ProcessAsync(ErrorMessage? logoutErrorMessage, bool credentialsRemoved, Time currentTime)
     {
+        if (_otpAction != null)
+        {
+            return await LoginWithOtpAsync(_otpAction);
+        }
+
         if (_loginAction == null)
         {
             _loginAction = CreateLoginAction(credentialsRemoved);
@@ -326,6 +338,14 @@ public class LoginLogic : IDisposable
                 _ => DisplayMessages.InvalidPassword
             }));
         }
+        catch (OnBoardingOtpException e)
+        {
+            Log.Info($"'{provider}' asks for a second factor.");
+            _autoLoginStopped |= autoLogin;
+            action.AutoLoginOngoing = false;
+            RequestOtp(action, e.OtpMessage, null);
+            return false;
+        }
         catch (Exception e)
         {
             Log.Warn($"Sign-in with '{provider}' failed. {e.Message}");
@@ -345,8 +365,6 @@ public class LoginLogic : IDisposable
             Fail(action, e switch
             {
                 ErrorMessageException errorMessageException => errorMessageException.ErrorMessage,
-                OnBoardingOtpException onBoardingOtpException => new ErrorMessage(onBoardingOtpException.OtpMessage ??
-                                                                                  DisplayMessages.OnBoardingFailedError),
                 _ => new ErrorMessage(DisplayMessages.LoginFailed)
             });
             return false;
@@ -362,6 +380,12 @@ public class LoginLogic : IDisposable
             return false;
         }
 
+        return SignedIn(action);
+    }
+
+    private bool SignedIn(LoginAction action)
+    {
+        var provider = _loginData.IdentityProvider;
         if (provider is CredentialProvider { Credentials: not null } credentialProvider)
         {
             KeepCredentials(credentialProvider);
@@ -371,6 +395,134 @@ public class LoginLogic : IDisposable
         StopSignIn();
         _actionCenter.RemoveRequest(action);
         return true;
+    }
+
+    /// <summary>
+    /// The second factor's prompt, for the seed the controller gives: a secret to set up, a challenge,
+    /// a push or a security key. Without a seed the login prompt shows why.
+    /// </summary>
+    private void RequestOtp(LoginAction loginAction, string? message, ErrorMessage? error)
+    {
+        IOtpSeed seed;
+        try
+        {
+            seed = _controllerLoginApi.InitializeOnBoardingOtpSeed();
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"The second factor could not be set up. {e.Message}");
+            _otpAction = null;
+            Fail(loginAction, e is ErrorMessageException errorMessageException
+                ? errorMessageException.ErrorMessage
+                : new ErrorMessage(DisplayMessages.LoginFailed));
+            return;
+        }
+
+        _loginData.OnBoardingOtpSeed = seed;
+        _actionCenter.RemoveRequest(loginAction, true);
+        if (_otpAction != null)
+        {
+            _actionCenter.RemoveRequest(_otpAction, true);
+        }
+
+        _otpAction = new OnBoardingOtpAction
+        {
+            Message = (seed as RadiusChallenge)?.ResponseMessage ?? message,
+            Secret = (seed as SecretOtp)?.Secret,
+            Barcode = (seed as SecretOtp)?.Barcode,
+            OtpAuthUrl = (seed as SecretOtp)?.OtpAuthUrl,
+            InputType = seed.InputType,
+            Push = seed is PushOtp,
+            FIDO2 = seed is FIDO2Otp,
+            ErrorMessage = error
+        };
+        _actionCenter.RequestNewInput(_otpAction);
+    }
+
+    /// <summary>
+    /// A refused answer asks again (with a new challenge, push or key challenge); a failure that
+    /// allows no other try goes back to the login prompt.
+    /// </summary>
+    private async Task<bool> LoginWithOtpAsync(OnBoardingOtpAction action)
+    {
+        if (action.State != ActionState.Submitted)
+        {
+            return false;
+        }
+
+        var seed = _loginData.OnBoardingOtpSeed!;
+        if (action.FIDO2 && action.Otp == null)
+        {
+            // Without the key's answer yet, the submission starts the key or hands it the PIN.
+            if (action.Fido2Pin != null)
+            {
+                _fido2Handler.Pin = action.Fido2Pin;
+                action.Fido2Pin = null;
+            }
+            else if (!_fido2Handler.IsActive())
+            {
+                _fido2Handler.Initiate((FIDO2Otp)seed);
+            }
+
+            _actionCenter.RequestNewInput(action);
+            return false;
+        }
+
+        var otp = seed is PushOtp push
+            ? push.SendPassword ? (_loginData.IdentityProvider as CredentialProvider)?.Credentials?.Password : "push"
+            : action.Otp;
+        action.WaitingPush = action.Push;
+        _actionCenter.SendCurrentState();
+        try
+        {
+            await _controllerLoginApi.LoginWithOnBoardingOtpAsync(_loginData, otp ?? string.Empty, () => _otpAction != action);
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"The second factor for '{_loginData.IdentityProvider}' was not accepted. {e.Message}");
+            var error = e is ErrorMessageException errorMessageException
+                ? errorMessageException.ErrorMessage
+                : new ErrorMessage(DisplayMessages.LoginFailed);
+            if (e is OnBoardingFailedException { OnBoardingAllowed: true })
+            {
+                RequestOtp(_loginAction!, action.Message, error);
+            }
+            else
+            {
+                _otpAction = null;
+                _actionCenter.RemoveRequest(action, true);
+                Fail(_loginAction!, error);
+            }
+
+            return false;
+        }
+
+        _otpAction = null;
+        _actionCenter.RemoveRequest(action);
+        return SignedIn(_loginAction!);
+    }
+
+    /// <summary>
+    /// The security key's progress shows on the prompt; its answer submits the prompt and is taken once.
+    /// </summary>
+    private void HandleFido2StateChange()
+    {
+        if (_otpAction is not { FIDO2: true } action)
+        {
+            return;
+        }
+
+        var (error, _) = _fido2Handler.Error;
+        action.FIDO2PinRequired = _fido2Handler.Status == Fido2Status.PinRequired || error == DisplayMessages.FIDO2InvalidPinError;
+        action.ErrorMessage = error == null ? null : new ErrorMessage(error);
+        if (_fido2Handler.Status == Fido2Status.Success && action.Otp == null)
+        {
+            action.Otp = _fido2Handler.Result;
+            _fido2Handler.Reset();
+            action.SubmitWithLinks();
+        }
+
+        _actionCenter.SendCurrentState();
     }
 
     /// <summary>
@@ -425,6 +577,7 @@ public class LoginLogic : IDisposable
     private void StopSignIn()
     {
         _actionCenter.OnAutoLoginCancelled -= HandleAutoLoginCancelled;
+        _fido2Handler.Cleanup();
         _samlServer?.Dispose();
         _samlServer = null;
     }

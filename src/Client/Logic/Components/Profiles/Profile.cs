@@ -23,8 +23,8 @@ public class Profile
     }
 
     public Profile(ProfileConfiguration configuration, IdentityProvider identityProvider, string configuringCollective)
-        : this(configuration.Name, configuration.ControllerUrl, configuration.CaFingerprint, identityProvider, 0,
-            configuringCollective, null)
+        : this(configuration.Name, configuration.ControllerUrl, configuration.CaFingerprint, identityProvider,
+            configuration.Priority, configuringCollective, configuration.Grouping)
     {
     }
 
@@ -50,7 +50,7 @@ public class Profile
     public IdentityProvider IdentityProvider { get; }
 
     /// <summary>
-    /// Order inside a profile group; 0 for profiles the user added.
+    /// Order inside a profile group, lower first; 0 for profiles the user added.
     /// </summary>
     public int Priority { get; }
 

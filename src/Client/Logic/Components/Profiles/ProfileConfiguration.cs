@@ -7,12 +7,15 @@ namespace Shared.Client.Logic.Components.Profiles;
 /// </summary>
 public class ProfileConfiguration
 {
-    public ProfileConfiguration(string name, ControllerUrl controllerUrl, string? caFingerprint, string identityProviderName)
+    public ProfileConfiguration(string name, ControllerUrl controllerUrl, string? caFingerprint, string identityProviderName,
+        string? grouping = null, int priority = 0)
     {
         Name = name;
         ControllerUrl = controllerUrl;
         CaFingerprint = caFingerprint;
         IdentityProviderName = identityProviderName;
+        Grouping = grouping;
+        Priority = priority;
     }
 
     public string Name { get; }
@@ -22,6 +25,13 @@ public class ProfileConfiguration
     public string? CaFingerprint { get; }
 
     public string IdentityProviderName { get; }
+
+    /// <summary>
+    /// The profile group it fails over with, and its place there (lower first).
+    /// </summary>
+    public string? Grouping { get; }
+
+    public int Priority { get; }
 
     /// <summary>
     /// Same controller, whatever the identity provider.

@@ -18,7 +18,7 @@ public static class ProfileConfigurationExtensions
         {
             var url = UrlFormatter.ValidateControllerUrl(contract.Url, Array.Empty<string>(), out var config);
             return new ProfileConfiguration(contract.Name, new ControllerUrl(url, config.Spa), config.CaFingerprint,
-                config.IdentityProviderName ?? string.Empty);
+                config.IdentityProviderName ?? string.Empty, contract.Grouping, contract.Priority);
         }).ToList();
 
     public static IEnumerable<ProfileConfiguration> SelectNewProfiles(this List<ProfileConfiguration> configured,

@@ -31,7 +31,22 @@ public interface ISessionLogic : IDisposable
     /// </summary>
     DateTimeOffset UnavailableAt { get; set; }
 
+    /// <summary>
+    /// The id of this fallback session's offer to reconnect to the group's preferred profile; null
+    /// until it is made.
+    /// </summary>
+    Guid? RetryGuid { get; set; }
+
     Task ProcessAsync(Time currentTime);
+
+    Task EvaluateIdleTimeoutAsync(int userSecondsIdle, Time currentTime);
+
+    Task<bool?> IsControllerReachable(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Offers the user to go back to the profile group's preferred profile.
+    /// </summary>
+    Task OfferReconnectToPreferredProfileAsync(string preferredProfileName);
 
     Task SuspendAsync(bool byPolicy = false);
 

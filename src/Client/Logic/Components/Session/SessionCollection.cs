@@ -52,6 +52,20 @@ public class SessionCollection
         }
     }
 
+    /// <summary>
+    /// The member of the profile's group to use: the first by priority whose controller was not
+    /// found unavailable, else the one found unavailable longest ago.
+    /// </summary>
+    public Profile AvailableMember(Profile profile) =>
+        Profiles.Where(member => member.Grouping == profile.Grouping).OrderBy(UnavailableAt)
+            .ThenBy(member => member.Priority).First();
+
+    /// <summary>
+    /// When the profile's controller was found unavailable; the default value when it was not.
+    /// </summary>
+    public DateTimeOffset UnavailableAt(Profile profile) =>
+        Sessions.Find(session => session.Profile.ExtractedId == profile.ExtractedId)?.UnavailableAt ?? default;
+
     public ISessionLogic? CurrentSessionLogic
     {
         get => _currentSessionLogic;

@@ -58,13 +58,13 @@ public class SessionDetailsHandler
     }
 
     /// <summary>
-    /// Called on every connected tick; the UI is told only when a site, its description or its
-    /// entitlement count changed.
+    /// Called on every connected tick; the UI is told only when a site, its description, its
+    /// entitlement count or its state changed.
     /// </summary>
     public void UpdateSites(List<Site>? sites)
     {
         var newSites = sites ?? new List<Site>();
-        var summary = newSites.Select(site => $"{site.Name}|{site.Description}|{site.EntitlementCount}").ToList();
+        var summary = newSites.Select(site => $"{site.Name}|{site.Description}|{site.EntitlementCount}|{site.State}").ToList();
         if (summary.SequenceEqual(_sitesSummary))
         {
             return;

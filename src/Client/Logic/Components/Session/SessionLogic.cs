@@ -272,18 +272,24 @@ namespace Shared.Client.Logic.Components.Session
             _sitesLogic.SynchronizeSites(new Sites.Types.Sites(), true, currentTime);
             ProcessVpnDriver(currentTime);
             await _clientAppLogic.ProcessAsync();
+            UpdateAvailableSites();
         }
 
         public void ResetAllSitesDownTimeStamp() =>_sitesLogic?.ResetAllSitesDownTimeStamp();
 
         public void Resume()
         {
+            // Only a suspended session resumes; a signed-out one has nothing to resume.
+            if (!IsSuspended)
+                return;
+
             _internalState.ConnectionStatus = ConnectionStatus.Connecting;
             //Sometimes with wifi resume from susppend may find a network without internet
             //and this result in an unnecessary long device claim update time time.
             //If the network changes to one with working internet we should stop that timer
             //by updating when next retry to device claim update is necessary
             _controllerLogic.ResetDeviceClaimUpdateTimer();
+            ResetAllSitesDownTimeStamp();
             SessionDetailsHandler.Resume();
             if (_siteStatusProvider != null)
             {
@@ -303,6 +309,14 @@ namespace Shared.Client.Logic.Components.Session
             var consumable = new ProfileConfigurationUpdateConsumable(applyProfileConfiguration);
             await AddConsumableAsync(consumable);
         }
+
+        public Task OfferReconnectToPreferredProfileAsync(string preferredProfileName) =>
+            AddConsumableAsync(new ReconnectFallbackProfileConsumable(RetryGuid.ToString(), preferredProfileName, () =>
+            {
+                _statusProvider.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
+                _statusProvider.ShouldAutoLogin = true;
+                _statusProvider.SetupLogic.RefreshSelectedProfileAsync();
+            }));
 
         private void HandleForceProfileSettings(ProfileSettingsContract profileSettings)
         {
@@ -333,6 +347,8 @@ namespace Shared.Client.Logic.Components.Session
                 var entitlementTokenSignedData =  authorizationData.GetEntitlementTokenData(site.Name);
                 site.Description = entitlementTokenSignedData?.SiteInfo.Description;
                 site.EntitlementCount = entitlementTokenSignedData?.SiteEntitlements.Entitlements.Count ?? 0;
+                site.State = IsSuspended ? SiteStatus.Disconnected
+                    : _siteStatusProvider.Sites.Statuses?.GetValueOrDefault(site.Name)?.Status ?? SiteStatus.Disconnected;
             });
 
             SessionDetailsHandler.UpdateSites(sites);
@@ -873,6 +889,8 @@ namespace Shared.Client.Logic.Components.Session
 
                     // Ensure that the UserAction lifetime logic consumes all consumables also from the LoginData,
                     // since those are needed regardless of the provider state
+                    _loginData.Consumables.RemoveAll(consumable => consumable is MotdConsumable motd &&
+                        _settingsManager.IsConfirmedMessageOfTheDay(motd.Collective, motd.Message));
                     await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
 
                     // Creation order matters. The sites logic depends on the user-action logic,

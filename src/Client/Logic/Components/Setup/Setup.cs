@@ -81,7 +81,8 @@ public class Setup
         if (profile.Grouping != null)
         {
             // Choosing the available member of a profile group.
-            throw new NotImplementedException("[connected]");
+            profile = _sessionCollection.AvailableMember(profile);
+            Log.Info($"Profile group '{profile.Grouping}' uses {profile.ToLogString()}");
         }
 
         _sessionCollection.SelectedProfile = profile;

@@ -24,6 +24,9 @@ public class SitesLogic : IDisposable
 
     public event Action? OnAllSitesUnavailable;
 
+    private const int AllSitesDownSeconds = 30;
+    private double? _allSitesDownSince;
+
     public LogicStatus Status { get; private set; } = LogicStatus.Working;
 
     public SitesLogic(IGatewayLogicFactory gatewayLogicFactory, ISiteStatusProvider siteStatusProvider,
@@ -50,6 +53,30 @@ public class SitesLogic : IDisposable
         }
 
         Status = _gatewayLogics.Values.Any(gatewayLogic => gatewayLogic.NeedsUpdate) ? LogicStatus.Working : LogicStatus.Idle;
+        CheckAllSitesDown(currentTime);
+    }
+
+    /// <summary>
+    /// Sites none of which has been connected for a while make the collective count as
+    /// unavailable, once per while.
+    /// </summary>
+    private void CheckAllSitesDown(Time currentTime)
+    {
+        var sites = GetSites();
+        if (sites is not { Count: > 0 } ||
+            sites.Any(site => _gatewayLogics.TryGetValue(site.Name, out var gatewayLogic) && gatewayLogic.IsConnected))
+        {
+            _allSitesDownSince = null;
+            return;
+        }
+
+        _allSitesDownSince ??= currentTime.Seconds;
+        if (currentTime.Seconds - _allSitesDownSince > AllSitesDownSeconds)
+        {
+            Log.Warn($"No site has been reachable for {AllSitesDownSeconds} seconds.");
+            _allSitesDownSince = currentTime.Seconds;
+            OnAllSitesUnavailable?.Invoke();
+        }
     }
 
     public List<Site>? GetSites()
@@ -88,10 +115,7 @@ public class SitesLogic : IDisposable
         }
     }
 
-    public void ResetAllSitesDownTimeStamp()
-    {
-        throw new NotImplementedException("[connected]");
-    }
+    public void ResetAllSitesDownTimeStamp() => _allSitesDownSince = null;
 
     public void Dispose()
     {

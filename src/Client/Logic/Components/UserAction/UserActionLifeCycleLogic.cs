@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ClientApps.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -27,10 +30,14 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
     private readonly ConcurrentDictionary<IUserAction, UserActionLifeCycleHandler> _requests = new();
     private bool _otpCalled;
 
-    public UserActionLifeCycleLogic(IActionCenterSession actionCenter)
+    public UserActionLifeCycleLogic(IActionCenterSession actionCenter, ControllerApi controllerApi, LoginData loginData)
     {
         _actionCenter = actionCenter;
         _handlers.Add(new DisplayMessageRemedyHandler(this));
+        _handlers.Add(new OtpHandler(this, actionCenter, controllerApi, loginData.IdentityProvider));
+        _handlers.Add(new ReauthenticationHandler(this, actionCenter, controllerApi, loginData));
+        _handlers.Add(new UpdateClientHandler(this));
+        _handlers.Add(new SessionPromptHandler(this));
     }
 
     /// <summary>
@@ -105,13 +112,23 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
         }
     }
 
-    public void TokenRenewalResult(bool? success) => throw new NotImplementedException("[mfa]");
+    /// <summary>
+    /// ControllerLogic's answer to the waiting renewals: renewed (true), failed (false) or waiting for
+    /// the second factor (null); each request is answered once.
+    /// </summary>
+    public void TokenRenewalResult(bool? success)
+    {
+        Log.Info($"Token renewal {(success == null ? "waits for the second factor" : success.Value ? "succeeded" : "failed")}" +
+                 $" for {TokenRenewalRequests.Count} request(s).");
+        TokenRenewalRequests.Clear();
+    }
 
     public void ResetOtpCalled() => _otpCalled = false;
 
     public void Dispose()
     {
         Log.Debug($"Removing {_requests.Count} pending user actions");
+        _handlers.OfType<IDisposable>().ToList().ForEach(handler => handler.Dispose());
         foreach (var action in _requests.Keys.ToList())
         {
             _requests.TryRemove(action, out _);

@@ -19,17 +19,25 @@ public class AppInteraction : IDisposable
         _displayName = displayName;
     }
 
-    public bool InteractionsExists() => throw new NotImplementedException("[connected]");
+    /// <summary>
+    /// An app names no prompts to answer before it opens, so none is left.
+    /// </summary>
+    public bool InteractionsExists() => false;
 
     /// <summary>
-    /// Posts the next prompt; the listener is told when the user has answered it.
+    /// Posts the next prompt; the listener is told when the user has answered it. With none left,
+    /// it is told at once.
     /// </summary>
-    public Task PrepareNextInteractionAsync(IUserActionEndListener listener) => throw new NotImplementedException("[connected]");
+    public Task PrepareNextInteractionAsync(IUserActionEndListener listener)
+    {
+        listener.UserActionFinished();
+        return Task.CompletedTask;
+    }
 
     /// <summary>
-    /// True when a required prompt was refused, so the app must not open.
+    /// True when a required prompt was refused, so the app must not open; no prompt, no refusal.
     /// </summary>
-    public bool InteractionBlocked() => throw new NotImplementedException("[connected]");
+    public bool InteractionBlocked() => false;
 
     public string GetAppUri() => _fetcher.GetClientApp().Uri;
 

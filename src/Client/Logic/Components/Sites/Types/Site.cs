@@ -5,8 +5,8 @@ using Shared.Client.Spa;
 namespace Shared.Client.Logic.Components.Sites.Types
 {
     /// <summary>
-    /// A site as built from its entitlement token and deployed to the VPN driver. Description and
-    /// EntitlementCount are for the UI only and are not deployed.
+    /// A site as built from its entitlement token and deployed to the VPN driver. Description,
+    /// EntitlementCount and State (a SiteStatus text) are for the UI only and are not deployed.
     /// </summary>
     public class Site
     {
@@ -22,6 +22,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
 
         [JsonIgnore] public string? Description { get; set; }
         [JsonIgnore] public int EntitlementCount { get; set; }
+        [JsonIgnore] public string State { get; set; } = SiteStatus.Disconnected;
 
         public Site(string name, string? allocatedIpv4, string? allocatedIpv6, List<Gateway.Types.Gateway> gateways,
             List<Gateway.Types.ConnectionBroker> connectionBrokers, bool entitlementBasedRouting, List<string> routes,

@@ -16,6 +16,13 @@ namespace Shared.Client.Logic.Components.Sites.Types
         [JsonPropertyName("sites")] public List<Site> Sites { get; }
         [JsonPropertyName("client-certificate")] public string ClientCertificateP12 { get; }
         [JsonPropertyName("ca-certificate")] public string CaCert { get; }
+        /// <summary>
+        /// DNS and the policy's PAC URL from the tokens; only a proxy deployment takes them.
+        /// </summary>
+        [JsonIgnore] public List<string>? DnsServers { get; init; }
+        [JsonIgnore] public List<string>? SearchDomains { get; init; }
+        [JsonIgnore] public string? ProxyAutoConfigUrl { get; init; }
+        [JsonIgnore] public bool ProxyAutoConfigUrlPersist { get; init; }
 
         public SiteConfig(List<Site> sites, string clientCertificateP12, string caCert)
         {
@@ -38,7 +45,11 @@ namespace Shared.Client.Logic.Components.Sites.Types
                     Gateways = site.Gateways.Select(ConvertToVpnGateway).ToList(),
                     SpaConfigWithMode = site.SpaConfigWithMode,
                     EntitlementBasedRouting = site.EntitlementBasedRouting
-                }).ToList()
+                }).ToList(),
+                DnsServers = DnsServers,
+                SearchDomains = SearchDomains,
+                ProxyAutoConfigUrl = ProxyAutoConfigUrl,
+                ProxyAutoConfigUrlPersist = ProxyAutoConfigUrlPersist
             };
         }
 

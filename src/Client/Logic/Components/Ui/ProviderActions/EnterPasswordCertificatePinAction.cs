@@ -4,6 +4,12 @@ using Shared.Client.Logic.Components.UserAction.Types;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions {
     public class EnterPasswordCertificatePinAction: UserAction {
+        public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties,
+            Func<string, SignedData> createSignedDataFunction, string? groupId) : base(id, message, null, groupId) {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
+
         /// <summary>
         /// Properties related to remedy that can fix this unmet claim
         /// </summary>

@@ -2,6 +2,11 @@ using Shared.Client.Logic.Components.UserAction.Types;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions {
     public class EnterPasswordCredentialsAction: UserAction {
+        public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties, string? groupId)
+            : base(id, message, null, groupId) {
+            RemedyProperties = remedyProperties;
+        }
+
         /// <summary>
         /// Properties related to remedy that can fix this unmet claim
         /// </summary>

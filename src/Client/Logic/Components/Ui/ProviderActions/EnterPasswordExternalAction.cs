@@ -3,6 +3,12 @@ using Shared.Client.Logic.Components.UserAction.Types;
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
     public class EnterPasswordExternalAction: UserAction {
+        public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties, string? name,
+            string? groupId) : base(id, message, null, groupId) {
+            RemedyProperties = remedyProperties;
+            Name = name;
+        }
+
         /// <summary>
         /// Properties related to remedy that can fix this unmet claim
         /// </summary>

@@ -111,7 +111,8 @@ public class EmpowerOutgoingContractLogic : IDisposable
             {
                 Name = site.Name,
                 Description = site.Description,
-                EntitlementCount = site.EntitlementCount
+                EntitlementCount = site.EntitlementCount,
+                State = site.State
             }).ToList(),
             Login = CreateLoginModel(pendingActions.FindFirstLoginAction()),
             Actions = pendingActions.OfType<UserAction>().Select(action => new UserActionModelContract
@@ -122,7 +123,9 @@ public class EmpowerOutgoingContractLogic : IDisposable
                 Message = action.Message,
                 Active = action.Active,
                 Dismissable = action.Dismissable,
-                ErrorMessage = action.ErrorMessage?.Message
+                ErrorMessage = action.ErrorMessage?.Message,
+                Otp = OtpModelContract.From(action),
+                IsDownloading = action is NewClientUpdateAction { IsDownloading: true }
             }).ToList(),
             ClientSettings = UiControllerSettingsContract.FromControllerSettings(_statusProvider.ClientSettings),
             HelpUrl = _statusProvider.HelpUrl
@@ -146,7 +149,8 @@ public class EmpowerOutgoingContractLogic : IDisposable
             ErrorMessage = loginAction.ErrorMessage?.Message,
             ErrorCode = loginAction.ErrorMessage?.Code ?? 0,
             Certificates = (loginAction as CertificateLoginAction)?.Certificates?.Select(certificate => certificate.Id).ToList(),
-            ShowPinUi = (loginAction as CertificateLoginAction)?.ShowPinUi ?? false
+            ShowPinUi = (loginAction as CertificateLoginAction)?.ShowPinUi ?? false,
+            Otp = OtpModelContract.From(loginAction)
         };
     }
 }

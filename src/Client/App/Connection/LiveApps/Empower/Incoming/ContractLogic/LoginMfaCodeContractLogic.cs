@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,15 @@ public class LoginMfaCodeContractLogic : IncomingContractLogic<LoginMfaCodeContr
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[mfa]");
+    /// <summary>
+    /// Answers the sign-in's second-factor prompt with the code.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var action = RequireLoginAction<OnBoardingOtpAction>(statusProvider);
+        action.Otp = Contract.Pin;
+        action.SubmitWithLinks();
+        statusProvider.SendCurrentState();
+        return null;
+    }
 }

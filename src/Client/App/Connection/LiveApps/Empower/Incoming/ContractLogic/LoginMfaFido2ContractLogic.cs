@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,13 @@ public class LoginMfaFido2ContractLogic : IncomingContractLogic<EmptyContract>
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[mfa]");
+    /// <summary>
+    /// Starts the security key for the sign-in.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        RequireLoginAction<OnBoardingOtpAction>(statusProvider).SubmitWithLinks();
+        statusProvider.SendCurrentState();
+        return null;
+    }
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,15 @@ public class LoginMfaFido2PinContractLogic : IncomingContractLogic<LoginMfaCodeC
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[mfa]");
+    /// <summary>
+    /// Hands the PIN the security key asks for during the sign-in.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var action = RequireLoginAction<OnBoardingOtpAction>(statusProvider);
+        action.Fido2Pin = Contract.Pin;
+        action.SubmitWithLinks();
+        statusProvider.SendCurrentState();
+        return null;
+    }
 }

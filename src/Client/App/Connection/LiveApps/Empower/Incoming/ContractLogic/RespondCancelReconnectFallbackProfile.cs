@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,12 @@ public class RespondCancelReconnectFallbackProfile : IncomingContractLogic<Respo
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[connected]");
+    /// <summary>
+    /// The session stays on the fallback profile and is not offered the reconnect again.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        RequireUserAction<ReconnectFallbackProfileAction>(statusProvider, Contract.Id).Submit();
+        return null;
+    }
 }

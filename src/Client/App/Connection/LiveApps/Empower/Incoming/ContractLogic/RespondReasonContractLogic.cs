@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,11 @@ public class RespondReasonContractLogic : IncomingContractLogic<RespondReasonCon
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[connected]");
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var action = RequireUserAction<ReasonAction>(statusProvider, Contract.Id);
+        action.Reason = Contract.Reason;
+        action.Submit();
+        return null;
+    }
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,11 @@ public class RespondRenewCredentialsContractLogic : IncomingContractLogic<Respon
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[mfa]");
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        var action = RequireUserAction<TokenRenewalAction>(statusProvider, Contract.Id);
+        action.Password = Contract.Password;
+        action.Submit();
+        return null;
+    }
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,12 @@ public class RespondRenewExternalContractLogic : IncomingContractLogic<RespondGe
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[mfa]");
+    /// <summary>
+    /// Opens the external identity provider's sign-in for the renewal (a samlLink follows).
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        RequireUserAction<TokenRenewalAction>(statusProvider, Contract.Id).Submit();
+        return null;
+    }
 }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
@@ -9,6 +10,13 @@ public class RespondUserActionBackLogic : IncomingContractLogic<RespondGenericCo
     {
     }
 
-    public override object? Execute(StatusProvider statusProvider) =>
-        throw new NotImplementedException("[connected]");
+    /// <summary>
+    /// Back from the prompt the UI opened to the list of prompts.
+    /// </summary>
+    public override object? Execute(StatusProvider statusProvider)
+    {
+        RequireUserAction<IUserAction>(statusProvider, Contract.Id).Deactivate();
+        statusProvider.SendCurrentState();
+        return null;
+    }
 }

@@ -36,4 +36,7 @@ public class LoginModelContract
 
     [JsonPropertyName("showPinUi")]
     public bool ShowPinUi { get; set; }
+
+    [JsonPropertyName("otp")]
+    public OtpModelContract? Otp { get; set; }
 }

@@ -12,4 +12,10 @@ public class SiteModelContract
 
     [JsonPropertyName("entitlementCount")]
     public int EntitlementCount { get; set; }
+
+    /// <summary>
+    /// disconnected, connected or up, as the VPN driver reports the site's tunnel.
+    /// </summary>
+    [JsonPropertyName("state")]
+    public string State { get; set; }
 }

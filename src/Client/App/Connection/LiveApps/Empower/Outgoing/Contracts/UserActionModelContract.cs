@@ -30,4 +30,10 @@ public class UserActionModelContract
 
     [JsonPropertyName("errorMessage")]
     public string? ErrorMessage { get; set; }
+
+    [JsonPropertyName("otp")]
+    public OtpModelContract? Otp { get; set; }
+
+    [JsonPropertyName("isDownloading")]
+    public bool IsDownloading { get; set; }
 }
