@@ -5,13 +5,13 @@ namespace Host;
 
 /// <summary>
 /// The start's options: the mode, the data folder, the UI socket, the VPN driver's socket and the client type
-/// (null for the mode's own).
+/// (null for the mode's own); with `--driver proxy` the sites run through the in-process local proxy (proxy mode).
 /// </summary>
 public record HostOptions(string Mode, string DataFolder, string Socket, string DriverSocket, LogLevel LogLevel,
-    ClientType? ClientType)
+    ClientType? ClientType, bool ProxyMode)
 {
     public const string Usage =
-        "usage: host service|app [--data <folder>] [--socket <path>] [--driver <path>] [--log-level <level>]" +
+        "usage: host service|app [--data <folder>] [--socket <path>] [--driver <path>|proxy] [--log-level <level>]" +
         " [--client-type <type>]";
 
     public static HostOptions? Parse(string[] args)
@@ -46,6 +46,6 @@ public record HostOptions(string Mode, string DataFolder, string Socket, string 
         }
 
         return new HostOptions(args[0], data, Path.GetFullPath(socket ?? Path.Combine(data, "ui.sock")),
-            Path.GetFullPath(driver ?? Path.Combine(data, "driver.sock")), level, clientType);
+            Path.GetFullPath(driver ?? Path.Combine(data, "driver.sock")), level, clientType, driver == "proxy");
     }
 }

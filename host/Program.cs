@@ -4,8 +4,10 @@ using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
+using Shared.Proxy;
 using Shared.Service;
 
 // The start: `service` runs the service with its UI/configurator socket, `app` the per-user app.
@@ -23,7 +25,9 @@ Log.Level = options.LogLevel;
 IPlatformTools platformTools = new NullPlatformTools();
 var settingsManager = new FileSettingsManager(options.DataFolder);
 var secureStorage = new FileSecureStorage(options.DataFolder);
-var vpnDriver = new VpnDriver(new UnixSocketClientCommunicationFactory(options.DriverSocket), platformTools);
+IVpnDriver vpnDriver = options.ProxyMode
+    ? new ProxyVpnDriver(new FileProxyAutoConfig(options.DataFolder))
+    : new VpnDriver(new UnixSocketClientCommunicationFactory(options.DriverSocket), platformTools);
 
 if (options.Mode == "app")
 {

@@ -434,6 +434,8 @@ namespace Shared.Proxy
                     }
                 }
 
+                // The DNS settings go with the gateways, so the next deployment starts from none.
+                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
                 MarkAllSitesDown();
                 lock (_sites)
                 {
@@ -510,6 +512,7 @@ namespace Shared.Proxy
             {
                 // Clear all previously deployed sites (from browser while currently being connected)
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                foreach (var oldSite in _vpnProxySites.Values) oldSite.CloseTunnel(false);
                 _vpnProxySites.Clear();
             }
             foreach (var vpnSite in _vpnDeployment.Sites)
@@ -538,13 +541,15 @@ namespace Shared.Proxy
             // applied in one step.
             _proxyPacUpdateDisabled = true;
 
-            // Blocks until at least one site has connected and registered. If no site ever
-            // connects, Redeploy never returns and the redeploy flag stays set.
+            // Blocks until at least one site has connected and registered, or every site has failed
+            // its first attempt (the failed ones keep retrying).
             bool connecting = true;
             do
             {
                 lock (_vpnProxySites)
                 { connecting = _vpnProxySites.Count == 0; }
+                lock (_sites)
+                { connecting = connecting && _sites.Statuses.Values.Any(status => status.VpnErrorCode == VpnErrorCode.None); }
                 Thread.Sleep(500);
             } while (connecting);
 

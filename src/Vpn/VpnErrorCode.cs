@@ -11,6 +11,7 @@ namespace Shared.Vpn
         BadCACertificate = 3,
         ServerNameError = 4,
         CrlMissing = 5,
-        CrlCertRevoked = 6
+        CrlCertRevoked = 6,
+        ConnectionFailed = 7
     }
 }

@@ -1,4 +1,7 @@
-// Stand-in for the native TLS/tunnel shim (OpenSSL-based gateway tunnels, zlib packing, multi-user filter); tunnels are [proxy].
+// Stand-in for the native TLS/tunnel shim (OpenSSL-based gateway tunnels, zlib packing, multi-user filter). A tunnel
+// is a plain TCP connection to the gateway (no TLS, no SPA knock, TCP only) carrying frames of a 4-byte header
+// (type, subtype, big-endian length of the rest) and their payload.
+using System.Net.Sockets;
 using Shared.Base.Utility;
 using Shared.Vpn;
 
@@ -29,6 +32,8 @@ namespace Shared.Ssl
         private static readonly object _lock = new object();
         private static LogCallback? _logCallback;
         private static ShimLogLevel _logLevel;
+        private static readonly Dictionary<uint, TcpClient> _tunnels = new Dictionary<uint, TcpClient>();
+        private static uint _lastTunnel;
 
         public static void shim_set_log_callback(LogCallback callback, ShimLogLevel level)
         {
@@ -41,7 +46,7 @@ namespace Shared.Ssl
 
         public static string shim_get_ssl_version()
         {
-            return "managed stand-in TLS shim (.NET SslStream)";
+            return "managed stand-in TLS shim (plain TCP tunnels)";
         }
 
         public static void shim_log_device(string message)
@@ -75,16 +80,93 @@ namespace Shared.Ssl
             bool verifyHost, bool useDtls, bool useQuic, string p12, string ca, string? spaMode, string? spaName,
             string? spaKey, string? challengeResponseType, string clientVersion, out VpnDriverError error)
         {
-            throw new NotImplementedException("[proxy]");
+            error = default;
+            var client = new TcpClient();
+            try
+            {
+                if (useDtls || useQuic)
+                {
+                    throw new NotSupportedException("only TLS over TCP is supported");
+                }
+
+                if (!client.ConnectAsync(ip == "" ? host : ip, port).Wait(TimeSpan.FromSeconds(timeoutSeconds)))
+                {
+                    throw new TimeoutException("timed out");
+                }
+            }
+            catch (Exception e) when (e is AggregateException or SocketException or TimeoutException or NotSupportedException)
+            {
+                client.Dispose();
+                shim_log_device($"connect of '{siteName}' to {ip}:{port} failed: {e.GetBaseException().Message}");
+                error.VpnErrorCode = VpnErrorCode.ConnectionFailed;
+                return 0;
+            }
+
+            lock (_lock)
+            {
+                _tunnels[++_lastTunnel] = client;
+                return _lastTunnel;
+            }
         }
 
         public static void shim_disconnect(uint tunnel)
         {
+            lock (_lock)
+            {
+                if (_tunnels.Remove(tunnel, out var client))
+                {
+                    client.Dispose();
+                }
+            }
         }
 
         public static int shim_write(uint tunnel, byte[] buffer, int length)
         {
-            throw new NotImplementedException("[proxy]");
+            try
+            {
+                var stream = Stream(tunnel);
+                lock (stream)
+                {
+                    stream.Write(buffer, 0, length);
+                }
+
+                return length;
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
+            {
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// The next frame from the gateway; null when the tunnel is closed.
+        /// </summary>
+        internal static byte[]? ReadFrame(uint tunnel)
+        {
+            try
+            {
+                var stream = Stream(tunnel);
+                var header = new byte[4];
+                stream.ReadExactly(header);
+                var frame = new byte[4 + header[2] * 256 + header[3]];
+                header.CopyTo(frame, 0);
+                stream.ReadExactly(frame, 4, frame.Length - 4);
+                return frame;
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        private static NetworkStream Stream(uint tunnel)
+        {
+            lock (_lock)
+            {
+                return _tunnels.TryGetValue(tunnel, out var client)
+                    ? client.GetStream()
+                    : throw new InvalidOperationException($"no tunnel {tunnel}");
+            }
         }
 
         /// <summary>

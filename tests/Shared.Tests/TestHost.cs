@@ -4,6 +4,7 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
+using Shared.Proxy;
 using Shared.Service;
 
 namespace Shared.Tests;
@@ -16,13 +17,18 @@ public sealed class TestHost : IDisposable
     private readonly NullPlatformTools _platformTools = new();
     private readonly bool _ownsDataFolder;
 
-    public TestHost(ClientType clientType = ClientType.Headless, string? dataFolder = null)
+    /// <summary>
+    /// proxyMode: as the start's `--driver proxy`.
+    /// </summary>
+    public TestHost(ClientType clientType = ClientType.Headless, string? dataFolder = null, bool proxyMode = false)
     {
         _ownsDataFolder = dataFolder == null;
         DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("sec-test").FullName;
         LogicFactory = new LogicFactory(new FileSettingsManager(DataFolder), new FileSecureStorage(DataFolder),
             _platformTools, new ShortcutHandler(),
-            new VpnDriver(new UnixSocketClientCommunicationFactory(Path.Combine(DataFolder, "driver.sock")), _platformTools),
+            proxyMode
+                ? new ProxyVpnDriver(new FileProxyAutoConfig(DataFolder))
+                : new VpnDriver(new UnixSocketClientCommunicationFactory(Path.Combine(DataFolder, "driver.sock")), _platformTools),
             clientType);
     }
 
