@@ -83,8 +83,13 @@ public record IdentityProviderData(Guid Id, string Name, string Type, string? Se
 public record UserData(string Username, string Password, string IdentityProvider, List<string> Sites,
     string? OtpSecret = null);
 
+/// <summary>
+/// Apps: the app shortcuts an entitlement opens, by entitlement name.
+/// </summary>
 public record SiteData(Guid Id, string Name, List<string> Routes, List<string> Gateways, List<string> Entitlements,
-    List<string>? DnsSearchDomains = null);
+    List<string>? DnsSearchDomains = null, Dictionary<string, List<AppData>>? Apps = null);
+
+public record AppData(string Id, string DisplayName, string Uri);
 
 public record GatewayData(string Name, string Host);
 

@@ -187,7 +187,8 @@ public static class SignInEndpoints
             connectionBrokers = Array.Empty<object>()
         }),
         ["entitlements"] = JsonSerializer.SerializeToNode(site.Entitlements.Select(name =>
-            new { name, policyNames = new[] { $"{user.IdentityProvider} users" } }))
+            new { name, policyNames = new[] { $"{user.IdentityProvider} users" }, apps = site.Apps?.GetValueOrDefault(name) ?? new() }),
+            JsonSerializerOptions.Web)
     };
 
     /// <summary>

@@ -26,6 +26,9 @@ public class ConnectedTests
     private static string[] Actions(JsonElement model) => model.GetProperty("actions").EnumerateArray()
         .Select(action => $"{action.GetProperty("type").GetString()}:{action.GetProperty("id").GetString()}").ToArray();
 
+    private static string[] Apps(JsonElement model) => model.GetProperty("apps").EnumerateArray()
+        .Select(app => app.GetProperty("id").GetString()!).ToArray();
+
     private static bool HasAction(JsonElement model, string type) => Actions(model).Any(action => action.StartsWith(type + ":"));
 
     /// <summary>
@@ -42,7 +45,9 @@ public class ConnectedTests
               ],
               "sites": [
                 { "id": "4b0e8a4c-5d6f-4a1b-8c9d-1e2f3a4b5c01", "name": "Lab", "routes": [ "10.30.0.0/16" ], "gateways": [ "gw" ], "entitlements": [ "git" ] },
-                { "id": "4b0e8a4c-5d6f-4a1b-8c9d-1e2f3a4b5c02", "name": "Office", "routes": [ "10.40.0.0/16" ], "gateways": [ "gw" ], "entitlements": [ "web", "mail" ] }
+                { "id": "4b0e8a4c-5d6f-4a1b-8c9d-1e2f3a4b5c02", "name": "Office", "routes": [ "10.40.0.0/16" ], "gateways": [ "gw" ], "entitlements": [ "web", "mail" ],
+                  "apps": { "web": [ { "id": "portal", "displayName": "Portal", "uri": "https://portal.example/" },
+                                     { "id": "shell", "displayName": "Shell", "uri": "ssh://10.40.0.5" } ] } }
               ],
               "gateways": [ { "name": "gw", "host": "127.0.0.1:18630" } ]
             }
@@ -116,6 +121,37 @@ public class ConnectedTests
             Assert.Equal(entitlements, answer.EnumerateArray().Sum(site => site.GetProperty("entitlements").GetArrayLength()));
             await client.Ui.CallAsync("logout");
         }
+    }
+
+    /// <summary>
+    /// The apps of an entitlement are shown; a web app opens as a web link, one of another scheme is
+    /// reported as unsupported, an unknown id changes nothing, and a gateway's app-update replaces its
+    /// site's apps.
+    /// </summary>
+    [Fact]
+    public async Task AppShortcutsAreShownOpenedAndReplacedByTheGateway()
+    {
+        using var controller = await StartControllerAsync();
+        using var client = await Client.StartAsync(controller.ProfileUrl("local"));
+        var ui = client.Ui;
+        Assert.Equal(["portal", "shell"], Apps(await client.SignInAsync("erin")));
+
+        await ui.CallAsync("appTriggered", "portal");
+        JsonElement message;
+        do
+        {
+            message = (await ui.ReadAsync())!.Value;
+        } while (!message.TryGetProperty("method", out var method) || method.GetString() != "webLink");
+        Assert.Equal("https://portal.example/", message.GetProperty("params").GetProperty("url").GetString());
+
+        await ui.CallAsync("appTriggered", "unknown");
+        await ui.CallAsync("appTriggered", "shell");
+        var shortcut = Actions(await ui.ModelAsync(m => HasAction(m, "unsupportedShortcut"))).Single().Split(':')[1];
+        await ui.CallAsync("respondUnsupportedShortcut", shortcut);
+        await ui.ModelAsync(m => Actions(m).Length == 0);
+
+        client.Driver.Server.Command("""send Office app-update {"apps":{"wiki":{"displayName":"Wiki","uri":"https://wiki.example/"}}}""");
+        await ui.ModelAsync(m => Apps(m).SequenceEqual(["wiki"]));
     }
 
     [Fact]

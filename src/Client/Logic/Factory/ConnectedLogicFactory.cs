@@ -74,7 +74,7 @@ public class ConnectedLogicFactory
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,
         UserActionLifeCycleLogic userActionLifeCycleLogic) =>
-        new(_actionCenter, _actionCenter, userActionLifeCycleLogic);
+        new(_actionCenter, _actionCenter, userActionLifeCycleLogic, _clientAppSource);
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider) =>

@@ -1,3 +1,5 @@
+using Shared.Client.Logic.Components.ClientApps.Types;
+
 namespace Shared.Client.Logic.Components.ClientApps;
 
 /// <summary>
@@ -6,4 +8,10 @@ namespace Shared.Client.Logic.Components.ClientApps;
 /// </summary>
 public class ClientAppSource
 {
+    /// <summary>
+    /// A site's gateway reported the site's apps (site name, apps).
+    /// </summary>
+    public event Action<string, List<ClientApp>>? OnAppsUpdated;
+
+    public void UpdateApps(string siteId, List<ClientApp> apps) => OnAppsUpdated?.Invoke(siteId, apps);
 }

@@ -1,4 +1,5 @@
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
@@ -16,6 +17,7 @@ namespace Shared.Client.Logic.Components.ControlChannel;
 /// </summary>
 public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
 {
+    private readonly string _siteId;
     private readonly string _debugName;
     private readonly IGatewayLogic _gatewayLogic;
     private readonly IRemedyConsumer _remedyConsumer;
@@ -23,9 +25,10 @@ public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
     private readonly ClientAppSource _clientAppSource;
     private readonly LogPackageHandler _logPackageHandler;
 
-    public ControlChannelRemedyEvents(string debugName, IGatewayLogic gatewayLogic, IRemedyConsumer remedyConsumer,
+    public ControlChannelRemedyEvents(string siteId, string debugName, IGatewayLogic gatewayLogic, IRemedyConsumer remedyConsumer,
         ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler)
     {
+        _siteId = siteId;
         _debugName = debugName;
         _gatewayLogic = gatewayLogic;
         _remedyConsumer = remedyConsumer;
@@ -69,11 +72,13 @@ public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
     }
 
     /// <summary>
-    /// Nothing in the session reads a site's app catalogue yet, so it is only logged.
+    /// The site's app catalogue replaces the site's apps.
     /// </summary>
     public void HandleAppUpdate(AppsContract apps)
     {
         Log.Info(LogExtensions.CreateCallerLog(_debugName, $"The gateway reported {apps.Apps?.Count ?? 0} apps."));
+        _clientAppSource.UpdateApps(_siteId, apps.Apps?.Select(app => new ClientApp(app.Key, app.Value.DisplayName, app.Value.Uri))
+            .ToList() ?? new List<ClientApp>());
     }
 
     /// <summary>

@@ -12,4 +12,16 @@ public class ClientAppStore
     public bool StoredAppExists(string id) => _apps.ContainsKey(id);
 
     public ClientApp GetStoredApp(string id) => _apps[id];
+
+    /// <summary>
+    /// The store holds these apps only; of two with one id, the last is kept.
+    /// </summary>
+    public void Replace(IEnumerable<ClientApp> apps)
+    {
+        _apps.Clear();
+        foreach (var app in apps)
+        {
+            _apps[app.Id] = app;
+        }
+    }
 }

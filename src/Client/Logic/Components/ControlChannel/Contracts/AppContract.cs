@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
 
 /// <summary>
@@ -5,4 +7,9 @@ namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
 /// </summary>
 public class AppContract
 {
+    [JsonPropertyName("displayName")]
+    public string DisplayName { get; set; }
+
+    [JsonPropertyName("uri")]
+    public string Uri { get; set; }
 }

@@ -55,7 +55,7 @@ public class ControlChannelFactory : IControlChannelFactory
         var communication = _communicationFactory.Create(_siteId);
         try
         {
-            var remedyEvents = new ControlChannelRemedyEvents(_debugName, gatewayLogic, _remedyConsumer, _tokenProvider,
+            var remedyEvents = new ControlChannelRemedyEvents(_siteId, _debugName, gatewayLogic, _remedyConsumer, _tokenProvider,
                 _clientAppSource, _logPackageHandler);
             var rpc = JsonRpcFactory.CreateJsonRpc(communication, _debugName, new ControlChannelClientRpcService(remedyEvents));
             // The client sends requests at once, so the link must be listening before it is handed out.

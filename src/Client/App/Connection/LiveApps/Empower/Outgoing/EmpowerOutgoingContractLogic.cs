@@ -114,6 +114,11 @@ public class EmpowerOutgoingContractLogic : IDisposable
                 EntitlementCount = site.EntitlementCount,
                 State = site.State
             }).ToList(),
+            Apps = _statusProvider.AppShortcutStore.Apps.Select(app => new AppShortcutModelContract
+            {
+                Id = app.Id,
+                DisplayName = app.DisplayName
+            }).ToList(),
             Login = CreateLoginModel(pendingActions.FindFirstLoginAction()),
             Actions = pendingActions.OfType<UserAction>().Select(action => new UserActionModelContract
             {

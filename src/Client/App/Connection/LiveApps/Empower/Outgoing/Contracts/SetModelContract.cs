@@ -80,6 +80,9 @@ public class SetModelContract
     [JsonPropertyName("sites")]
     public List<SiteModelContract> Sites { get; set; } = new();
 
+    [JsonPropertyName("apps")]
+    public List<AppShortcutModelContract> Apps { get; set; } = new();
+
     /// <summary>
     /// The pending sign-in prompt; null when none is pending.
     /// </summary>
