@@ -17,6 +17,7 @@ public sealed class DriverConnection : IDisposable
     private readonly NetworkStream _stream;
     private readonly object _lock = new();
     private Dictionary<string, SiteTunnel> _sites = new();
+    private readonly HashSet<string> _down = new();
     private int _nextId;
 
     public DriverConnection(Socket socket)
@@ -42,6 +43,21 @@ public sealed class DriverConnection : IDisposable
             lock (_lock)
             {
                 return _sites.Values.Where(site => site.Gateway?.LoggedIn == true).Select(site => site.Name).ToList();
+            }
+        }
+    }
+
+    /// <summary>
+    /// "site: [unreachable sites]" for each site whose gateway had a report.
+    /// </summary>
+    public List<string> Unreachable
+    {
+        get
+        {
+            lock (_lock)
+            {
+                return _sites.Values.Where(site => site.Gateway?.UnreachableSites != null)
+                    .Select(site => $"{site.Name}: {site.Gateway!.UnreachableSites}").ToList();
             }
         }
     }
@@ -259,6 +275,19 @@ public sealed class DriverConnection : IDisposable
         }
     }
 
+    /// <summary>
+    /// A site that is down is reported disconnected, whatever its gateways, until it is up again.
+    /// </summary>
+    public void SetDown(string site, bool down)
+    {
+        lock (_lock)
+        {
+            _ = down ? _down.Add(site) : _down.Remove(site);
+        }
+
+        SendStatus();
+    }
+
     private void SendStatus()
     {
         var statuses = new JsonObject();
@@ -268,7 +297,7 @@ public sealed class DriverConnection : IDisposable
         {
             foreach (var site in _sites.Values)
             {
-                statuses[site.Name] = site.Status();
+                statuses[site.Name] = _down.Contains(site.Name) ? new JsonObject { ["status"] = "disconnected" } : site.Status();
                 ip4 ??= site.Ipv4;
                 ip6 ??= site.Ipv6;
             }

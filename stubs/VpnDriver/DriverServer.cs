@@ -8,7 +8,7 @@ namespace VpnDriverStub;
 public sealed class DriverServer : IDisposable
 {
     public const string Commands =
-        "commands: pause | resume | idle <seconds> | send <site> <method> {json params}";
+        "commands: pause | resume | idle <seconds> | down <site> | up <site> | send <site> <method> {json params}";
 
     private readonly Socket _listener;
     private readonly string _socketPath;
@@ -30,8 +30,14 @@ public sealed class DriverServer : IDisposable
     /// </summary>
     public List<string> LoggedIn => Each(connection => connection.LoggedIn);
 
+    /// <summary>
+    /// What each site's gateway was last told of unreachable sites: "site: [sites]".
+    /// </summary>
+    public List<string> Unreachable => Each(connection => connection.Unreachable);
+
     public static DriverServer Start(string socketPath)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(socketPath)!);
         File.Delete(socketPath);
         var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         listener.Bind(new UnixDomainSocketEndPoint(socketPath));
@@ -59,6 +65,9 @@ public sealed class DriverServer : IDisposable
                 case ["idle", var seconds]:
                     Send(connection => connection.Notify("network-idle-status",
                         new JsonObject { ["idle"] = uint.Parse(seconds) }));
+                    break;
+                case ["down" or "up", .. var site] when site.Length > 0:
+                    Send(connection => connection.SetDown(string.Join(' ', site), words[0] == "down"));
                     break;
                 case ["send", .. var site, var method] when site.Length > 0 && jsonStart >= 0:
                     var parameters = JsonNode.Parse(line[jsonStart..]);

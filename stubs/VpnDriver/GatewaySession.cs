@@ -31,6 +31,11 @@ public class GatewaySession
     public bool LoggedIn { get; private set; }
 
     /// <summary>
+    /// The sites the client last reported unreachable (a JSON array); null before its first report.
+    /// </summary>
+    public string? UnreachableSites { get; private set; }
+
+    /// <summary>
     /// A message from the client: a request is answered (the answer to send back), anything else
     /// is only shown.
     /// </summary>
@@ -73,7 +78,8 @@ public class GatewaySession
                 return true;
             case "unreachable-sites":
                 RequireSession();
-                Console.WriteLine($"{Site}/{Id}: unreachable sites {parameters?["sites"]?.ToJsonString()}");
+                UnreachableSites = parameters?["sites"]?.ToJsonString();
+                Console.WriteLine($"{Site}/{Id}: unreachable sites {UnreachableSites}");
                 return true;
             default:
                 throw new RpcFault(-32601, $"Method '{method}' not found.");

@@ -63,6 +63,31 @@ public class VpnTests
     }
 
     /// <summary>
+    /// Through the start: the gateway of a site that is up is told which of the session's sites are
+    /// down, and an empty list once they are all up again.
+    /// </summary>
+    [Fact]
+    public async Task TheGatewaysAreToldWhichSitesAreUnreachable()
+    {
+        using var controller = await ControllerStandIn.StartAsync();
+        using var host = new TestHost();
+        using var driver = new VpnDriverStandIn(Path.Combine(host.DataFolder, "driver.sock"));
+        using var service = host.CreateService();
+        await service.StartService();
+        using var ui = new UiClient(host.Socket);
+        await ui.CallAsync("ready", true);
+        await ui.CallAsync("setProvidedUrl", controller.ProfileUrl("local"));
+        await ui.ModelAsync(m => m.GetProperty("login").ValueKind != JsonValueKind.Null);
+        await ui.CallAsync("loginCredentials", "bob", "bob-pw", false, false);
+        Assert.True(VpnSession.Wait(() => driver.Server.LoggedIn.Count == 2));
+
+        driver.Server.Command("down Site B");
+        Assert.True(VpnSession.Wait(() => driver.Server.Unreachable.Contains("Site A: [\"Site B\"]"), 20));
+        driver.Server.Command("up Site B");
+        Assert.True(VpnSession.Wait(() => driver.Server.Unreachable.Contains("Site A: []"), 20));
+    }
+
+    /// <summary>
     /// The gateway refuses an expired (code 5) or unreadable (code 3) claims token, at login or in a
     /// token update; the client then asks for a new claims token or for a refresh.
     /// </summary>

@@ -11,6 +11,7 @@ public class SessionDetailsHandler
 {
     private AuthorizationData? _authorizationData;
     private List<string> _sitesSummary = new();
+    private List<string> _unreachableSites = new();
 
     public event Action? OnWebStatusUpdated;
     public event Action? OnSessionDetailsUpdated;
@@ -37,8 +38,12 @@ public class SessionDetailsHandler
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// The unreachable sites are reported anew after the resume.
+    /// </summary>
     public void Suspend(bool byPolicy)
     {
+        _unreachableSites = new List<string>();
         SessionDetails.Suspended = true;
         SessionDetails.SuspendedByPolicy = byPolicy;
         NotifyUpdated();
@@ -59,11 +64,20 @@ public class SessionDetailsHandler
 
     /// <summary>
     /// Called on every connected tick; the UI is told only when a site, its description, its
-    /// entitlement count or its state changed.
+    /// entitlement count or its state changed. When the sites that are not up change (not while
+    /// suspended), the sites that are up are told which are not.
     /// </summary>
     public void UpdateSites(List<Site>? sites)
     {
         var newSites = sites ?? new List<Site>();
+        var unreachableSites = newSites.Where(site => site.State != SiteStatus.Up).Select(site => site.Name).ToList();
+        if (!SessionDetails.Suspended && !unreachableSites.SequenceEqual(_unreachableSites))
+        {
+            _unreachableSites = unreachableSites;
+            OnSitesUnreachableUpdated?.Invoke(newSites.Where(site => site.State == SiteStatus.Up).Select(site => site.Name).ToList(),
+                unreachableSites);
+        }
+
         var summary = newSites.Select(site => $"{site.Name}|{site.Description}|{site.EntitlementCount}|{site.State}").ToList();
         if (summary.SequenceEqual(_sitesSummary))
         {
@@ -82,6 +96,7 @@ public class SessionDetailsHandler
     {
         _authorizationData = null;
         _sitesSummary = new List<string>();
+        _unreachableSites = new List<string>();
         SessionDetails = new SessionDetails { PortalBannerShown = SessionDetails.PortalBannerShown };
         NotifyUpdated();
     }
