@@ -109,7 +109,7 @@ public class ConnectedTests
     }
 
     [Fact]
-    public async Task Each_user_sees_the_states_and_entitlements_of_their_own_sites()
+    public async Task EachUserSeesTheStatesAndEntitlementsOfTheirOwnSites()
     {
         using var controller = await StartControllerAsync();
         using var client = await Client.StartAsync(controller.ProfileUrl("local"));
@@ -155,7 +155,7 @@ public class ConnectedTests
     }
 
     [Fact]
-    public async Task Prompts_are_shown_and_answered_and_a_confirmed_message_of_the_day_is_not_shown_again()
+    public async Task PromptsAreShownAndAnsweredAndAConfirmedMessageOfTheDayIsNotShownAgain()
     {
         using var controller = await StartControllerAsync("""{ "messageOfTheDay": "Maintenance tonight", "passwordExpiresInDays": 3 }""");
         using var client = await Client.StartAsync(controller.ProfileUrl("local"));
@@ -181,7 +181,7 @@ public class ConnectedTests
     }
 
     [Fact]
-    public async Task Tokens_are_renewed_before_they_expire_without_signing_in_again()
+    public async Task TokensAreRenewedBeforeTheyExpireWithoutSigningInAgain()
     {
         // 61 s tokens are renewed when less than a minute is left, that is at once and again and again.
         using var controller = await StartControllerAsync("""{ "tokenLifetimeSeconds": 61 }""");
@@ -195,7 +195,7 @@ public class ConnectedTests
     }
 
     [Fact]
-    public async Task Suspend_and_resume_take_the_sites_down_and_up_again()
+    public async Task SuspendAndResumeTakeTheSitesDownAndUpAgain()
     {
         using var controller = await StartControllerAsync();
         using var client = await Client.StartAsync(controller.ProfileUrl("local"));
@@ -211,7 +211,7 @@ public class ConnectedTests
     }
 
     [Fact]
-    public async Task An_idle_user_is_signed_out_and_told_why_at_the_next_sign_in()
+    public async Task AnIdleUserIsSignedOutAndToldWhyAtTheNextSignIn()
     {
         using var controller = await StartControllerAsync("""{ "inactivityTimeoutMinutes": 1, "networkInactivityTimeoutEnabled": true }""");
         using var client = await Client.StartAsync(controller.ProfileUrl("local"));
@@ -228,7 +228,7 @@ public class ConnectedTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task Pushed_profiles_are_applied_when_forced_or_else_once_accepted(bool force)
+    public async Task PushedProfilesAreAppliedWhenForcedOrElseOnceAccepted(bool force)
     {
         using var controller = await StartControllerAsync($$"""
             { "profileSettings": { "controlledByAdmin": true, "force": {{(force ? "true" : "false")}}, "silent": false,
@@ -255,7 +255,7 @@ public class ConnectedTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task A_profile_group_falls_back_and_offers_to_reconnect_to_its_preferred_profile(bool reconnect)
+    public async Task AProfileGroupFallsBackAndOffersToReconnectToItsPreferredProfile(bool reconnect)
     {
         using var fallback = await StartControllerAsync();
         var fallbackUrl = fallback.ProfileUrl("local").Replace("127.0.0.1", "localhost");
@@ -296,7 +296,7 @@ public class ConnectedTests
     /// new tokens.
     /// </summary>
     [Fact]
-    public async Task Device_claims_are_the_outputs_of_their_scripts_and_a_change_renews_the_tokens()
+    public async Task DeviceClaimsAreTheOutputsOfTheirScriptsAndAChangeRenewsTheTokens()
     {
         var handler = new DeviceClaimsHandler();
         var renewals = 0;

@@ -29,7 +29,7 @@ public class ProxyTests
     /// domains and routes to the proxy, each site's gateway accepts the login, and a sign-out takes it all away.
     /// </summary>
     [Fact]
-    public async Task A_user_s_sites_run_through_the_local_proxy_until_sign_out()
+    public async Task AUsersSitesRunThroughTheLocalProxyUntilSignOut()
     {
         var dataFile = Path.GetTempFileName();
         await File.WriteAllTextAsync(dataFile, ControllerData(FreePort(), FreePort()));
@@ -158,7 +158,7 @@ public sealed class ProxyDeploymentTests : IDisposable
     [Theory]
     [InlineData(null, false)]
     [InlineData("fd00::2", true)]
-    public void Routes_and_DNS_are_deployed_by_their_address_family(string? ip6, bool ip6Routed)
+    public void RoutesAndDNSAreDeployedByTheirAddressFamily(string? ip6, bool ip6Routed)
     {
         _driver.SynchronizeSiteConfig(new SiteConfig(
             [Site("Site A", _ports[0], ip6, ["10.10.0.0/16", "fd00:10::/32"], ["10.10.5.0/24"])], "p12", "ca")
@@ -176,7 +176,7 @@ public sealed class ProxyDeploymentTests : IDisposable
     }
 
     [Fact]
-    public void A_new_deployment_closes_the_tunnels_of_the_old_one()
+    public void ANewDeploymentClosesTheTunnelsOfTheOldOne()
     {
         _driver.SynchronizeSiteConfig(new SiteConfig([Site("Site A", _ports[0])], "p12", "ca"));
         Assert.True(ProxyTests.Wait(() => _gateways.Connected.SequenceEqual(["Site A"])));
@@ -191,7 +191,7 @@ public sealed class ProxyDeploymentTests : IDisposable
     /// With no gateway listening, the deployment returns once the site has failed, and the site shows so.
     /// </summary>
     [Fact]
-    public void A_deployment_returns_when_no_gateway_answers()
+    public void ADeploymentReturnsWhenNoGatewayAnswers()
     {
         Sites? reported = null;
         _driver.OnSiteStatusChanged += (sites, _, _) => reported = sites;

@@ -176,6 +176,67 @@ public class SignInTests
         await ui.ModelAsync(m => Username(m) == "hank");
     }
 
+    /// <summary>
+    /// Through the start: while the controller does not answer, a password sign-in says so, and the
+    /// automatic one with the remembered credentials is tried again until it answers.
+    /// </summary>
+    [Fact]
+    public async Task AutoLoginWaitsForAnUnreachableControllerAndAManualOneSaysWhy()
+    {
+        using var host = new TestHost();
+        using var controller = await StartControllerAsync(host);
+        using (var service = host.CreateService())
+        {
+            await service.StartService();
+            using var ui = new UiClient(host.Socket);
+            await ui.CallAsync("ready", false);
+            await ui.CallAsync("setProvidedUrl", controller.ProfileUrl("local"));
+            await ui.ModelAsync(m => Login(m).ValueKind != JsonValueKind.Null);
+            controller.Server.Paused = true;
+            await ui.CallAsync("loginCredentials", "erin", "erin-pw", true, false);
+            Assert.Equal(DisplayMessages.ControllerConnectionError, LoginError(await ui.ModelAsync(m => LoginError(m) != null)));
+
+            controller.Server.Paused = false;
+            await ui.CallAsync("loginCredentials", "erin", "erin-pw", true, false);
+            await ui.ModelAsync(m => Username(m) == "erin");
+        }
+
+        controller.Server.Paused = true;
+        using var restarted = new TestHost(dataFolder: host.DataFolder);
+        using (var service = restarted.CreateService())
+        {
+            await service.StartService();
+            using var ui = new UiClient(restarted.Socket);
+            await ui.CallAsync("ready", true);
+            await ui.ModelAsync(m => LoginError(m) == DisplayMessages.ControllerConnectionError);
+            controller.Server.Paused = false;
+            await ui.ModelAsync(m => Username(m) == "erin");
+        }
+    }
+
+    /// <summary>
+    /// Through the start: a password sign-in cancelled before it completes leaves the login prompt.
+    /// </summary>
+    [Fact]
+    public async Task CancelledPasswordSignInIsNotFinished()
+    {
+        using var host = new TestHost();
+        using var controller = await StartControllerAsync(host);
+        using var service = host.CreateService();
+        await service.StartService();
+        using var ui = new UiClient(host.Socket);
+        await ui.CallAsync("ready", false);
+        await ui.CallAsync("setProvidedUrl", controller.ProfileUrl("local"));
+        await ui.ModelAsync(m => Login(m).ValueKind != JsonValueKind.Null);
+
+        await ui.CallAsync("loginCredentials", "erin", "erin-pw", false, false);
+        await ui.CallAsync("cancelLogin");
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        await ui.CallAsync("getEntitlements");
+        Assert.Equal(("Idle", false), (ui.Models[^1].GetProperty("connectionStatus").GetString(),
+            Login(ui.Models[^1]).GetProperty("authenticating").GetBoolean()));
+    }
+
     [Theory]
     [InlineData("unreachable", 2)]
     [InlineData("refused", 1)]

@@ -27,11 +27,12 @@ public class VpnTests
 
     /// <summary>
     /// Through the start, with both stand-ins: the signed-in user's sites are deployed and their
-    /// gateways accept the logins; a stopped driver shows as a loss until it is back; a sign-out
+    /// gateways accept the logins; a stopped driver shows as a loss until it is back; the gateway of
+    /// a site that is up is told which sites are down, and an empty list once all are up; a sign-out
     /// takes the sites away and the next user deploys its own.
     /// </summary>
     [Fact]
-    public async Task A_user_s_sites_connect_through_the_driver_until_sign_out()
+    public async Task AUsersSitesConnectThroughTheDriverUntilSignOut()
     {
         using var controller = await ControllerStandIn.StartAsync();
         using var host = new TestHost();
@@ -56,35 +57,17 @@ public class VpnTests
                 await ui.ModelAsync(m => Status(m) == "Connected");
                 Assert.True(VpnSession.Wait(() => driver.Server.LoggedIn.SequenceEqual(sites)));
             }
+            else
+            {
+                driver.Server.Command("down Site B");
+                Assert.True(VpnSession.Wait(() => driver.Server.Unreachable.Contains("Site A: [\"Site B\"]"), 20));
+                driver.Server.Command("up Site B");
+                Assert.True(VpnSession.Wait(() => driver.Server.Unreachable.Contains("Site A: []"), 20));
+            }
 
             await ui.CallAsync("logout");
             Assert.True(VpnSession.Wait(() => driver.Server.Deployed.Count == 0));
         }
-    }
-
-    /// <summary>
-    /// Through the start: the gateway of a site that is up is told which of the session's sites are
-    /// down, and an empty list once they are all up again.
-    /// </summary>
-    [Fact]
-    public async Task TheGatewaysAreToldWhichSitesAreUnreachable()
-    {
-        using var controller = await ControllerStandIn.StartAsync();
-        using var host = new TestHost();
-        using var driver = new VpnDriverStandIn(Path.Combine(host.DataFolder, "driver.sock"));
-        using var service = host.CreateService();
-        await service.StartService();
-        using var ui = new UiClient(host.Socket);
-        await ui.CallAsync("ready", true);
-        await ui.CallAsync("setProvidedUrl", controller.ProfileUrl("local"));
-        await ui.ModelAsync(m => m.GetProperty("login").ValueKind != JsonValueKind.Null);
-        await ui.CallAsync("loginCredentials", "bob", "bob-pw", false, false);
-        Assert.True(VpnSession.Wait(() => driver.Server.LoggedIn.Count == 2));
-
-        driver.Server.Command("down Site B");
-        Assert.True(VpnSession.Wait(() => driver.Server.Unreachable.Contains("Site A: [\"Site B\"]"), 20));
-        driver.Server.Command("up Site B");
-        Assert.True(VpnSession.Wait(() => driver.Server.Unreachable.Contains("Site A: []"), 20));
     }
 
     /// <summary>
@@ -95,7 +78,7 @@ public class VpnTests
     [InlineData(false, -60, TokenValidity.Expired)]
     [InlineData(false, null, TokenValidity.Expiring)]
     [InlineData(true, -60, TokenValidity.Expired)]
-    public void A_refused_claims_token_is_renewed(bool afterLogin, int? expiresIn, TokenValidity validity)
+    public void ARefusedClaimsTokenIsRenewed(bool afterLogin, int? expiresIn, TokenValidity validity)
     {
         using var driver = new VpnDriverStandIn();
         using var session = new VpnSession(driver.SocketPath, "alpha");
@@ -112,7 +95,7 @@ public class VpnTests
     }
 
     [Fact]
-    public void A_gateway_message_reaches_the_user_as_a_prompt()
+    public void AGatewayMessageReachesTheUserAsAPrompt()
     {
         using var driver = new VpnDriverStandIn();
         using var session = new VpnSession(driver.SocketPath, "alpha");
@@ -125,7 +108,7 @@ public class VpnTests
     }
 
     [Fact]
-    public void Driver_pause_resume_and_idle_status_reach_the_session()
+    public void DriverPauseResumeAndIdleStatusReachTheSession()
     {
         using var driver = new VpnDriverStandIn();
         var platformTools = new RecordingPlatformTools();
@@ -147,7 +130,7 @@ public class VpnTests
     /// come; that check finds the trusted DNS suffix and suspends, 30 s before the regular one.
     /// </summary>
     [Fact]
-    public void A_network_check_asked_for_at_once_finds_the_trusted_network()
+    public void ANetworkCheckAskedForAtOnceFindsTheTrustedNetwork()
     {
         using var session = new VpnSession("/nonexistent.sock", "alpha");
         session.SignIn();

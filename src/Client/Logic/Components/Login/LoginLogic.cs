@@ -352,7 +352,7 @@ public class LoginLogic : IDisposable
             provider.DiscardToken();
             // A controller that cannot be reached does not end an automatic sign-in: it is tried
             // again later.
-            if (autoLogin && e is IOErrorMessageException)
+            if (autoLogin && e is IOErrorMessageException or IOException)
             {
                 _autoLoginRetryTimer.RestartTimer(currentTime);
             }
@@ -365,14 +365,15 @@ public class LoginLogic : IDisposable
             Fail(action, e switch
             {
                 ErrorMessageException errorMessageException => errorMessageException.ErrorMessage,
+                IOException => new ErrorMessage(DisplayMessages.ControllerConnectionError),
                 _ => new ErrorMessage(DisplayMessages.LoginFailed)
             });
             return false;
         }
 
-        if (autoLogin && _autoLoginStopped && provider is not SamlProvider)
+        if ((autoLogin && _autoLoginStopped && provider is not SamlProvider) || action.State != ActionState.Submitted)
         {
-            Log.Info("Signed in, but the automatic sign-in was cancelled meanwhile: signing out.");
+            Log.Info("Signed in, but the sign-in was cancelled meanwhile: signing out.");
             _controllerLoginApi.CleanUp();
             action.AutoLoginOngoing = false;
             action.Authenticating = false;

@@ -19,6 +19,11 @@ public class CancelLoginContractLogic : IncomingContractLogic<EmptyContract>
         {
             externalLoginAction.LoginInProgress = false;
         }
+        else if (loginAction is CredentialsLoginAction)
+        {
+            // A sign-in that has not completed is not finished after the cancel.
+            loginAction.WaitForUserInput();
+        }
         loginAction.Authenticating = false;
         statusProvider.SendCurrentState();
         return null;
