@@ -80,12 +80,14 @@ public class UpdateTests
                 await ui.ModelAsync(m => UpdatePrompt(m) == null);
             }
 
-            for (var tries = 0; tries < 100 && PackageStatus() != "install ok installed"; tries++)
+            // dpkg tidies its database after an install, when a second read may miss the package.
+            var status = "";
+            for (var tries = 0; tries < 100 && (status = PackageStatus()) != "install ok installed"; tries++)
             {
                 await Task.Delay(100);
             }
 
-            Assert.Equal("install ok installed", PackageStatus());
+            Assert.Equal("install ok installed", status);
             Assert.Equal(!force, ui.Models.Any(IsDownloaded));
         }
         finally
