@@ -64,7 +64,14 @@ namespace Shared.FIDO2
 
         public void Cancel()
         {
-            _cancellationTokenSource?.Cancel();
+            try
+            {
+                _cancellationTokenSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The run has just finished.
+            }
         }
 
         /// <summary>
@@ -137,9 +144,17 @@ namespace Shared.FIDO2
                                         }
                                         catch (ErrorMessageException e)
                                         {
-                                            // Only ErrorMessageException is turned into a user
-                                            // message; other exceptions leave _error unset.
                                             _error = e.Message;
+                                        }
+                                        catch (OperationCanceledException)
+                                        {
+                                            Log.Info("FIDO2 user cancelled.");
+                                            _error = DisplayMessages.FIDO2UserCancelled;
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            Log.Error($"Error while using FIDO2 device: {e.Message}");
+                                            _error = DisplayMessages.InternalError;
                                         }
                                     })
                                     .ContinueWith(_ =>

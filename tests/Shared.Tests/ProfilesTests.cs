@@ -106,6 +106,32 @@ public class ProfilesTests
         Assert.Equal(DisplayMessages.InvalidControllerUrl, model.GetProperty("setupError").GetString());
     }
 
+    /// <summary>
+    /// With the CA kept from an earlier profile, an unreachable controller fails past the CA step: each link is
+    /// still tried and the failure is shown.
+    /// </summary>
+    [Fact]
+    public async Task MigrationTriesEveryLinkAndSaysWhyWhileTheControllerIsUnreachable()
+    {
+        using var controller = await ControllerStandIn.StartAsync();
+        using var host = new TestHost();
+        new FileSecureStorage(host.DataFolder).StoreCaCertificate("127.0.0.1", controller.Server.Certificates.CaBase64);
+        _ = new FileSettingsManager(host.DataFolder)
+        {
+            DefaultProfiles = new List<string> { controller.ProfileUrl("external") },
+            ControllerUrl = new Uri(controller.ProfileUrl("local"))
+        };
+        controller.Server.Paused = true;
+        using var service = host.CreateService();
+        await service.StartService();
+        using var ui = new UiClient(host.Socket);
+        await ui.CallAsync("ready", true);
+
+        var model = await ui.ModelAsync(m => m.GetProperty("setupError").ValueKind != JsonValueKind.Null);
+        Assert.Contains("127.0.0.1", model.GetProperty("setupError").GetString());
+        Assert.Empty(Names(model));
+    }
+
     private const string Fingerprint = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
     private const string Host = "https://ctl.example.com/?identityProviderName=Okta";
 

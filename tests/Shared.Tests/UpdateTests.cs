@@ -97,7 +97,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task TheSameETagIsNotDownloadedTwiceButAChangedFileIs()
+    public async Task TheSameETagIsNotDownloadedTwiceButAChangedOrDeletedFileIs()
     {
         var folder = Directory.CreateTempSubdirectory("sec-update").FullName;
         using var controller = await StartControllerAsync(BuildPackage(folder, "1.0"));
@@ -110,6 +110,9 @@ public class UpdateTests
         Assert.False(await nextAsync());
         downloader.Download(controller.Server.UpdateUrl!, false);
         Assert.True(await nextAsync());
+        File.Delete(Path.Combine(folder, "downloads", $"{Package}_all.deb"));
+        downloader.Download(controller.Server.UpdateUrl!, false);
+        Assert.False(await nextAsync());
         BuildPackage(folder, "2.0");
         downloader.Download(controller.Server.UpdateUrl!, false);
         Assert.False(await nextAsync());

@@ -74,11 +74,12 @@ public class BusinessLogic : IStateLogic, IDisposable
     {
         Log.Debug("Begin dispose");
         
-        // Sessions are disposed before the loop flag is cleared, so the loop may still run one
-        // more pass while sessions are already disposed.
-        _sessionCollectionLogic.Dispose();
+        // The loop flag is cleared before the sessions are disposed, so the loop starts no new
+        // pass on disposed sessions.
         Shutdown();
+        _sessionCollectionLogic.Dispose();
 
+        _setupLogic.OnSetupWillBeUpdated -= HandleOnSetupWillBeUpdated;
         _statusProvider.OnReady -= HandleOnReady;
         _statusProvider.OnCleanUpState -= HandleOnCleanUpState;
         _statusProvider.OnShutdown -= HandleOnShutdown;

@@ -65,6 +65,7 @@ namespace Shared.Client.App.Connection
         /// <param name="communication">Communication object.</param>
         public IDisposable? CreateLiveApp(Base.Stream.Interfaces.ITextMessageCommunication communication)
         {
+            EmpowerLiveApp liveApp;
             lock (_lock)
             {
                 // Only one UI link at a time; a second caller gets null and its communication is
@@ -79,11 +80,12 @@ namespace Shared.Client.App.Connection
                 // A reconnect within the delay cancels the pending shutdown.
                 _delayTimer?.Dispose();
                 _delayTimer = null;
+
+                // Created and stored under the lock, so a racing second caller sees this link.
+                liveApp = _liveAppFactory.Create(communication);
+                _connection = liveApp;
             }
 
-            // Created outside the lock, so two racing callers could both pass the null check
-            // before either stores its link.
-            var liveApp = _liveAppFactory.Create(communication);
             StartLiveAppConnection(liveApp);
             return liveApp;
         }

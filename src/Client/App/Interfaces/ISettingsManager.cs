@@ -164,10 +164,10 @@ public interface ISettingsManager
                 DefaultProfiles = urls.Split(";").ToList();
                 Log.Info("Found managed profile links: " +
                          $"{string.Join(", ", DefaultProfiles.Select(LogPackageHandler.TruncateProfileLink))}");
+                // The controller URL is cleared so the managed profile links take its place.
+                ControllerUrl = null;
             }
-            // The controller URL is cleared so the managed profile links take its place, and the
-            // config is stored last so a parse failure leaves the old one in place.
-            ControllerUrl = null;
+            // The config is stored last so a parse failure leaves the old one in place.
             ManagedAppConfig = provisionedConfig;
         }
         catch (Exception e)

@@ -61,7 +61,8 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             try
             {
-                if (_lastETag != null)
+                // A file deleted since (failed verification, cleanup) is downloaded again.
+                if (_lastETag != null && File.Exists(filePath))
                 {
                     Log.Info($"We already have a file with ETag: {_lastETag}. Downloading file headers only to compare tags.");
                     using (var head = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url)))

@@ -60,6 +60,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 {
                 }
 
+                _fileDownloader.ClearCache();
                 UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
@@ -70,8 +71,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             {
                 OnDownloadComplete(usedFilePath);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error($"Failed to prepare the downloaded installer. {e}");
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 

@@ -116,9 +116,11 @@ public class ControlChannelClient : IControlChannelClient
         data.Version = _apiVersion;
 
         var requestState = new ControlChannelRequestHandler(_debugName);
-        using (var cts = CommunicationHelper.GetTimeoutTokenSource())
+        // Disposed when the request completes, so its timeout stays armed until then.
+        var cts = CommunicationHelper.GetTimeoutTokenSource();
         _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token).ContinueWith(task =>
         {
+            cts.Dispose();
             Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Request '{method}' completed."));
             if (task.IsFaulted)
             {

@@ -586,8 +586,10 @@ namespace Shared.Client.Logic.Components.Controller
                 // errorMessage null.
                 if (httpException.StatusCode == 401)
                 {
-                    var restErrorContract = Serializer.ToObject<RestErrorContract>(httpException.Body);
-                    errorMessage = restErrorContract.Message;
+                    var restErrorContract = string.IsNullOrEmpty(httpException.Body)
+                        ? null
+                        : Serializer.ToObject<RestErrorContract>(httpException.Body);
+                    errorMessage = restErrorContract?.Message;
                 }
 
                 // With a state from an earlier challenge, a 401 or 500 asks the caller to restart

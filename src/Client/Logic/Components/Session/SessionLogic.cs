@@ -249,6 +249,9 @@ namespace Shared.Client.Logic.Components.Session
             _sitesLogic?.Dispose();
             _siteStatusProvider?.Dispose();
             _vpnDriverLogic?.Dispose();
+            _deviceNetworkLogic?.Dispose();
+            _clientAppLogic?.Dispose();
+            _userActionLifeCycleLogic?.Dispose();
             _controllerLoginApi.Dispose();
 
             Log.Debug($"Dispose finished");
@@ -469,7 +472,7 @@ namespace Shared.Client.Logic.Components.Session
         {
             if (!succeeded)
             {
-                _userActionLifeCycleLogic.ConsumeAsync(new UnsupportedShortcutConsumable(source))
+                _userActionLifeCycleLogic?.ConsumeAsync(new UnsupportedShortcutConsumable(source))
                     .GetAwaiter().GetResult();
             }
         }
@@ -652,6 +655,10 @@ namespace Shared.Client.Logic.Components.Session
                     else
                         _controllerApi.FetchIdentityProviderByName(_loginData.IdentityProvider.Name);
                 }, cancellationToken);
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                return false;
             }
             catch (Exception)
             {

@@ -150,6 +150,10 @@ public class SetupLogic
             {
                 _currentSetup.ErrorMessage = error.ErrorMessage.Message;
             }
+            catch (Exception e)
+            {
+                _currentSetup.ErrorMessage = e.Message;
+            }
         }
 
         if (profiles.Count > 0)
@@ -279,8 +283,7 @@ public class SetupLogic
         {
             Debug.Log.Info(urlException.Message);
             // URL problems are turned into ErrorMessageException carrying the user-facing text.
-            // InitializeSetup catches that type, while all other exceptions are rethrown
-            // unchanged.
+            // All other exceptions are rethrown unchanged.
             throw new ErrorMessageException(urlException.UserFriendlyError);
         }
         catch (Exception e)

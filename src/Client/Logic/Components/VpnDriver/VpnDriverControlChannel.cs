@@ -81,9 +81,9 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
         try
         {
             var readTask = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
-            // Blocks the calling thread; a cancellation surfaces as an AggregateException around
-            // the OperationCanceledException, which the catch below does not match.
-            return  readTask.Result;
+            // Blocks the calling thread until a message arrives; a cancellation surfaces as the
+            // OperationCanceledException itself.
+            return readTask.AsTask().GetAwaiter().GetResult();
         }
         catch (OperationCanceledException)
         {
@@ -151,6 +151,9 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
 
     public void Dispose()
     {
+        _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+        _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+        _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
         try
         {
             _cancellationTokenSource.Cancel();

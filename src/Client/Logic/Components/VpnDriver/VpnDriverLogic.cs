@@ -72,6 +72,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _vpnDriver.OnConnectionChanged -= VpnDriverOnConnectionChanged;
             _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
             _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
+            Log.OnLogLevelChanged -= HandleLogLevelChanged;
             Log.Info(LogExtensions.CreateCallerLog(_debugName, "Closing connection."));
             _vpnDriver.Close();
         }

@@ -9,9 +9,9 @@ namespace Shared.Client.Logic.Components.Gateway.Types
         /// Every instance carries the same fixed config id, so only the site and gateway ids tell
         /// two apart.
         /// </summary>
-        [JsonPropertyName("id")] public readonly string ConfigId;
-        [JsonPropertyName("site-id")] public readonly string SiteId;
-        [JsonPropertyName("gw-id")] public readonly string GatewayId;
+        [JsonInclude, JsonPropertyName("id")] public readonly string ConfigId;
+        [JsonInclude, JsonPropertyName("site-id")] public readonly string SiteId;
+        [JsonInclude, JsonPropertyName("gw-id")] public readonly string GatewayId;
 
 
         public DisconnectedGateway(string siteId, string gatewayId)

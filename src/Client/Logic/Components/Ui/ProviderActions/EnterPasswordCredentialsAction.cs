@@ -18,10 +18,10 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions {
         public string? Password { get; set; }
         
         /// <summary>
-        /// This output includes the password in plain text.
+        /// This output tells only whether a password was entered, never the password itself.
         /// </summary>
         public override string ToString() {
-            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password != null}";
         }
         public override string Type => "enterPasswordCredentials";
     }
