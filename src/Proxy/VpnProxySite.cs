@@ -189,6 +189,13 @@ namespace Shared.Proxy
 
         public VpnErrorCode Connect(string p12, string ca)
         {
+            // A site that names no gateway has none to pick, so it stays down.
+            if (Gateways.Count == 0)
+            {
+                oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.ConnectionFailed);
+                return VpnErrorCode.ConnectionFailed;
+            }
+
             _currentVpnGateway = PickGateway();
             // Health data and failure time are reset on the chosen gateway before connecting; a
             // failed attempt sets DeadAt again below.

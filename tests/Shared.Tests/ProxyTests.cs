@@ -188,16 +188,22 @@ public sealed class ProxyDeploymentTests : IDisposable
     }
 
     /// <summary>
-    /// With no gateway listening, the deployment returns once the site has failed, and the site shows so.
+    /// With no gateway listening, or none named, the deployment returns once the site has failed, and the site shows so.
     /// </summary>
-    [Fact]
-    public void ADeploymentReturnsWhenNoGatewayAnswers()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ADeploymentReturnsWhenNoGatewayAnswers(bool gatewayNamed)
     {
         Sites? reported = null;
         _driver.OnSiteStatusChanged += (sites, _, _) => reported = sites;
+        var site = Site("Site C", ProxyTests.FreePort());
+        if (!gatewayNamed)
+        {
+            site.Gateways.Clear();
+        }
 
-        var deploy = Task.Run(() => _driver.SynchronizeSiteConfig(
-            new SiteConfig([Site("Site C", ProxyTests.FreePort())], "p12", "ca")));
+        var deploy = Task.Run(() => _driver.SynchronizeSiteConfig(new SiteConfig([site], "p12", "ca")));
 
         Assert.True(deploy.Wait(TimeSpan.FromSeconds(10)));
         Assert.Equal(Vpn.VpnErrorCode.ConnectionFailed, reported!.Statuses!["Site C"].VpnErrorCode);
