@@ -322,6 +322,13 @@ namespace Shared.Proxy
                 _vpnDeployment = deployment;
                 Redeploy();
             }
+            catch
+            {
+                // A deployment that failed part way is taken down, so the same one is deployed again
+                // rather than skipped as already deployed.
+                Logout();
+                throw;
+            }
             finally
             {
                 lock (_redeployLock)

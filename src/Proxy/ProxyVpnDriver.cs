@@ -90,15 +90,15 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
             return;
         }
 
-        // Stored before deploying, so if Deploy throws, the same config is skipped on retry while
-        // OutOfSync stays true.
-        _siteConfig = siteConfig;
         Log.Debug($"Site Config received to deploy '{siteConfig}'");
 
         var vpnDeployment = siteConfig.ConvertToVpnDeployment();
         var deploymentStr = Serializer.ToJson(vpnDeployment);
         Log.Debug("Deploying '" + deploymentStr + "'.");
-        _proxyVpnDevice.Deploy(deploymentStr, _siteConfig.ClientCertificateP12, _siteConfig.CaCert);
+        _proxyVpnDevice.Deploy(deploymentStr, siteConfig.ClientCertificateP12, siteConfig.CaCert);
+        // Stored once deployed, so if Deploy throws, the same config is deployed again on retry
+        // while OutOfSync stays true.
+        _siteConfig = siteConfig;
         OutOfSync = false;
     }
 

@@ -188,6 +188,27 @@ public sealed class ProxyDeploymentTests : IDisposable
     }
 
     /// <summary>
+    /// A deployment after a sign-out that fails to write this machine's proxy settings is deployed whole by the next
+    /// synchronization of the same config.
+    /// </summary>
+    [Fact]
+    public void AFailedDeploymentIsDeployedAgain()
+    {
+        var config = new SiteConfig([Site("Site A", _ports[0])], "p12", "ca");
+        _driver.SynchronizeSiteConfig(config);
+        _driver.UnDeploy();
+        _driver.Connect();
+        var blocked = Directory.CreateDirectory(Path.Combine(_dataFolder, FileProxyAutoConfig.FileName + ".tmp"));
+
+        Assert.Throws<UnauthorizedAccessException>(() => _driver.SynchronizeSiteConfig(config));
+        blocked.Delete();
+        _driver.SynchronizeSiteConfig(config);
+
+        Assert.False(_driver.OutOfSync);
+        Assert.NotEqual("", new FileProxyAutoConfig(_dataFolder).GetOsProxyConfig().AutoConfigUrl);
+    }
+
+    /// <summary>
     /// With no gateway listening, or none named, the deployment returns once the site has failed, and the site shows so.
     /// </summary>
     [Theory]
