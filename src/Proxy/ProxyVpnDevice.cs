@@ -791,6 +791,15 @@ namespace Shared.Proxy
                             Log.Debug("Site '" + site.Name + "' Dynamic route: " + dynamic_route);
                         }
                     }
+                    foreach (var dynamic_excluded_route in site.DynamicExcludedRoutes)
+                    {
+                        var ipRoute = dynamic_excluded_route.Split('/'); // x.x.x.x/bits
+                        if ((ipRoute[0].IndexOf(':') == -1 && site.Ip4 != null) || (ipRoute[0].IndexOf(':') != -1 && site.Ip6 != null))
+                        {
+                            AddSiteExcludedRoute(site.ProxySiteId, dynamic_excluded_route);
+                            Log.Debug("Site '" + site.Name + "' Dynamic excluded route: " + dynamic_excluded_route);
+                        }
+                    }
                     return; //------------------------------------------------------
                 }
 

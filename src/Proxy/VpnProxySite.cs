@@ -530,8 +530,8 @@ namespace Shared.Proxy
                     break;
                 case VpnSubTypeFragment:
 
-                    // Fragments are not compressed. Payload is atleast 6 (fragment hdr) + 4 (packet hdr) + 1 (packet type).
-                    if (payLen <= CTRL_FRAGMENT_HDR_SIZE + CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)
+                    // Fragments are not compressed. Payload is atleast 6 (fragment hdr) + 1 (data).
+                    if (payLen <= CTRL_FRAGMENT_HDR_SIZE)
                     {
                         Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Too short fragment"));
                         fragmentPacketPos = 0;
@@ -543,9 +543,9 @@ namespace Shared.Proxy
                     // compression (1) and a 4-byte big-endian count of bytes still to come after
                     // this fragment, so the offset read here sits at byte 6.
                     uint fragmentOffset = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_MSG_HDR_SIZE - 2);
-                    // Data in this fragment is the payload minus the 6-byte fragment header and
-                    // the 4 bytes counted as header, e.g. payLen 1010 gives 1000 data bytes.
-                    uint fragmentLen = (uint)(payLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    // Data in this fragment is the payload minus the 6-byte fragment header, e.g.
+                    // payLen 1006 gives 1000 data bytes.
+                    uint fragmentLen = (uint)(payLen - CTRL_FRAGMENT_HDR_SIZE);
                     // The first fragment's "remaining" plus its own length is the whole message
                     // length; widening to ulong keeps a near-maximal remaining count from
                     // wrapping.
@@ -682,11 +682,11 @@ namespace Shared.Proxy
 
             // Make sure existing dynamic routes (for this site) are still valid.
             var destang = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
-            // Routes no longer sent are withdrawn first, then routes that are new and not among
-            // the site's static Routes are added.
+            // Routes no longer sent are withdrawn first, then routes that are new are added; routes
+            // among the site's static Routes are neither added nor withdrawn.
             foreach (var route in destang)
             {
-                if (!routes.Exists(x => x.Equals(route)))
+                if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Route '" + route + "' was removed, removing from SdpProxy"));
                     if (excluded)

@@ -231,3 +231,86 @@ public sealed class ProxyDeploymentTests : IDisposable
         Assert.False(_driver.OutOfSync);
     }
 }
+
+/// <summary>
+/// A site's control packets from its gateway, on a device of its own (on free ports) deployed to the gateway stand-in.
+/// </summary>
+[Collection("Proxy ports")]
+public sealed class ProxySiteTests : IDisposable
+{
+    private readonly int _pacPort = ProxyTests.FreePort();
+    private readonly string _dataFile = Path.GetTempFileName();
+    private readonly GatewayServer _gateways;
+    private readonly ProxyVpnDevice _device;
+
+    public ProxySiteTests()
+    {
+        var port = ProxyTests.FreePort();
+        File.WriteAllText(_dataFile, ProxyTests.ControllerData(port, ProxyTests.FreePort()));
+        _gateways = GatewayServer.Start(_dataFile);
+        _device = new ProxyVpnDevice(null, "localhost", (ushort)ProxyTests.FreePort(), (ushort)_pacPort, 1);
+        var site = new Site("Site A", "100.64.0.2", null, [new Gateway("gw", $"127.0.0.1:{port}", "tls", 1)], [], true,
+                            ["10.10.0.0/16"], [], null);
+        _device.Deploy(Utility.Json.Serializer.ToJson(new SiteConfig([site], "p12", "ca").ConvertToVpnDeployment()), "p12", "ca");
+        Assert.True(ProxyTests.Wait(() => Proxy.Routes.Count == 1));
+    }
+
+    public void Dispose()
+    {
+        _device.Logout();
+        _gateways.Dispose();
+        File.Delete(_dataFile);
+    }
+
+    private SdpProxyWrapper.ProxyState Proxy => SdpProxyWrapper.ServingPac(_pacPort)!;
+
+    private VpnProxySite Site => _device.GetProxySiteByVpnId(Proxy.Gateways.Keys.Single())!;
+
+    /// <summary>
+    /// A message larger than a packet comes in fragments, cut as SendTo cuts them, and is passed on whole.
+    /// </summary>
+    [Fact]
+    public void AMessageInFragmentsIsPassedOnWhole()
+    {
+        string? received = null;
+        _device.OnControlChannelMessageReceived += (_, message) => received = message.ToJsonString();
+        var message = "[\"" + new string('x', 2 * 65529 + 3 - 4) + "\"]";
+        var data = System.Text.Encoding.UTF8.GetBytes(message);
+
+        for (var sent = 0; sent < data.Length; sent += 65529)
+        {
+            var length = Math.Min(65529, data.Length - sent);
+            var rest = data.Length - sent - length;
+            byte[] fragment = [0xFA, 8, (byte)((length + 6) >> 8), (byte)(length + 6), 7, 0,
+                               (byte)(rest >> 24), (byte)(rest >> 16), (byte)(rest >> 8), (byte)rest, .. data[sent..(sent + length)]];
+            Site.HandleControlPacket(fragment, fragment.Length, true);
+        }
+
+        Assert.Equal(message, received);
+    }
+
+    /// <summary>
+    /// A route the gateway sends that is also a static route stays when the gateway no longer sends it.
+    /// </summary>
+    [Fact]
+    public void AStaticRouteStaysWhenTheGatewayNoLongerSendsIt()
+    {
+        Site.HandleControlPacket([0xFA, 5, 0, 7, 0, 4, 16, 10, 10, 0, 0], 11, true);
+        Site.HandleControlPacket([0xFA, 5, 0, 0], 4, true);
+
+        Assert.Equal([("10.10.0.0", "16", Site.ProxySiteId)], Proxy.Routes);
+    }
+
+    /// <summary>
+    /// The routes the gateway excludes stay excluded after the site reconnects.
+    /// </summary>
+    [Fact]
+    public void TheGatewaysExcludedRoutesStayAfterAReconnect()
+    {
+        Site.HandleControlPacket([0xFA, 10, 0, 7, 0, 4, 24, 10, 10, 5, 0], 11, true);
+        _device.ReconnectSite(Site);
+
+        Assert.True(ProxyTests.Wait(() => Proxy.Gateways.Count == 1 &&
+                                          Proxy.ExcludedRoutes.Contains(("10.10.5.0", "24", Proxy.Gateways.Keys.Single()))));
+    }
+}
