@@ -296,7 +296,8 @@ namespace Shared.Proxy
             }
 
             // Returns early when the same inputs are deployed again. The parsed deployment is
-            // compared too, so JSON that differs only in text does not redeploy.
+            // compared too, so JSON that differs only in text does not redeploy; a renewed
+            // certificate or CA is still kept for the next connect.
             if (_vpnDeployment != null && deploymentJson == _jsonDeployment && p12 == _p12 && ca == _ca)
             {
                 return;
@@ -304,6 +305,8 @@ namespace Shared.Proxy
             var deployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
             if (deployment.Equals(_vpnDeployment))
             {
+                _p12 = p12;
+                _ca = ca;
                 return;
             }
 
@@ -348,7 +351,7 @@ namespace Shared.Proxy
                         );
 
             bool rc = false;
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
                 // Throws KeyNotFoundException if the site has not connected and registered yet.
                 var site = _vpnProxySites[contract.SiteId];
@@ -417,8 +420,9 @@ namespace Shared.Proxy
 
                 // Stops reconnect loops and close-callback reconnects before gateways are removed.
                 _keepConnecting = false;
-                // If no deployment exists this path is not reached. Locking on null would throw.
-                lock (deleted?.Sites)
+                // Connect threads may still be registering sites, so the dictionary is read under
+                // its lock.
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var site in (deleted?.Sites ?? new List<VpnSite>()))
@@ -447,7 +451,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
 
                 // A policy can demand that its PAC URL remain after logout. Otherwise the settings
@@ -515,12 +522,15 @@ namespace Shared.Proxy
 
             // Wipes the native proxy's gateways before re-adding, so ids from an earlier
             // deployment are not left registered.
-            if (_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                // Clear all previously deployed sites (from browser while currently being connected)
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                foreach (var oldSite in _vpnProxySites.Values) oldSite.CloseTunnel(false);
-                _vpnProxySites.Clear();
+                if (_vpnProxySites.Count > 0)
+                {
+                    // Clear all previously deployed sites (from browser while currently being connected)
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    foreach (var oldSite in _vpnProxySites.Values) oldSite.CloseTunnel(false);
+                    _vpnProxySites.Clear();
+                }
             }
             foreach (var vpnSite in _vpnDeployment.Sites)
             {
@@ -594,16 +604,24 @@ namespace Shared.Proxy
                         while (skip > 0)
                         {
                             dotIndex = rawDomain.IndexOf('.', dotIndex + 1);
-                            // With fewer than four dots, dotIndex becomes -1, Substring(0) leaves
-                            // the domain as the whole raw string, and the server length goes
-                            // negative, so Substring throws.
+                            // With fewer than four dots, dotIndex becomes -1 and the entry has no
+                            // domain after the server.
                             if (dotIndex == -1)
                                 break;
                             skip--;
                         }
-                        domain = rawDomain.Substring(dotIndex + 1);
-                        dns_server = rawDomain.Substring(pos, dotIndex - pos);
-                        siteddomains.Add(rawDomain);
+                        if (dotIndex != -1)
+                        {
+                            domain = rawDomain.Substring(dotIndex + 1);
+                            dns_server = rawDomain.Substring(pos, dotIndex - pos);
+                            siteddomains.Add(rawDomain);
+                        }
+                        else
+                        {
+                            // An empty domain keeps the entry out of the search-domain list below.
+                            domain = string.Empty;
+                            Log.Warn("Invalid DNS Search Domain: " + rawDomain);
+                        }
                     }
                     else
                     {
