@@ -22,7 +22,7 @@ public class BusinessLogic : IStateLogic, IDisposable
     private BusinessLogicState _internalState;
     private BusinessLogicState? _queuedState;
 
-    public static BusinessLogic CreateAsync(
+    public static BusinessLogic Create(
         SetupLogic setupLogic,
         StatusProvider statusProvider,
         SessionCollectionLogic sessionCollectionLogic,

@@ -65,7 +65,7 @@ public class LogicFactory
     public BusinessLogic CreateBusinessLogic(bool waitForReady)
     {
         Log.Debug($"Creating business logic, waiting for the UI: {waitForReady}");
-        return BusinessLogic.CreateAsync(_setupLogic, StatusProvider, _sessionCollectionLogic, ProcessLoopWaitMilliseconds,
+        return BusinessLogic.Create(_setupLogic, StatusProvider, _sessionCollectionLogic, ProcessLoopWaitMilliseconds,
             waitForReady);
     }
 }
