@@ -115,7 +115,7 @@ public class SessionCollectionLogic : IDisposable
     /// When the first member of the current profile group was found unavailable; the default value
     /// while some member is still available.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup() =>
+    public DateTimeOffset GetFirstUnavailableAtInGroup() =>
         _sessionCollection.Profiles.Where(profile => profile.Grouping != null && profile.Grouping == Current?.Profile.Grouping)
             .Select(profile => Find(profile)?.UnavailableAt ?? default).DefaultIfEmpty().Min();
 
