@@ -155,7 +155,7 @@ public class ControlChannelClient : IControlChannelClient
     private Exception ConvertFromErrorCode(Exception e)
     {
         return e is RpcException
-            ? ConvertFromErrorCode((ControlChannelErrorCodes)(int)((RpcException)e).RpcError.Code, e)
+            ? ConvertFromErrorCode((ControlChannelErrorCodes)((RpcException)e).RpcError.Code, e)
             : e is RemoteInvocationException
                 ? ConvertFromErrorCode((ControlChannelErrorCodes)((RemoteInvocationException)e).ErrorCode, e)
                 : e is ConnectionLostException ? new IOException() : null;
