@@ -118,10 +118,9 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         Log.Debug($"Received one-of with groupId: '{contract.GroupId}', actionCount: {contract.Actions.Count}");
         foreach (RemedyContract action in contract.Actions)
         {
-            string? type = action.Type;
             // A type that matches no case, including null, falls through with no handler call, so
             // unknown actions are skipped rather than failing the whole request.
-            switch (type)
+            switch (action.Type)
             {
                 case "display-message":
                     await receiver.HandleDisplayMessageAsync(new RemedyDisplayMessage(action.Message, action.ActionIdentifier, contract.GroupId));

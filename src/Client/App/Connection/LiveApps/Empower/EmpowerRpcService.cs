@@ -769,8 +769,7 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
     public string saveLogs(string _ = null)
     {
         Shared.Debug.Log.Debug("saveLogs");
-        string zipPath = StatusProvider.SaveLogs();
-        return zipPath;
+        return StatusProvider.SaveLogs();
     }
 
     public object getEntitlements(string _ = null)
