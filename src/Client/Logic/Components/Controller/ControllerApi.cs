@@ -242,10 +242,10 @@ namespace Shared.Client.Logic.Components.Controller
                                   $" It will {persist} persist.");
                 }
 
-                var trustedNetworckCheckDnsSuffix = authorizationData.TrustedNetworkCheckDnsSuffix;
-                if (!string.IsNullOrEmpty(trustedNetworckCheckDnsSuffix))
+                var trustedNetworkCheckDnsSuffix = authorizationData.TrustedNetworkCheckDnsSuffix;
+                if (!string.IsNullOrEmpty(trustedNetworkCheckDnsSuffix))
                 {
-                    Log.Info($"Trusted Network Check for DNS Suffix '{trustedNetworckCheckDnsSuffix}' is received.");
+                    Log.Info($"Trusted Network Check for DNS Suffix '{trustedNetworkCheckDnsSuffix}' is received.");
                 }
 
                 if (authorizationData.ClientSettings != null)
