@@ -308,8 +308,8 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // Storage name combines controller URL and distinguished name, so each user on each
             // controller has its own certificate slot.
-            string username = _tokenProvider.ClaimsToken.Info.DistinguishedName;
-            string certStorageName = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, username);
+            string distinguishedName = _tokenProvider.ClaimsToken.Info.DistinguishedName;
+            string certStorageName = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, distinguishedName);
             return _certificateProvider.RetrieveVpnCertificate(this, _secureStorage, certStorageName);
         }
 
