@@ -432,15 +432,15 @@ namespace Shared.Client.Logic.Components.Controller
                 };
             }
             
-            var authenticationResponseContract = RequestAuthenticationResponse(otpContract, authorizationHeader, UriOtpAuthentication, info.Timeout);
-            return authenticationResponseContract.ClaimsToken;
+            var authenticationData = RequestAuthenticationResponse(otpContract, authorizationHeader, UriOtpAuthentication, info.Timeout);
+            return authenticationData.ClaimsToken;
         }
 
         public ClaimsToken GetEnterPasswordClaimsToken(ClaimsToken claimsToken, EnterPasswordInfo info)
         {
             Log.Debug($"'{info}'");
             var authorizationHeader = CreateAuthorizationHeader(claimsToken);
-            var scp = new EnterPasswordContract
+            var enterPasswordContract = new EnterPasswordContract
             {
                 ClaimSuffix = info.RemedyProperties.ClaimSuffix,
                 SamlResponse = info.SamlToken,
@@ -449,8 +449,8 @@ namespace Shared.Client.Logic.Components.Controller
                 Password = info.Password,
                 ProviderId = info.RemedyProperties.ProviderId != Guid.Empty ? info.RemedyProperties.ProviderId.ToString() : null
             };
-            var authenticationResponseContract = RequestAuthenticationResponse(scp, authorizationHeader, UriEnterPassword);
-            return authenticationResponseContract.ClaimsToken;
+            var authenticationData = RequestAuthenticationResponse(enterPasswordContract, authorizationHeader, UriEnterPassword);
+            return authenticationData.ClaimsToken;
         }
 
         public string SignVpnCertificate(ClaimsToken claimsToken, string publicKey)
