@@ -492,8 +492,7 @@ namespace Shared.Client.Logic.Components.Controller
 
             try
             {
-                var response = Request<ProviderNameObject, object>($"GET:{UriProviderNames}{escapedName}", null);
-                return response;
+                return Request<ProviderNameObject, object>($"GET:{UriProviderNames}{escapedName}", null);
             }
             catch(HttpNotFoundException)
             {
@@ -507,11 +506,8 @@ namespace Shared.Client.Logic.Components.Controller
 
             try
             {
-                var response =
-                    Request<ProviderNameObject, object>(
+                return Request<ProviderNameObject, object>(
                         $"GET:{UriProviderNamesId}{escapedId}", null);
-                
-                return response;
             }
             catch(Exception e) when(e is HttpNotFoundException || e is System.IO.IOException)
             {
