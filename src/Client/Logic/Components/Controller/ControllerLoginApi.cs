@@ -69,7 +69,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// With checkAll false, only the controller URL is required. With checkAll true, an
         /// identity provider must also have been set by InitializeController or LoginAsync.
         /// </summary>
-        private void IsOperationValid(bool checkAll = false)
+        private void EnsureOperationValid(bool checkAll = false)
         {
             if (_controllerUrl == null)
             {
@@ -172,7 +172,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// <exception cref="ErrorMessageException">If setting up the controller failed, for example because the CA changed on the controller and it's not the expected one.</exception>
         private void SetNewController(ControllerUrl controllerUrl, out string? newCertificate)
         {
-            // The URL is set before any request, so later log lines and IsOperationValid see it
+            // The URL is set before any request, so later log lines and EnsureOperationValid see it
             // even when setup then fails.
             _controllerUrl = controllerUrl;
             Log.Debug($"HostInfo '{controllerUrl}'");
@@ -270,7 +270,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// <exception cref="ErrorMessageException">If login failed (for example invalid credentials / unsupported type etc).</exception>
         public async Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages)
         {
-            IsOperationValid();
+            EnsureOperationValid();
             // The identity provider from the login data replaces the one set during
             // initialization, and it stays in place even if login fails.
             _identityProvider = loginData.IdentityProvider;
@@ -331,7 +331,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // The on-boarding path relies on the provider already being set, so both the URL and
             // the provider are required.
-            IsOperationValid(checkAll: true);
+            EnsureOperationValid(checkAll: true);
             try
             {
                 PostAuthenticationResponse response =
@@ -567,7 +567,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private void RetrieveEntitlementToken(LoginData loginData)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Log.Info($"Getting entitlement tokens for the first time.");
@@ -641,7 +641,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private void UpdateVpnToken()
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Log.Info("Updating vpn certificate.");
