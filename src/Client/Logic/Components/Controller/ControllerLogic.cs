@@ -200,8 +200,8 @@ public class ControllerLogic
         {
             // Pending renewal requests are answered with a result only on this path; the lock
             // keeps a concurrent login from running at the same time.
-            var request = _userActionLifeCycleLogic.TokenRenewalRequests?.Count > 0;
-            if (request)
+            var hasRenewalRequests = _userActionLifeCycleLogic.TokenRenewalRequests?.Count > 0;
+            if (hasRenewalRequests)
             {
                 await UniqueLogin.AcquireLockAsync();
                 try
