@@ -327,10 +327,10 @@ namespace Shared.Client.Logic.Components.Gateway
 
             Log.Info(LogExtensions.CreateCallerLog(_debugName, "Creating a new connection."));
 
-            IControlChannelClient tmpClient;
+            IControlChannelClient newClient;
             try
             {
-                tmpClient = _controlChannelFactory.CreateControlChannelClient(this);
+                newClient = _controlChannelFactory.CreateControlChannelClient(this);
             }
             catch(System.IO.IOException ioe)
             {
@@ -340,7 +340,7 @@ namespace Shared.Client.Logic.Components.Gateway
 
             // The field is assigned only after creation succeeded, so a throwing factory leaves it
             // null and the next call tries again.
-            _controlChannelClient = tmpClient;
+            _controlChannelClient = newClient;
 
             _loginRequestHandler = null;
             _updateTokensRequestHandler = null;
