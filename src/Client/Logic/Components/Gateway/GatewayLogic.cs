@@ -86,7 +86,7 @@ namespace Shared.Client.Logic.Components.Gateway
             // timer is Inactive, ProcessApis starts it instead.
             if(_unreachableSiteTimer.TimeoutBehavior == RetryTimer.Behavior.Normal)
             {
-                _unreachableSiteTimer.AddTimeoutBuffer((TimePassed)3.0);
+                _unreachableSiteTimer.AddTimeoutBuffer(3.0);
             }
         }
 
