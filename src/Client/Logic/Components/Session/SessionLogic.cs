@@ -613,8 +613,8 @@ namespace Shared.Client.Logic.Components.Session
             // The value is in minutes, so the threshold of 1.0 means one minute since the first
             // unavailable profile in the group, not one hour.
             var timeFromFirstUnavailableAt = (currentTime - firstUnavailableAt).TotalMinutes;
-            const double hoursLimit = 1.0;
-            if (timeFromFirstUnavailableAt < hoursLimit)
+            const double minutesLimit = 1.0;
+            if (timeFromFirstUnavailableAt < minutesLimit)
             {
                 Log.Warn($"All profiles are unavailable. Waiting until next retry.");
                 return;
