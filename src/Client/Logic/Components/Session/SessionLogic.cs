@@ -416,18 +416,18 @@ namespace Shared.Client.Logic.Components.Session
             AddConsumableAsync(updateConsumable).GetAwaiter().GetResult();
         }
 
-        private async Task AddConsumableAsync(IConsumable updateConsumable)
+        private async Task AddConsumableAsync(IConsumable consumable)
         {
             // A null _userActionLifeCycleLogic means no LoggedInState is active. The consumable
             // then waits in _loginData until PrepareStateAsync replays it.
             if (_userActionLifeCycleLogic == null)
             {
                 // If auto update triggers when suspended just add it to the queue
-                _loginData.Consumables.Add(updateConsumable);
+                _loginData.Consumables.Add(consumable);
             }
             else
             {
-                await _userActionLifeCycleLogic.ConsumeAsync(updateConsumable);
+                await _userActionLifeCycleLogic.ConsumeAsync(consumable);
             }
         }
 
