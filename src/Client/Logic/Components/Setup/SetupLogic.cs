@@ -28,7 +28,7 @@ public class SetupLogic
     private readonly ConcurrentQueue<Task> _taskProcessingQueue = new ConcurrentQueue<Task>();
     private readonly App.Interfaces.ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public SetupLogic(Setup setup, App.Interfaces.ISettingsManager settingsManager, Func<IControllerLoginApi> controllerLoginApiFactory)
     {
@@ -37,7 +37,7 @@ public class SetupLogic
         _controllerLoginApiFactory = controllerLoginApiFactory;
         // Retry timer for headless installs, built inactive. RetrieveSetupAsync starts it only
         // when the install is a service or web install.
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
 
         // The initial retrieval is only queued here. Nothing runs until the first Process call
         // drains the queue.
@@ -52,7 +52,7 @@ public class SetupLogic
         {
             if (_settingsManager.IsService || _settingsManager.IsWeb)
             {
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
 
             // Admin-pushed configurations stored on disk are applied before preload, so the
@@ -275,7 +275,7 @@ public class SetupLogic
             Profile profile = new Profile(profileName, controllerUrl, nextControllerCertificate ?? urlConfig.CaFingerprint, identityProvider, 0, null, null);
 
             _currentSetup.StoreProfile(profile, controllerCertificate);
-            _headlessRetryRetryTimer.Reset();
+            _headlessRetryTimer.Reset();
 
             return profile;
         }
@@ -570,7 +570,7 @@ public class SetupLogic
         {
             // Headless installs (service or web) re-run setup retrieval whenever the timer expires
             // and the queue is idle. A successful CreateProfile resets this timer.
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
+            if (!_headlessRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
             }
