@@ -461,14 +461,14 @@ public class SetupLogic
     private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
     {
         // We use the nextCaFingerprint if exists when we are downloading a new profile configuration.
-        const string currentCaFingerprint = null;
+        const string nextCaFingerprint = null;
         using IControllerLoginApi controllerLoginApi = _controllerLoginApiFactory();
 
         controllerLoginApi.InitializeController(
             profile.ControllerUrl,
             profile.CaFingerprint,
             profile.IdentityProviderName,
-            currentCaFingerprint,
+            nextCaFingerprint,
             out IdentityProvider identityProvider,
             out string controllerCertificate,
             out string _
