@@ -264,7 +264,7 @@ public class SetupLogic
                 urlConfig.NextCaFingerprint,
                 out IdentityProvider identityProvider,
                 out string controllerCertificate,
-                out string nextControllerCertificate
+                out string newCertificateFingerprint
             );
 
             // With no explicit name, a name is built as host-idpName, for example
@@ -272,7 +272,7 @@ public class SetupLogic
             string profileName = urlConfig.ProfileName ?? $"{controllerUri.Host}-{identityProvider.Name}";
             // When the controller announced a next CA fingerprint, it is stored in place of the
             // one from the URL, so the profile keeps working after the CA rolls over.
-            Profile profile = new Profile(profileName, controllerUrl, nextControllerCertificate ?? urlConfig.CaFingerprint, identityProvider, 0, null, null);
+            Profile profile = new Profile(profileName, controllerUrl, newCertificateFingerprint ?? urlConfig.CaFingerprint, identityProvider, 0, null, null);
 
             _currentSetup.StoreProfile(profile, controllerCertificate);
             _headlessRetryTimer.Reset();
