@@ -18,9 +18,9 @@ namespace Shared.Proxy
 {
     public class VpnProxySite
     {
-        public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
+        public VpnProxySite(VpnSite site, ProxyVpnDevice proxyVpnDevice)
         {
-            oe = vpn;
+            _proxyVpnDevice = proxyVpnDevice;
             _tunnel = 0;
             _tunnelRulesReady = false;
             fragmentPacketPos = 0;
@@ -192,7 +192,7 @@ namespace Shared.Proxy
             // A site that names no gateway has none to pick, so it stays down.
             if (Gateways.Count == 0)
             {
-                oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.ConnectionFailed);
+                _proxyVpnDevice.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.ConnectionFailed);
                 return VpnErrorCode.ConnectionFailed;
             }
 
@@ -239,7 +239,7 @@ namespace Shared.Proxy
             if (_tunnel == 0 || vpnDriverError.VpnErrorCode != VpnErrorCode.None)
             {
                 _currentVpnGateway.DeadAt = DateTime.Now;
-                oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, vpnDriverError.VpnErrorCode);
+                _proxyVpnDevice.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, vpnDriverError.VpnErrorCode);
                 Log.Info(LogExtensions.CreateCallerLog(_debugName, $"Connection to {_currentHost} ({_currentIP}) failed: {VpnDriverErrorExtensions.ToLogString(vpnDriverError)}"));
 
                 // A handle returned with an error is still closed so it is not leaked.
@@ -251,7 +251,7 @@ namespace Shared.Proxy
             }
             else
             {
-                oe.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
+                _proxyVpnDevice.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
                 Log.Info(LogExtensions.CreateCallerLog(_debugName, $"Connection opened with {_currentHost} ({_currentIP})"));
             }
 
@@ -269,7 +269,7 @@ namespace Shared.Proxy
         public void CloseTunnel(bool sendStatus = true)
         {
             if (sendStatus)
-                oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+                _proxyVpnDevice.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
             _tunnelRulesReady = false;
             if (_tunnel == 0)
             {
@@ -346,7 +346,7 @@ namespace Shared.Proxy
                 case VpnSubTypeReady:
                     // Control tunnel ready
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "READY"));
-                    oe.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
+                    _proxyVpnDevice.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
                     break;
                 case VpnSubTypeIpStates:
                     break;
@@ -412,7 +412,7 @@ namespace Shared.Proxy
                         break;
                     }
 
-                    oe.SendTo(Name, Encoding.UTF8.GetString(pkt, pos, payLen));
+                    _proxyVpnDevice.SendTo(Name, Encoding.UTF8.GetString(pkt, pos, payLen));
 
                     break;
                 case VpnSubTypeExcludedRoutes:
@@ -629,7 +629,7 @@ namespace Shared.Proxy
 
                             if (!CheckAppHealth())
                             {
-                                oe.ReconnectSite(this);
+                                _proxyVpnDevice.ReconnectSite(this);
                             }
                         }
                         else
@@ -691,11 +691,11 @@ namespace Shared.Proxy
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Route '" + route + "' was removed, removing from SdpProxy"));
                     if (excluded)
                     {
-                        oe.RemoveSiteExcludedRoute(ProxySiteId, route);
+                        _proxyVpnDevice.RemoveSiteExcludedRoute(ProxySiteId, route);
                     }
                     else
                     {
-                        oe.RemoveSiteRoute(ProxySiteId, route);
+                        _proxyVpnDevice.RemoveSiteRoute(ProxySiteId, route);
                     }
                 }
             }
@@ -708,11 +708,11 @@ namespace Shared.Proxy
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Route '" + route + "' was added, updating in SdpProxy"));
                     if (excluded)
                     {
-                        oe.AddSiteExcludedRoute(ProxySiteId, route);
+                        _proxyVpnDevice.AddSiteExcludedRoute(ProxySiteId, route);
                     }
                     else
                     {
-                        oe.AddSiteRoute(ProxySiteId, route);
+                        _proxyVpnDevice.AddSiteRoute(ProxySiteId, route);
                     }
                 }
             }
@@ -824,7 +824,7 @@ namespace Shared.Proxy
             return SslWrapper.shim_write(_tunnel, packet, CTRL_MSG_HDR_SIZE + len) == (CTRL_MSG_HDR_SIZE + len);
         }
 
-        private ProxyVpnDevice oe;
+        private ProxyVpnDevice _proxyVpnDevice;
         private const string _debugName = "VPN Proxy Site";
         private const int CTRL_MSG_HDR_SIZE = 4;
         private const int CTRL_COMPRESSION_HDR_SIZE = 1;
