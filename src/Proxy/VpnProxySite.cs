@@ -129,16 +129,16 @@ namespace Shared.Proxy
         /// </summary>
         private VpnGateway PickGateway()
         {
-            // Despite the name, this is the fewest unhealthy apps of any gateway; only gateways at
+            // The fewest unhealthy apps of any gateway; only gateways at
             // that minimum are candidates.
-            var maxUnhealthyApps = Gateways.Min(gw => gw.AppsUnhealthy);
+            var minUnhealthyApps = Gateways.Min(gw => gw.AppsUnhealthy);
 
             var weightSum = 0;
             foreach (var gateway in Gateways)
             {
                 // A gateway that failed within the last 30 seconds is skipped; DeadAt of MinValue
                 // always passes.
-                if (DateTime.Now.Subtract(gateway.DeadAt).TotalSeconds >= 30 && gateway.AppsUnhealthy <= maxUnhealthyApps)
+                if (DateTime.Now.Subtract(gateway.DeadAt).TotalSeconds >= 30 && gateway.AppsUnhealthy <= minUnhealthyApps)
                 {
                     weightSum += gateway.Weight;
                 }
@@ -154,7 +154,7 @@ namespace Shared.Proxy
                 weightSum = 0;
                 foreach (var gateway in Gateways)
                 {
-                    if (DateTime.Now.Subtract(gateway.DeadAt).TotalSeconds >= 30 && gateway.AppsUnhealthy <= maxUnhealthyApps)
+                    if (DateTime.Now.Subtract(gateway.DeadAt).TotalSeconds >= 30 && gateway.AppsUnhealthy <= minUnhealthyApps)
                     {
                         weightSum += gateway.Weight;
                         if (weightSum > idx)
@@ -175,7 +175,7 @@ namespace Shared.Proxy
 
             // When every gateway has failed, the one that failed longest ago is tried if no
             // gateway reports unhealthy apps, otherwise the one with the fewest unhealthy apps.
-            if (maxUnhealthyApps == 0)
+            if (minUnhealthyApps == 0)
             {
                 return Gateways
                     .Aggregate((VpnGateway)null, (best, next) => best is null || best.DeadAt > next.DeadAt ? next : best, best => best);
