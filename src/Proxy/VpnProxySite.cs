@@ -681,10 +681,10 @@ namespace Shared.Proxy
         {
 
             // Make sure existing dynamic routes (for this site) are still valid.
-            var destang = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
+            var currentRoutes = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
             // Routes no longer sent are withdrawn first, then routes that are new are added; routes
             // among the site's static Routes are neither added nor withdrawn.
-            foreach (var route in destang)
+            foreach (var route in currentRoutes)
             {
                 if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
@@ -703,7 +703,7 @@ namespace Shared.Proxy
             // Add new routes.
             foreach (var route in routes)
             {
-                if (!destang.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
+                if (!currentRoutes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Route '" + route + "' was added, updating in SdpProxy"));
                     if (excluded)
