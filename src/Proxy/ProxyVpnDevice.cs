@@ -17,7 +17,7 @@ namespace Shared.Proxy
 
     public delegate void OnProxyControlChannelMessageReceivedDelegate(string site, JsonNode controlMessage);
 
-    public delegate void OnProxyControlChannelErrorReceivedDelegate(string message);
+    public delegate void OnProxyControlChannelErrorReceivedDelegate(string siteId);
 
     public class ProxyVpnDevice : IVpnDevice
     {
