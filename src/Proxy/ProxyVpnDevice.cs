@@ -840,43 +840,43 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute( long siteId, string routeIp4)
+        public void AddSiteRoute( long siteId, string route)
         {
             if (_proxyPtr != System.IntPtr.Zero)
             {
                 // Expects "address/bits". A route without a slash makes parts[1] throw
                 // IndexOutOfRangeException.
-                var parts = routeIp4.Split('/'); // x.x.x.x/bits
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var parts = route.Split('/'); // x.x.x.x/bits
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route( _proxyPtr, parts[0], parts[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute( long siteId, string routeIp4)
+        public void AddSiteExcludedRoute( long siteId, string route)
         {
             if (_proxyPtr != System.IntPtr.Zero)
             {
-                var parts = routeIp4.Split('/'); // x.x.x.x/bits
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var parts = route.Split('/'); // x.x.x.x/bits
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, parts[0], parts[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute( long siteId,string routeIp4)
+        public void RemoveSiteRoute( long siteId,string route)
         {
             if (_proxyPtr != System.IntPtr.Zero)
             {
-                var parts = routeIp4.Split('/'); // x.x.x.x/bits
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var parts = route.Split('/'); // x.x.x.x/bits
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, parts[0], parts[1], siteId);
             }
         }
-        public void RemoveSiteExcludedRoute( long siteId,string routeIp4)
+        public void RemoveSiteExcludedRoute( long siteId,string route)
         {
             if (_proxyPtr != System.IntPtr.Zero)
             {
-                var parts = routeIp4.Split('/'); // x.x.x.x/bits
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var parts = route.Split('/'); // x.x.x.x/bits
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, parts[0], parts[1], siteId);
             }
         }
