@@ -744,8 +744,8 @@ namespace Shared.Proxy
         {
             // A snapshot, so a concurrent Logout that clears the field is seen once rather than
             // halfway through.
-            var tmpDeployment = _vpnDeployment;
-            if (tmpDeployment == null)
+            var deployment = _vpnDeployment;
+            if (deployment == null)
             {
                 Log.Info("Deployment had been aborted. Aborting connection to site " + site.Name);
                 return;
