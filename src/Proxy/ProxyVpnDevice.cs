@@ -572,7 +572,7 @@ namespace Shared.Proxy
 
             bool needsDnsRewriter = false;
             List<string> sitedns = new List<string>();
-            List<string> siteddomains = new List<string>();
+            List<string> dnsServerDomains = new List<string>();
             foreach (var dns in _vpnDeployment.DnsServers ?? new List<string>())
             {
                 // Only IPv4 servers, and only when some site gave an IPv4 address; entries with a
@@ -614,7 +614,7 @@ namespace Shared.Proxy
                         {
                             domain = rawDomain.Substring(dotIndex + 1);
                             dns_server = rawDomain.Substring(pos, dotIndex - pos);
-                            siteddomains.Add(rawDomain);
+                            dnsServerDomains.Add(rawDomain);
                         }
                         else
                         {
@@ -633,7 +633,7 @@ namespace Shared.Proxy
                         { // Found separator
                             domain = rawDomain.Substring(endIndex + 1);
                             dns_server = rawDomain.Substring(pos, endIndex - pos);
-                            siteddomains.Add(rawDomain);
+                            dnsServerDomains.Add(rawDomain);
                         }
                         else
                         {
@@ -674,7 +674,7 @@ namespace Shared.Proxy
                 }
             }
             var allcsvdns = string.Join(",", sitedns);
-            var sitedomains = string.Join(",", siteddomains);
+            var sitedomains = string.Join(",", dnsServerDomains);
             // The rewriter is set up only when at least one "dns.server." entry was seen, and it
             // gets every default server plus the raw tagged entries as comma-separated lists.
             if (needsDnsRewriter)
