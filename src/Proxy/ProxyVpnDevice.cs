@@ -185,9 +185,7 @@ namespace Shared.Proxy
 
         protected static void ProxyLog(string message, int level)
         {
-            var l = (LogLevel)level;
-
-            switch (l)
+            switch ((LogLevel)level)
             {
                 case LogLevel.Debug:
                     Log.Debug(_debugName.CreateCallerLog(message ?? ""));
@@ -279,9 +277,7 @@ namespace Shared.Proxy
                 var siteStatus = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode);
                 foreach (var kv in siteStatus)
                 {
-                    var key = kv.Key;
-                    var ss = kv.Value;
-                    _sites.Statuses[key] = ss;
+                    _sites.Statuses[kv.Key] = kv.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
             }

@@ -673,8 +673,7 @@ namespace Shared.Proxy
 
         private uint GetUInt32(byte[] x, int pos)
         {
-            uint retval = ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | ((uint)x[pos + 3]);
-            return retval;
+            return ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | ((uint)x[pos + 3]);
         }
 
         private void UpdateDynamicRoutes(List<string> routes, bool excluded)
