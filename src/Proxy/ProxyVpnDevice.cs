@@ -482,7 +482,7 @@ namespace Shared.Proxy
                 {
                     kv.Value.Host = null;
                     kv.Value.Ip = null;
-                    kv.Value.Status = "disconnected";
+                    kv.Value.Status = SiteStatus.Disconnected;
                     kv.Value.VpnErrorCode = VpnErrorCode.None;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
