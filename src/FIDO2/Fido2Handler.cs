@@ -58,8 +58,7 @@ namespace Shared.FIDO2
 
         public bool IsActive()
         {
-            var currentStatus = Status;
-            return currentStatus is Fido2Status.Trying or Fido2Status.PinRequired;
+            return Status is Fido2Status.Trying or Fido2Status.PinRequired;
         }
 
         public void Cancel()

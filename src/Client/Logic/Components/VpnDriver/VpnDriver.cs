@@ -62,9 +62,8 @@ public class VpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelCommun
 
     public VpnDriver(ITextCommunicationFactory communicationFactory, IPlatformTools platformTools)
     {
-        var communication = new VpnDriverCommunication(communicationFactory);
         _debugName = DriverName;
-        _communication = communication;
+        _communication = new VpnDriverCommunication(communicationFactory);
         _platformTools = platformTools;
         // NotifyOnCommunicationError returns a new lambda each call, so the removal in Dispose
         // matches a different delegate and this handler stays subscribed.

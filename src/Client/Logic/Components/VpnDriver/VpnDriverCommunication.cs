@@ -42,8 +42,7 @@ public class VpnDriverCommunication
 
     public VpnDriverCommunication(ITextCommunicationFactory vpnDriverCommunicationFactory)
     {
-        var vpnDriverRpcService = new VpnDriverRpcService(this);
-        _rpc = new VpnRpc(vpnDriverRpcService, vpnDriverCommunicationFactory);
+        _rpc = new VpnRpc(new VpnDriverRpcService(this), vpnDriverCommunicationFactory);
         _rpc.OnDisconnected += HandleDisconnect;
 
 
