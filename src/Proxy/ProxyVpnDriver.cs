@@ -106,7 +106,7 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
     {
     }
 
-    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedSites)
+    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways)
     {
     }
 

@@ -172,9 +172,9 @@ public class VpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelCommun
     /// Each gateway is sent separately, so one cancellation does not stop the remaining
     /// notifications.
     /// </summary>
-    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedSites)
+    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways)
     {
-        foreach (var disconnectedGateway in disconnectedSites)
+        foreach (var disconnectedGateway in disconnectedGateways)
         {
             try
             {

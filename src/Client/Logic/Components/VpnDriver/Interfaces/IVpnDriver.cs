@@ -21,7 +21,7 @@ namespace Shared.Client.Logic.Components.VpnDriver.Interfaces
         event NetworkIdleStatusDelegate OnNetworkIdleStatus;
         void SynchronizeSiteConfig(SiteConfig siteConfig);
         void SetLogLevel(LogLevel logLevel);
-        void GatewayDisconnected(List<DisconnectedGateway> disconnectedSites);
+        void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways);
         string DriverName { get; }
 
         public void LogExtraInfo()
