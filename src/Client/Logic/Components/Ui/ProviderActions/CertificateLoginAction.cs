@@ -53,11 +53,11 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions {
         /// selection, including to null, sets CleanPin so the old cached PIN is not reused.
         /// </summary>
         public void SetCertificateThumbprint(string certificateThumbprint) {
-            string? oldSigningPublicDataId = SelectedCertificate?.Id;
+            string? oldCertificateId = SelectedCertificate?.Id;
             
             SelectedCertificate = Certificates?.Find(cert => cert.Id == certificateThumbprint);
             
-            if (oldSigningPublicDataId != SelectedCertificate?.Id) {
+            if (oldCertificateId != SelectedCertificate?.Id) {
                 CleanPin = true;
             }
         }
