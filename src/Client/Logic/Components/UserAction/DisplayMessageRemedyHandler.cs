@@ -15,10 +15,10 @@ public class DisplayMessageRemedyHandler : UserActionLifeCycleHandler
     }
 
     /// <inheritdoc/>
-    public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
+    public override Task ConsumeAsync(IConsumable consumable, ConsumableProperties props)
     {
         // Any other consumable is ignored and completes at once.
-        if (action is RemedyDisplayMessage message)
+        if (consumable is RemedyDisplayMessage message)
         {
             // The action keeps the remedy's identifier and group, so related messages can be
             // handled as one group.

@@ -19,7 +19,7 @@ public abstract class UserActionLifeCycleHandler
     /// <summary>
     /// Every consumable is offered to every handler; a handler ignores the kinds it does not handle.
     /// </summary>
-    public abstract Task ConsumeAsync(IConsumable action, ConsumableProperties props);
+    public abstract Task ConsumeAsync(IConsumable consumable, ConsumableProperties props);
 
     /// <summary>
     /// Called once the user has answered a prompt this handler requested.
