@@ -3,7 +3,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions {
         /// <summary>
         /// The fixed id makes every update notice the same action.
         /// </summary>
-        private new const string FixedId = "new-client-update";
+        private const string FixedId = "new-client-update";
 
         public string? UpdateLink { get; set; }
 
