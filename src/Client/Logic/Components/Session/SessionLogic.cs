@@ -609,7 +609,7 @@ namespace Shared.Client.Logic.Components.Session
             
             Log.Info("Collective failover triggered.");
             var currentTime = DateTimeOffset.Now;
-            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
             // The value is in minutes, so the threshold of 1.0 means one minute since the first
             // unavailable profile in the group, not one hour.
             var timeFromFirstUnavailableAt = (currentTime - firstUnavailableAt).TotalMinutes;

@@ -51,7 +51,7 @@ namespace Shared.Client.Logic.Components.Ui {
         }
 
         public bool IsSessionFallback() => _sessionCollectionLogic.IsFallbackSession();
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
+        public DateTimeOffset GetFirstUnavailableAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
 
         public event SuspendOrResumeDelegate? OnSuspendOrResume;
         public event CleanUpStateDelegate? OnCleanUpState;
