@@ -671,9 +671,9 @@ namespace Shared.Proxy
             return true;
         }
 
-        private uint GetUInt32(byte[] x, int pos)
+        private uint GetUInt32(byte[] buffer, int pos)
         {
-            return ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | ((uint)x[pos + 3]);
+            return ((uint)buffer[pos] << 24) | ((uint)buffer[pos + 1] << 16) | ((uint)buffer[pos + 2] << 8) | ((uint)buffer[pos + 3]);
         }
 
         private void UpdateDynamicRoutes(List<string> routes, bool excluded)
