@@ -31,8 +31,7 @@ namespace Shared.Http.Header
         /// </summary>
         public void Add(string name, string value)
         {
-            var exists = _headers.TryGetValue(name, out var _);
-            if (exists)
+            if (_headers.TryGetValue(name, out _))
             {
                 Log.Debug($"We already have a key for {name} overwriting...");
                 _headers.Remove(name);

@@ -12,8 +12,7 @@ namespace Shared.Http.Server.Factory
         public static HttpServer CreateServer(int port, IHttpExecutor executor, string name = "HttpServer")
         {
             var ipListener = new TcpSocketListener(port, name, false);
-            var httpServer = new HttpServer(ipListener, executor);
-            return httpServer;
+            return new HttpServer(ipListener, executor);
         }
     }
 }
