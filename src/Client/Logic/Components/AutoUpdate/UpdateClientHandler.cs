@@ -21,9 +21,9 @@ namespace Shared.Client.Logic.Components.AutoUpdate
         {
         }
 
-        public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
+        public override Task ConsumeAsync(IConsumable consumable, ConsumableProperties props)
         {
-            if (action is UpdateClientConsumable { UpdateResult: var result })
+            if (consumable is UpdateClientConsumable { UpdateResult: var result })
             {
                 _startUpdating = result.StartUpdateAction;
                 _action.IsDownloading = result.State == UpdateClientState.Downloading;
